@@ -130,6 +130,35 @@ namespace SpaceEngineers.RTHWAccel
       s_decalSum += s_count;
     }
 
+    // One decal, unless it is closed, faded out or farther from the camera than its render distance at this quality.
+    private static unsafe void Add(object decal, MaterialEntry entry, uint now, float quality, in Vector3D camera)
+    {
+      DecalState state = default;
+      s_readDecal(decal, ref state);
+      if ((state.Flags & FlagClosed) != 0) return;
+      // A fade that started FadeDuration ago or more has ended; one that has not started leaves the decal whole.
+      float fade = 1f;
+      if (now >= state.FadeTimestamp)
+      {
+        uint faded = now - state.FadeTimestamp;
+        if (faded >= FadeDuration) return;
+        fade = 1f - (float)faded / FadeDuration;
+      }
+      var world = state.TopoData.WorldMatrix;
+      var at = world.Translation;
+      double x = at.X - camera.X, y = at.Y - camera.Y, z = at.Z - camera.Z;
+      if (x * x + y * y + z * z > state.RenderSqDistance * quality * quality) return;
+      if (s_count == s_decals.Length) System.Array.Resize(ref s_decals, s_decals.Length * 2);
+      ref var added = ref s_decals[s_count++];
+      added.Translation[0] = at.X; added.Translation[1] = at.Y; added.Translation[2] = at.Z;
+      added.Rotation[0] = (float)world.M11; added.Rotation[1] = (float)world.M12; added.Rotation[2] = (float)world.M13;
+      added.Rotation[3] = (float)world.M21; added.Rotation[4] = (float)world.M22; added.Rotation[5] = (float)world.M23;
+      added.Rotation[6] = (float)world.M31; added.Rotation[7] = (float)world.M32; added.Rotation[8] = (float)world.M33;
+      added.Material = entry.Handle;
+      added.Maps = entry.Maps;
+      added.Fade = fade;
+    }
+
     private static MaterialEntry Material(object identity, IDictionary materials)
     {
       var material = s_identityMaterial(identity);

@@ -178,6 +178,10 @@ namespace SpaceEngineers.RTHWAccel
       catch (Exception ex) { return "self-test failed: " + ex.Message; }
     }
 
+    // Runs the original (4 -> 5) and multiplies its result by 10, so a working detour gives 50.
+    [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
+    private static int SelfTestDetour(int value) { return s_selfTestOriginal(value) * 10; }
+
     // NoInlining: otherwise the detour would break with a JIT compiling this method inline at its call sites
     [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
     private static int SelfTestTarget(int value) { return value + 1; }

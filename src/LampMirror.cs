@@ -93,6 +93,29 @@ namespace SpaceEngineers.RTHWAccel
             }
         }
 
+        // Appends one light, its colour scaled by its intensity; the list doubles when full.
+        static unsafe void Add(uint kind, uint id, uint mask, Vector3D position, Vector3 direction, float apertureCos,
+            Vector3 up, in MyLightLayout light)
+        {
+            if (s_count == s_lamps.Length) Array.Resize(ref s_lamps, s_lamps.Length * 2);
+            ref RtLight lamp = ref s_lamps[s_count++];
+            lamp = default(RtLight);
+            lamp.Flags = kind;
+            lamp.Id = id;
+            lamp.MaskMaterial = mask;
+            lamp.Position[0] = position.X; lamp.Position[1] = position.Y; lamp.Position[2] = position.Z;
+            lamp.Direction[0] = direction.X; lamp.Direction[1] = direction.Y; lamp.Direction[2] = direction.Z;
+            lamp.ApertureCos = apertureCos;
+            lamp.Up[0] = up.X; lamp.Up[1] = up.Y; lamp.Up[2] = up.Z;
+            lamp.Range = light.Range;
+            lamp.Color[0] = light.Color.X * light.Intensity;
+            lamp.Color[1] = light.Color.Y * light.Intensity;
+            lamp.Color[2] = light.Color.Z * light.Intensity;
+            lamp.Falloff = light.Falloff;
+            lamp.GlossFactor = light.GlossFactor;
+            lamp.DiffuseFactor = light.DiffuseFactor;
+        }
+
         // A reflector texture's material, created once per texture name; 0 when there is no texture or
         // its file is not found.
         static uint Mask(string texture)

@@ -100,6 +100,73 @@ namespace SpaceEngineers.RTHWAccel
                 "RenderDirectionalEnvironmentLight, gate).");
         }
 
+        // Around the G-buffer resolve: the frame's camera, matrices, sun and constants go to the core first;
+        // after the game's work its command list is handed on.
+        static int DoWorkDetour(object cullQuery)
+        {
+            try
+            {
+                var frame = new RtFrame { Size = (uint)sizeof(RtFrame) };
+                var resolution = (Vector2I)s_resolutionProperty.GetValue(null);
+                frame.Width = (uint)resolution.X;
+                frame.Height = (uint)resolution.Y;
+                var environment = s_environmentField.GetValue(null);
+                var matrices = s_matricesField.GetValue(environment);
+                var camera = (Vector3D)s_cameraPositionField.GetValue(matrices);
+                frame.CameraPosition[0] = camera.X;
+                frame.CameraPosition[1] = camera.Y;
+                frame.CameraPosition[2] = camera.Z;
+                float*[] targets = { frame.ViewAt0, frame.InvViewAt0, frame.Projection, frame.InvProjection,
+                    frame.ViewProjectionAt0, frame.InvViewProjectionAt0 };
+                for (int i = 0; i < s_matrixFields.Length; i++)
+                    Copy((Matrix)s_matrixFields[i].GetValue(matrices), targets[i]);
+                var sun = (MyEnvironmentData)s_environmentDataField.GetValue(environment);
+                frame.SunDirection[0] = sun.SunDirection.X;
+                frame.SunDirection[1] = sun.SunDirection.Y;
+                frame.SunDirection[2] = sun.SunDirection.Z;
+                frame.SunDiffuse = sun.SunDiffuse;
+                frame.SunColor[0] = sun.SunColor.X;
+                frame.SunColor[1] = sun.SunColor.Y;
+                frame.SunColor[2] = sun.SunColor.Z;
+                frame.GameFrame = GameFrame.Capture();
+                frame.GameFrameSize = frame.GameFrame == IntPtr.Zero ? 0u : (uint)GameFrame.Size;
+                NativeApi.RtSetFrame(ref frame);
+            }
+            catch (Exception exception) { LogOnce("frame", exception); }
+            int result = s_doWork(cullQuery);
+            try
+            {
+                var finished = s_finishedContextField.GetValue(null);
+                var commandList = finished == null ? null : s_commandListField.GetValue(finished) as CppObject;
+                NativeApi.RtSetLightingList(commandList == null ? IntPtr.Zero : commandList.NativePointer);
+            }
+            catch (Exception exception) { LogOnce("lighting list", exception); }
+            return result;
+        }
+
+        // The sun pass: the core binds its lighting on the pass's context, and learns when the pass is recorded.
+        static void RenderDirectionalDetour(object renderContext, object srv, object rtv)
+        {
+            nint context = IntPtr.Zero;
+            try
+            {
+                context = NativeContext(renderContext);
+                NativeApi.RtBindLighting(context);
+            }
+            catch (Exception exception) { LogOnce("directional pass", exception); }
+            s_renderDirectional(renderContext, srv, rtv);
+            try { NativeApi.RtSunPassRecorded(context); }
+            catch (Exception exception) { LogOnce("directional pass", exception); }
+        }
+
+        // The lamp pass: its shaders read the traced overlay and the lamp scale, which the core binds first.
+        static void RenderLightsDetour(object renderContext, object cullResults, object srv, object rtv)
+        {
+            try { NativeApi.RtBindLighting(NativeContext(renderContext)); }
+            catch (Exception exception) { LogOnce("lamp pass", exception); }
+            s_renderLights(renderContext, cullResults, srv, rtv);
+        }
+
         static MethodInfo Own(string name)
         {
             // The detour targets are private static methods of this class, found by name.

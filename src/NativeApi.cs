@@ -135,6 +135,177 @@ namespace SpaceEngineers.RTHWAccel
             return null;
         }
 
+        public static int CreateHook(nint target, nint detour, out nint hook)
+        {
+            nint original;
+            int status = s_createHook(target, detour, &original);
+            hook = original;
+            return status;
+        }
+
+        public static int ApplyQueued() { return s_applyQueued(); }
+        public static int RemoveHook(nint target) { return s_removeHook(target); }
+
+        public static void Log(int level, string message)
+        {
+            fixed (char* text = message ?? "") s_log(level, text);
+        }
+
+        public static bool DiagnosticsEnabled { get { return s_diagnosticsEnabled() != 0; } }
+
+        // The options go in the struct's field order; a successful start sets the gate mode in effect.
+        public static int RtInitialize(IntPtr device, GateMode gateMode, DebugView debugView, float patternStrength,
+            string tracePath, Denoiser denoiser, bool characterLights, float lampIntensity, float emissiveIntensity,
+            bool decalLights, bool lightTree, DlssMode dlssMode, Upscaler upscaler, float fsrSharpness)
+        {
+            fixed (char* path = tracePath ?? "")
+            {
+                var options = new RtOptions
+                {
+                    Size = (uint)sizeof(RtOptions), GateMode = (int)gateMode, PatternStrength = patternStrength,
+                    DebugView = (int)debugView, TracePath = (IntPtr)path, Denoiser = (int)denoiser,
+                    CharacterLights = characterLights ? 1 : 0, LampIntensity = lampIntensity,
+                    EmissiveIntensity = emissiveIntensity, DecalLights = decalLights ? 1 : 0, LightTree = lightTree ? 1 : 0,
+                    DlssMode = (int)dlssMode, Upscaler = (int)upscaler, FsrSharpness = fsrSharpness,
+                };
+                int result = s_rtInitialize(device, &options);
+                if (result == 0) CurrentGateMode = gateMode;
+                return result;
+            }
+        }
+
+        public static int RtInstallGate() { return s_rtInstallGate(); }
+        public static void RtSetLightingList(nint commandList) { s_rtSetLightingList(commandList); }
+        public static void RtBindLighting(nint context) { s_rtBindLighting(context); }
+        public static void RtSunPassRecorded(nint context) { s_rtSunPassRecorded(context); }
+
+        public static void RtSetGateMode(GateMode mode)
+        {
+            s_rtSetGateMode((int)mode);
+            CurrentGateMode = mode;
+        }
+
+        public static void RtSetFrame(ref RtFrame frame)
+        {
+            fixed (RtFrame* data = &frame) s_rtSetFrame(data);
+        }
+
+        // The descriptor is pointed at the pinned parts for the call.
+        public static uint RtMeshCreate(ref RtMeshDesc desc, RtMeshPart[] parts, int partCount)
+        {
+            fixed (RtMeshPart* part = parts)
+            fixed (RtMeshDesc* data = &desc)
+            {
+                data->Parts = (IntPtr)part;
+                data->PartCount = (uint)partCount;
+                return s_rtMeshCreate(data);
+            }
+        }
+
+        public static void RtMeshRelease(uint mesh) { s_rtMeshRelease(mesh); }
+
+        public static uint RtInstancingUpdate(uint handle, byte[] data, int count, int stride)
+        {
+            fixed (byte* records = data) return s_rtInstancingUpdate(handle, records, (uint)count, (uint)stride);
+        }
+
+        public static void RtInstancingRelease(uint handle) { s_rtInstancingRelease(handle); }
+
+        public static void RtSceneSubmit(RtInstance[] instances, int instanceCount, RtBucket[] buckets, int bucketCount,
+            float[] overrides, int overrideCount)
+        {
+            fixed (RtInstance* i = instances)
+            fixed (RtBucket* b = buckets)
+            fixed (float* o = overrides)
+                s_rtSceneSubmit(i, (uint)instanceCount, b, (uint)bucketCount, o, (uint)overrideCount);
+        }
+
+        // A null path is passed as a zero pointer.
+        public static uint RtMaterialCreate(uint flags, string colorMetal, string normalGloss, string extensions,
+            string alphamask, IntPtr[] rendered)
+        {
+            fixed (char* c = colorMetal)
+            fixed (char* n = normalGloss)
+            fixed (char* e = extensions)
+            fixed (char* a = alphamask)
+            {
+                var desc = new RtMaterialDesc
+                {
+                    Size = (uint)sizeof(RtMaterialDesc), Flags = flags,
+                    ColorMetal = (IntPtr)c, NormalGloss = (IntPtr)n, Extensions = (IntPtr)e, Alphamask = (IntPtr)a,
+                    RenderedColorMetal = rendered[0], RenderedNormalGloss = rendered[1],
+                    RenderedExtensions = rendered[2], RenderedAlphamask = rendered[3],
+                };
+                return s_rtMaterialCreate(&desc);
+            }
+        }
+
+        public static void RtSetProbes(int[] pixels)
+        {
+            fixed (int* p = pixels) s_rtSetProbes((uint*)p, (uint)(pixels.Length / 2));
+        }
+
+        public static uint RtMeshVariant(uint mesh, uint[] materials, int count)
+        {
+            fixed (uint* m = materials) return s_rtMeshVariant(mesh, m, (uint)count);
+        }
+
+        public static void RtVoxelMaterials(RtVoxelMaterial[] materials, int count, IntPtr random)
+        {
+            fixed (RtVoxelMaterial* m = materials) s_rtVoxelMaterials(m, (uint)count, random);
+        }
+
+        public static void RtSetEnvironment(IntPtr far, IntPtr close) { s_rtSetEnvironment(far, close); }
+
+        public static void RtLightsSubmit(RtLight[] lights, int count)
+        {
+            fixed (RtLight* l = lights) s_rtLightsSubmit(l, (uint)count);
+        }
+
+        public static void RtSkinsSubmit(RtSkin[] skins, int skinCount, float[] bones, int boneCount, uint[] palettes,
+            int paletteCount)
+        {
+            fixed (RtSkin* s = skins)
+            fixed (float* b = bones)
+            fixed (uint* p = palettes)
+                s_rtSkinsSubmit(s, (uint)skinCount, b, (uint)boneCount, p, (uint)paletteCount);
+        }
+
+        public static void RtDecalsSubmit(RtDecal[] decals, int count)
+        {
+            fixed (RtDecal* d = decals) s_rtDecalsSubmit(d, (uint)count);
+        }
+
+        public static void RtSetDecalLights(bool on) { s_rtSetDecalLights(on ? 1 : 0); }
+        public static void RtSetLightTree(bool on) { s_rtSetLightTree(on ? 1 : 0); }
+        public static void RtSetDlssMode(DlssMode mode) { s_rtSetDlssMode((int)mode); }
+        public static void RtSetOption(RtOption option, float value) { s_rtSetOption((int)option, value); }
+
+        public static bool RtSetPresenter(IntPtr swapChain, int mode, out IntPtr window)
+        {
+            nint handle;
+            int result = s_rtSetPresenter(swapChain, mode, &handle);
+            window = handle;
+            return result != 0;
+        }
+
+        public static bool RtPresenterAttach() { return s_rtPresenterAttach() != 0; }
+
+        public static int RtFrameGenStatus(out string note) { return Status(s_rtFrameGenStatus, out note); }
+        public static int RtFsrStatus(out string status) { return Status(s_rtFsrStatus, out status); }
+
+        // A status export writes NUL-terminated UTF-16 text into the buffer it is given.
+        static int Status(delegate* unmanaged[Cdecl]<char*, int, int> export, out string text)
+        {
+            const int capacity = 512;
+            char* buffer = stackalloc char[capacity];
+            buffer[0] = '\0';
+            int result = export(buffer, capacity);
+            buffer[capacity - 1] = '\0';
+            text = new string(buffer);
+            return result;
+        }
+
         /// <summary>
         /// The field order must match the native struct. In 64-bit layout TracePath falls at offset
         /// 16 after padding, and the struct is 64 bytes with trailing padding. This struct is not

@@ -58,6 +58,23 @@ internal static class OptionsMenu
     }
 
     /// <summary>
+    /// The game builds its controls first; then the button goes in. A failure there is logged once and the game's
+    /// screen opens without it.
+    /// </summary>
+    private static unsafe void RecreateControlsDetour(object screen, bool constructor)
+    {
+        s_recreateControls(screen, constructor);
+        try
+        {
+            AddButton((MyGuiScreenBase)screen);
+        }
+        catch (Exception exception)
+        {
+            Failed(exception);
+        }
+    }
+
+    /// <summary>
     /// Creates a new instance of the game's graphics options screen.
     /// </summary>
     internal static MyGuiScreenBase CreateGraphicsOptionsScreen() =>
@@ -190,10 +207,10 @@ internal sealed class PathTracingScreen : MyGuiScreenBase
         Label("Lighting", left, y);
         MyGuiControlCombobox lighting = Combobox(right, y,
             "Replace: the path tracer lights every surface. Overlay: only where its geometry matches the game's. Off: the game's own lighting (F2 switches between off and the traced light).");
-        lighting.AddItem((long)GateMode.RoundTrip, "Path traced");
+        lighting.AddItem((long)GateMode.Replace, "Path traced");
         lighting.AddItem((long)GateMode.Overlay, "Path traced (overlay)");
-        lighting.AddItem((long)GateMode.Bypass, "The game's own");
-        lighting.SelectItemByKey(m_settings.GateMode == GateMode.RoundTrip ? (long)GateMode.RoundTrip : (long)m_settings.GateMode, false);
+        lighting.AddItem((long)GateMode.Off, "The game's own");
+        lighting.SelectItemByKey(m_settings.GateMode == GateMode.RoundTrip ? (long)GateMode.Replace : (long)m_settings.GateMode, false);
         // Settings, the native side and the hotkeys are all updated together, so F2 and the picker
         // agree.
         lighting.ItemSelected += () =>
@@ -247,7 +264,7 @@ internal sealed class PathTracingScreen : MyGuiScreenBase
         Label("Upscaling mode", left, y);
         m_dlssMode = Combobox(right, y,
             "Native traces the light at full resolution (DLAA with Ray Reconstruction, FSR's native AA); the other modes trace it smaller and let Ray Reconstruction or FSR upscale it (much cheaper, softer). The game's own rendering keeps its resolution.");
-        m_dlssMode.AddItem((long)DlssMode.Native, "Native");
+        m_dlssMode.AddItem((long)DlssMode.Dlaa, "Native");
         m_dlssMode.AddItem((long)DlssMode.Quality, "Quality");
         m_dlssMode.AddItem((long)DlssMode.Balanced, "Balanced");
         m_dlssMode.AddItem((long)DlssMode.Performance, "Performance");

@@ -609,6 +609,7 @@ namespace SpaceEngineers.RTHWAccel
             s_probeClose = Compiled.Getter<object>(probeType, "CloseCubemapFinal");
             s_resourceOf = Compiled.Getter<SharpDX.Direct3D11.Resource>(GameReflection.Type(render11, "VRage.Render11.Resources.IResource"), "Resource");
 
+            s_voxelProxy = Compiled.Getter<object>(s_voxelCellType, "m_proxy");
             s_proxyVoxelOffset = Compiled.Getter<Vector3>(cullProxyType, "VoxelCommonObjectData.VoxelOffset");
             s_proxyVoxelScale = Compiled.Getter<Vector3>(cullProxyType, "VoxelCommonObjectData.VoxelScale");
             // A smaller reader than s_readProxy that fetches only the three fields MaterialKey

@@ -1,0 +1,634 @@
+// Stands in for the game's GUI: screens with their controls, the screen manager, message boxes,
+// the graphics options screen, the main menu and gameplay screens. The classes keep state only
+// (positions, sizes, values, events); the game program shows them. Screen positions are in
+// normalized screen units (0..1, centre 0.5); control positions are relative to the screen's
+// centre, in the same units.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Sandbox;
+using Sandbox.Game.World;
+using Sandbox.Graphics.GUI;
+using VRageMath;
+
+namespace Sandbox.Graphics.GUI
+{
+    public enum MyGuiDrawAlignEnum
+    {
+        HORISONTAL_LEFT_AND_VERTICAL_TOP,
+        HORISONTAL_LEFT_AND_VERTICAL_CENTER,
+        HORISONTAL_LEFT_AND_VERTICAL_BOTTOM,
+        HORISONTAL_CENTER_AND_VERTICAL_TOP,
+        HORISONTAL_CENTER_AND_VERTICAL_CENTER,
+        HORISONTAL_CENTER_AND_VERTICAL_BOTTOM,
+        HORISONTAL_RIGHT_AND_VERTICAL_TOP,
+        HORISONTAL_RIGHT_AND_VERTICAL_CENTER,
+        HORISONTAL_RIGHT_AND_VERTICAL_BOTTOM,
+    }
+
+    public enum MyGuiControlButtonStyleEnum
+    {
+        Default,
+        Small,
+        Close,
+    }
+
+    public enum MyGuiControlHighlightType
+    {
+        NEVER,
+        WHEN_ACTIVE,
+        WHEN_CURSOR_OVER,
+        FORCED,
+    }
+
+    public enum MyGuiControlSliderStyleEnum
+    {
+        Default,
+        Hue,
+    }
+
+    public enum MyMessageBoxStyleEnum
+    {
+        Error,
+        Info,
+    }
+
+    public enum MyMessageBoxButtonsType
+    {
+        NONE,
+        OK,
+        YES_NO,
+    }
+
+    public static class MyGuiConstants
+    {
+        public static readonly Vector4 SCREEN_BACKGROUND_COLOR = new Vector4(0.12f, 0.16f, 0.2f, 0.95f);
+    }
+
+    /// <summary>A screen's controls; Changed is raised after each add, remove or clear.</summary>
+    public class MyGuiControls : Collection<MyGuiControlBase>
+    {
+        public event Action Changed;
+
+        protected override void InsertItem(int index, MyGuiControlBase item)
+        {
+            base.InsertItem(index, item);
+            Changed?.Invoke();
+        }
+
+        protected override void SetItem(int index, MyGuiControlBase item)
+        {
+            base.SetItem(index, item);
+            Changed?.Invoke();
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            base.RemoveItem(index);
+            Changed?.Invoke();
+        }
+
+        protected override void ClearItems()
+        {
+            base.ClearItems();
+            Changed?.Invoke();
+        }
+    }
+
+    public abstract class MyGuiScreenBase
+    {
+        bool m_closed;
+
+        protected MyGuiScreenBase(Vector2? position = null, Vector4? backgroundColor = null, Vector2? size = null,
+            bool isTopMostScreen = false, string backgroundTexture = null, float backgroundTransition = 0f, float guiTransition = 0f)
+        {
+            Position = position ?? new Vector2(0.5f, 0.5f);
+            BackgroundColor = backgroundColor;
+            Size = size;
+            IsTopMostScreen = isTopMostScreen;
+            BackgroundTexture = backgroundTexture;
+            BackgroundTransition = backgroundTransition;
+            GuiTransition = guiTransition;
+        }
+
+        public MyGuiControls Controls { get; } = new MyGuiControls();
+
+        /// <summary>The screen's centre in normalized screen units.</summary>
+        public Vector2 Position { get; set; }
+
+        /// <summary>The screen's size, or null for a screen without a frame of its own.</summary>
+        public Vector2? Size { get; set; }
+
+        public Vector4? BackgroundColor { get; set; }
+        public bool IsTopMostScreen { get; }
+        public string BackgroundTexture { get; set; }
+        public float BackgroundTransition { get; set; }
+        public float GuiTransition { get; set; }
+        public bool EnabledBackgroundFade { get; set; }
+
+        /// <summary>The caption text set by AddCaption, or null.</summary>
+        public string CaptionText { get; private set; }
+
+        public bool IsClosed => m_closed;
+
+        /// <summary>Raised once, when the screen closes.</summary>
+        public event Action<MyGuiScreenBase> Closed;
+
+        public abstract string GetFriendlyName();
+
+        /// <summary>Builds the screen's controls; the base clears the old ones.</summary>
+        public virtual void RecreateControls(bool constructor)
+        {
+            Controls.Clear();
+            CaptionText = null;
+        }
+
+        /// <summary>Adds the caption label at the top of the screen.</summary>
+        public MyGuiControlLabel AddCaption(string text, Vector4? captionTextColor = null, Vector2? captionOffset = null, float captionScale = 0.8f)
+        {
+            CaptionText = text;
+            Vector2 size = Size ?? Vector2.One;
+            MyGuiControlLabel caption = new MyGuiControlLabel(
+                new Vector2(0f, -size.Y / 2f + 0.04f) + (captionOffset ?? Vector2.Zero), null, text, captionTextColor,
+                captionScale, "White", MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER);
+            caption.Name = "CaptionLabel";
+            Controls.Add(caption);
+            return caption;
+        }
+
+        /// <summary>Closes the screen: removes it from the screen manager and raises Closed. False if it was already closed.</summary>
+        public virtual bool CloseScreen()
+        {
+            if (m_closed)
+                return false;
+            m_closed = true;
+            MyScreenManager.RemoveScreen(this);
+            Closed?.Invoke(this);
+            return true;
+        }
+    }
+
+    public class MyGuiControlBase
+    {
+        bool m_enabled = true;
+
+        public MyGuiControlBase(Vector2? position = null, Vector2? size = null, Vector4? colorMask = null,
+            string toolTip = null, MyGuiDrawAlignEnum originAlign = MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER)
+        {
+            Position = position ?? Vector2.Zero;
+            Size = size ?? Vector2.Zero;
+            ColorMask = colorMask ?? Vector4.One;
+            ToolTip = toolTip;
+            OriginAlign = originAlign;
+        }
+
+        public string Name { get; set; }
+
+        /// <summary>The point of the control given by OriginAlign, relative to the screen's centre.</summary>
+        public Vector2 Position { get; set; }
+
+        public Vector2 Size { get; set; }
+        public Vector4 ColorMask { get; set; }
+        public string ToolTip { get; set; }
+        public MyGuiDrawAlignEnum OriginAlign { get; set; }
+        public bool Visible { get; set; } = true;
+
+        public bool Enabled
+        {
+            get => m_enabled;
+            set
+            {
+                if (m_enabled == value)
+                    return;
+                m_enabled = value;
+                EnabledChanged?.Invoke(this);
+            }
+        }
+
+        public event Action<MyGuiControlBase> EnabledChanged;
+    }
+
+    public class MyGuiControlButton : MyGuiControlBase
+    {
+        public MyGuiControlButton(Vector2? position = null,
+            MyGuiControlButtonStyleEnum visualStyle = MyGuiControlButtonStyleEnum.Default,
+            Vector2? size = null, Vector4? colorMask = null,
+            MyGuiDrawAlignEnum originAlign = MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER,
+            string toolTip = null, StringBuilder text = null, float textScale = 0.8f,
+            MyGuiDrawAlignEnum textAlignment = MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER,
+            MyGuiControlHighlightType highlightType = MyGuiControlHighlightType.WHEN_ACTIVE,
+            Action<MyGuiControlButton> onButtonClick = null)
+            : base(position, size ?? new Vector2(0.25f, 0.05f), colorMask, toolTip, originAlign)
+        {
+            VisualStyle = visualStyle;
+            Text = text?.ToString() ?? "";
+            TextScale = textScale;
+            TextAlignment = textAlignment;
+            HighlightType = highlightType;
+            if (onButtonClick != null)
+                ButtonClicked += onButtonClick;
+        }
+
+        public MyGuiControlButtonStyleEnum VisualStyle { get; set; }
+        public string Text { get; set; }
+        public float TextScale { get; set; }
+        public MyGuiDrawAlignEnum TextAlignment { get; set; }
+        public MyGuiControlHighlightType HighlightType { get; set; }
+
+        public event Action<MyGuiControlButton> ButtonClicked;
+
+        /// <summary>Clicks the button: raises ButtonClicked if the button is enabled.</summary>
+        public void PressButton()
+        {
+            if (Enabled)
+                ButtonClicked?.Invoke(this);
+        }
+    }
+
+    public class MyGuiControlLabel : MyGuiControlBase
+    {
+        public MyGuiControlLabel(Vector2? position = null, Vector2? size = null, string text = null, Vector4? colorMask = null,
+            float textScale = 0.8f, string font = "Blue",
+            MyGuiDrawAlignEnum originAlign = MyGuiDrawAlignEnum.HORISONTAL_LEFT_AND_VERTICAL_CENTER,
+            bool isAutoEllipsisEnabled = false, float maxWidth = float.PositiveInfinity, bool isAutoScaleEnabled = false,
+            float autoScaleMinimum = 0f)
+            : base(position, size, colorMask, null, originAlign)
+        {
+            Text = text ?? "";
+            TextScale = textScale;
+            Font = font;
+            MaxWidth = maxWidth;
+        }
+
+        public string Text { get; set; }
+        public float TextScale { get; set; }
+        public string Font { get; set; }
+        public float MaxWidth { get; set; }
+    }
+
+    public class MyGuiControlCheckbox : MyGuiControlBase
+    {
+        bool m_isChecked;
+
+        public MyGuiControlCheckbox(Vector2? position = null, Vector4? color = null, string toolTip = null, bool isChecked = false,
+            MyGuiDrawAlignEnum originAlign = MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER)
+            : base(position, new Vector2(0.03f, 0.04f), color, toolTip, originAlign)
+        {
+            m_isChecked = isChecked;
+        }
+
+        /// <summary>Setting a new value raises IsCheckedChanged.</summary>
+        public bool IsChecked
+        {
+            get => m_isChecked;
+            set
+            {
+                if (m_isChecked == value)
+                    return;
+                m_isChecked = value;
+                IsCheckedChanged?.Invoke(this);
+            }
+        }
+
+        public event Action<MyGuiControlCheckbox> IsCheckedChanged;
+    }
+
+    public class MyGuiControlCombobox : MyGuiControlBase
+    {
+        public sealed class Item
+        {
+            public long Key;
+            public string Value;
+            public string ToolTip;
+        }
+
+        readonly List<Item> m_items = new List<Item>();
+        int m_selected = -1;
+
+        public MyGuiControlCombobox(Vector2? position = null, Vector2? size = null, Vector4? backgroundColor = null,
+            Vector2? textOffset = null, int openAreaItemsCount = 10, Vector2? iconSize = null, bool useScrollBarOffset = false,
+            string toolTip = null, MyGuiDrawAlignEnum originAlign = MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER,
+            Vector4? textColor = null, bool isAutoscaleEnabled = false, bool isAutoEllipsisEnabled = false, float textScale = 0.8f)
+            : base(position, size ?? new Vector2(0.24f, 0.04f), backgroundColor, toolTip, originAlign)
+        {
+            OpenAreaItemsCount = openAreaItemsCount;
+            TextScale = textScale;
+        }
+
+        public int OpenAreaItemsCount { get; set; }
+        public float TextScale { get; set; }
+
+        /// <summary>Raised when an item is selected (not by SelectItemByKey with sendEvent false).</summary>
+        public event Action ItemSelected;
+
+        public IReadOnlyList<Item> Items => m_items;
+
+        public void AddItem(long key, string value, int? sortOrder = null, string toolTip = null)
+        {
+            Item item = new Item { Key = key, Value = value, ToolTip = toolTip };
+            if (sortOrder.HasValue && sortOrder.Value >= 0 && sortOrder.Value < m_items.Count)
+            {
+                m_items.Insert(sortOrder.Value, item);
+                if (m_selected >= sortOrder.Value)
+                    m_selected++;
+            }
+            else
+                m_items.Add(item);
+        }
+
+        public void ClearItems()
+        {
+            m_items.Clear();
+            m_selected = -1;
+        }
+
+        public int GetItemsCount() => m_items.Count;
+
+        public Item GetItemByIndex(int index) => index >= 0 && index < m_items.Count ? m_items[index] : null;
+
+        /// <summary>Selects the item with the key; a key not in the list changes nothing.</summary>
+        public void SelectItemByKey(long key, bool sendEvent = true)
+        {
+            int index = m_items.FindIndex(i => i.Key == key);
+            if (index >= 0)
+                SelectItemByIndex(index, sendEvent);
+        }
+
+        public void SelectItemByIndex(int index, bool sendEvent = true)
+        {
+            if (index < 0 || index >= m_items.Count)
+                return;
+            m_selected = index;
+            if (sendEvent)
+                ItemSelected?.Invoke();
+        }
+
+        /// <summary>The selected item's key, or -1 with nothing selected.</summary>
+        public long GetSelectedKey() => m_selected >= 0 ? m_items[m_selected].Key : -1;
+
+        public int GetSelectedIndex() => m_selected;
+
+        public Item GetSelectedItem() => m_selected >= 0 ? m_items[m_selected] : null;
+    }
+
+    public class MyGuiControlSlider : MyGuiControlBase
+    {
+        float m_value;
+
+        public MyGuiControlSlider(Vector2? position = null, float minValue = 0f, float maxValue = 1f, float width = 0.29f,
+            float? defaultValue = null, Vector4? color = null, string labelText = null, int labelDecimalPlaces = 1,
+            float labelScale = 0.8f, float labelSpaceWidth = 0f, string labelFont = "White", string toolTip = null,
+            MyGuiControlSliderStyleEnum visualStyle = MyGuiControlSliderStyleEnum.Default,
+            MyGuiDrawAlignEnum originAlign = MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER,
+            bool intValue = false, bool showLabel = false)
+            : base(position, new Vector2(width, 0.04f), color, toolTip, originAlign)
+        {
+            MinValue = minValue;
+            MaxValue = maxValue;
+            IntValue = intValue;
+            VisualStyle = visualStyle;
+            DefaultValue = defaultValue;
+            m_value = Snap(defaultValue ?? minValue);
+        }
+
+        public float MinValue { get; }
+        public float MaxValue { get; }
+        public bool IntValue { get; }
+        public float? DefaultValue { get; }
+        public MyGuiControlSliderStyleEnum VisualStyle { get; }
+
+        /// <summary>Clamped to [MinValue, MaxValue] (rounded for an int slider); a change raises ValueChanged.</summary>
+        public float Value
+        {
+            get => m_value;
+            set
+            {
+                float snapped = Snap(value);
+                if (snapped == m_value)
+                    return;
+                m_value = snapped;
+                ValueChanged?.Invoke(this);
+            }
+        }
+
+        public event Action<MyGuiControlSlider> ValueChanged;
+
+        float Snap(float value)
+        {
+            value = MathHelper.Clamp(value, MinValue, MaxValue);
+            return IntValue ? (float)Math.Round(value) : value;
+        }
+    }
+
+    public class MyGuiControlSeparatorList : MyGuiControlBase
+    {
+        public struct Separator
+        {
+            public Vector2 Start;
+            public Vector2 Size;
+            public Vector4 Color;
+        }
+
+        public MyGuiControlSeparatorList() : base()
+        {
+        }
+
+        public List<Separator> Separators { get; } = new List<Separator>();
+
+        public void AddHorizontal(Vector2 start, float length, float width = 0f, Vector4? color = null)
+        {
+            Separators.Add(new Separator { Start = start, Size = new Vector2(length, width), Color = color ?? Vector4.One });
+        }
+
+        public void AddVertical(Vector2 start, float length, float width = 0f, Vector4? color = null)
+        {
+            Separators.Add(new Separator { Start = start, Size = new Vector2(width, length), Color = color ?? Vector4.One });
+        }
+    }
+
+    /// <summary>The open screens, bottom first; the last one has the focus.</summary>
+    public static class MyScreenManager
+    {
+        static readonly object s_lock = new object();
+        static readonly List<MyGuiScreenBase> s_screens = new List<MyGuiScreenBase>();
+
+        public static event Action<MyGuiScreenBase> ScreenAdded;
+        public static event Action<MyGuiScreenBase> ScreenRemoved;
+
+        public static MyGuiScreenBase[] Screens
+        {
+            get
+            {
+                lock (s_lock)
+                    return s_screens.ToArray();
+            }
+        }
+
+        public static void AddScreen(MyGuiScreenBase screen)
+        {
+            lock (s_lock)
+                s_screens.Add(screen);
+            ScreenAdded?.Invoke(screen);
+        }
+
+        public static void RemoveScreen(MyGuiScreenBase screen)
+        {
+            bool removed;
+            lock (s_lock)
+                removed = s_screens.Remove(screen);
+            if (removed)
+                ScreenRemoved?.Invoke(screen);
+        }
+
+        public static MyGuiScreenBase GetScreenWithFocus()
+        {
+            lock (s_lock)
+                return s_screens.Count > 0 ? s_screens[s_screens.Count - 1] : null;
+        }
+    }
+
+    public static class MyGuiSandbox
+    {
+        public static void AddScreen(MyGuiScreenBase screen)
+        {
+            MyScreenManager.AddScreen(screen ?? throw new ArgumentNullException(nameof(screen)));
+        }
+
+        public static void RemoveScreen(MyGuiScreenBase screen)
+        {
+            MyScreenManager.RemoveScreen(screen);
+        }
+
+        public static MyGuiScreenMessageBox CreateMessageBox(
+            MyMessageBoxStyleEnum styleEnum = MyMessageBoxStyleEnum.Error,
+            MyMessageBoxButtonsType buttonType = MyMessageBoxButtonsType.OK,
+            StringBuilder messageText = null, StringBuilder messageCaption = null,
+            Action<MyGuiScreenMessageBox> callback = null)
+        {
+            return new MyGuiScreenMessageBox(styleEnum, buttonType, messageText?.ToString() ?? "",
+                messageCaption?.ToString() ?? "", callback);
+        }
+    }
+
+    public class MyGuiScreenMessageBox : MyGuiScreenBase
+    {
+        readonly Action<MyGuiScreenMessageBox> m_callback;
+
+        public MyGuiScreenMessageBox(MyMessageBoxStyleEnum style, MyMessageBoxButtonsType buttons, string messageText,
+            string messageCaption, Action<MyGuiScreenMessageBox> callback)
+            : base(new Vector2(0.5f, 0.5f), MyGuiConstants.SCREEN_BACKGROUND_COLOR, new Vector2(0.5f, 0.3f), isTopMostScreen: true)
+        {
+            Style = style;
+            Buttons = buttons;
+            MessageText = messageText;
+            MessageCaption = messageCaption;
+            m_callback = callback;
+            RecreateControls(true);
+        }
+
+        public MyMessageBoxStyleEnum Style { get; }
+        public MyMessageBoxButtonsType Buttons { get; }
+        public string MessageText { get; }
+        public string MessageCaption { get; }
+
+        public override string GetFriendlyName() => "MyGuiScreenMessageBox";
+
+        public override void RecreateControls(bool constructor)
+        {
+            base.RecreateControls(constructor);
+            AddCaption(MessageCaption);
+            Controls.Add(new MyGuiControlLabel(new Vector2(0f, -0.02f), null, MessageText, null, 0.8f, "White",
+                MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER) { Name = "MessageText" });
+            if (Buttons != MyMessageBoxButtonsType.NONE)
+                Controls.Add(new MyGuiControlButton(new Vector2(0f, 0.1f), text: new StringBuilder("OK"),
+                    onButtonClick: _ => { CloseScreen(); m_callback?.Invoke(this); }) { Name = "OkButton" });
+        }
+    }
+}
+
+namespace SpaceEngineers.Game.GUI
+{
+    /// <summary>The graphics options page; its controls are named so that other code can find them.</summary>
+    public class MyGuiScreenOptionsGraphics : MyGuiScreenBase
+    {
+        public MyGuiScreenOptionsGraphics()
+            : base(new Vector2(0.5f, 0.5f), MyGuiConstants.SCREEN_BACKGROUND_COLOR, new Vector2(0.68f, 0.72f),
+                backgroundTransition: MySandboxGame.Config.UIBkOpacity, guiTransition: MySandboxGame.Config.UIOpacity)
+        {
+            EnabledBackgroundFade = true;
+            RecreateControls(true);
+        }
+
+        public override string GetFriendlyName() => "MyGuiScreenOptionsGraphics";
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void RecreateControls(bool constructor)
+        {
+            base.RecreateControls(constructor);
+            Vector2 size = Size ?? Vector2.One;
+            AddCaption("Graphics", captionOffset: new Vector2(0f, 0.003f));
+            float left = -size.X / 2f + 0.05f;
+            float right = size.X / 2f - 0.05f;
+            float y = -size.Y / 2f + 0.13f;
+
+            Controls.Add(new MyGuiControlLabel(new Vector2(left, y), text: "Anisotropic filtering"));
+            MyGuiControlCombobox anisotropic = new MyGuiControlCombobox(new Vector2(right, y),
+                originAlign: MyGuiDrawAlignEnum.HORISONTAL_RIGHT_AND_VERTICAL_CENTER) { Name = "AnisotropicFiltering" };
+            anisotropic.AddItem(0, "Off");
+            anisotropic.AddItem(1, "1x");
+            anisotropic.AddItem(4, "4x");
+            anisotropic.AddItem(8, "8x");
+            anisotropic.AddItem(16, "16x");
+            anisotropic.SelectItemByKey(4, false);
+            Controls.Add(anisotropic);
+            y += 0.05f;
+
+            Controls.Add(new MyGuiControlLabel(new Vector2(left, y), text: "Post-processing"));
+            Controls.Add(new MyGuiControlCheckbox(new Vector2(right, y), isChecked: true,
+                originAlign: MyGuiDrawAlignEnum.HORISONTAL_RIGHT_AND_VERTICAL_CENTER) { Name = "PostProcessing" });
+            y += 0.1f;
+
+            Controls.Add(new MyGuiControlButton(new Vector2(0f, size.Y / 2f - 0.07f), text: new StringBuilder("Done"),
+                onButtonClick: _ => CloseScreen()) { Name = "Done" });
+        }
+    }
+}
+
+namespace Sandbox.Game.Screens
+{
+    /// <summary>The main menu; the game program fills in its buttons.</summary>
+    public class MyGuiScreenMainMenuBase : MyGuiScreenBase
+    {
+        public MyGuiScreenMainMenuBase() : base(new Vector2(0.5f, 0.5f), null, null)
+        {
+        }
+
+        public override string GetFriendlyName() => "MyGuiScreenMainMenu";
+    }
+}
+
+namespace Sandbox.Game.Gui
+{
+    /// <summary>The screen shown while a world is played.</summary>
+    public class MyGuiScreenGamePlay : MyGuiScreenBase
+    {
+        public MyGuiScreenGamePlay() : base(new Vector2(0.5f, 0.5f), null, null)
+        {
+        }
+
+        /// <summary>Whether the spectator camera may be used: in a loaded creative world.</summary>
+        public static bool SpectatorEnabled
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                MySession session = MySession.Static;
+                return session != null && session.CreativeMode;
+            }
+        }
+
+        public override string GetFriendlyName() => "MyGuiScreenGamePlay";
+    }
+}

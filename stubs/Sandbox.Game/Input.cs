@@ -1,0 +1,60 @@
+// Stands in for the game's input (VRage.Input): key codes as Windows virtual-key values (None = 0)
+// and the input state, which the game program fills from its window.
+namespace VRage.Input
+{
+    public class MyInput
+    {
+        readonly bool[] m_keys = new bool[256];
+        int m_wheelDelta;
+
+        public static MyInput Static { get; } = new MyInput();
+
+        /// <summary>Records a key going down or up (the game program calls it).</summary>
+        public void SetKey(MyKeys key, bool pressed)
+        {
+            m_keys[(int)key] = pressed;
+        }
+
+        /// <summary>Sets the mouse wheel movement of this update, in units of 120 per notch (the game program calls it).</summary>
+        public void SetMouseScrollWheelDelta(int delta)
+        {
+            m_wheelDelta = delta;
+        }
+
+        /// <summary>True while the key is held down.</summary>
+        public bool IsKeyPress(MyKeys key) => m_keys[(int)key];
+
+        public bool IsAnyShiftKeyPressed() => IsKeyPress(MyKeys.Shift) || IsKeyPress(MyKeys.LeftShift) || IsKeyPress(MyKeys.RightShift);
+        public bool IsAnyCtrlKeyPressed() => IsKeyPress(MyKeys.Control) || IsKeyPress(MyKeys.LeftControl) || IsKeyPress(MyKeys.RightControl);
+        public bool IsAnyAltKeyPressed() => IsKeyPress(MyKeys.Alt) || IsKeyPress(MyKeys.LeftAlt) || IsKeyPress(MyKeys.RightAlt);
+
+        public int DeltaMouseScrollWheelValue() => m_wheelDelta;
+    }
+
+    public enum MyKeys : byte
+    {
+        None = 0,
+        Back = 8,
+        Tab = 9,
+        Enter = 13,
+        Shift = 16,
+        Control = 17,
+        Alt = 18,
+        Pause = 19,
+        Escape = 27,
+        Space = 32,
+        Left = 37,
+        Up = 38,
+        Right = 39,
+        Down = 40,
+        D0 = 48, D1, D2, D3, D4, D5, D6, D7, D8, D9,
+        A = 65, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        F1 = 112, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        LeftShift = 160,
+        RightShift = 161,
+        LeftControl = 162,
+        RightControl = 163,
+        LeftAlt = 164,
+        RightAlt = 165,
+    }
+}

@@ -1,0 +1,147 @@
+using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using VRageMath;
+using Xunit;
+
+namespace SpaceEngineers.RTHWAccel.Tests
+{
+    // The rules the jobs rest on that need no running game: the compiled member lookup, the detour signature
+    // check, the API table's refusals, the walk's worker loop and the photo controls.
+    public sealed class PluginRulesTests
+    {
+        private class Base
+        {
+            private int m_hidden = 7;
+            public int Hidden() => m_hidden;
+        }
+
+        private sealed class Derived : Base
+        {
+        }
+
+        private interface IValue
+        {
+            int Value { get; }
+        }
+
+        private sealed class Explicit : IValue
+        {
+            int IValue.Value => 42;
+        }
+
+        [Fact]
+        public void CompiledFindsBasePrivateFieldsAndExplicitInterfaceProperties()
+        {
+            Assert.Equal(7, Compiled.Getter<int>(typeof(Derived), "m_hidden")(new Derived()));
+            Assert.Equal(42, Compiled.Getter<int>(typeof(Explicit), "Value")(new Explicit()));
+            var error = Assert.Throws<DetourException>(() => Compiled.Getter<int>(typeof(Derived), "m_missing"));
+            Assert.Contains("m_missing not found", error.Message);
+        }
+
+        private struct Wrapped
+        {
+            public int Value;
+        }
+
+        private int InstanceTarget(Wrapped id, string text) => id.Value + text.Length;
+        private static int StaticTarget(Wrapped id, string text) => id.Value + text.Length;
+        private static int GoodDetour(object self, int id, object text) => 0;
+        private int NotStatic(object self, int id, object text) => 0;
+        private static int TooFew(object self, int id) => 0;
+        private static int ValueThis(int self, int id, object text) => 0;
+        private static int WrongParameter(object self, long id, object text) => 0;
+        private static long WrongResult(object self, int id, object text) => 0;
+
+        private static MethodInfo Method(string name) =>
+            typeof(PluginRulesTests).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+
+        [Theory]
+        [InlineData("NotStatic", "must be static")]
+        [InlineData("TooFew", "parameter count mismatch")]
+        [InlineData("ValueThis", "must be a reference")]
+        [InlineData("WrongParameter", "parameter 0")]
+        [InlineData("WrongResult", "return type mismatch")]
+        public void CheckSignaturesRefusesMismatchedDetours(string detour, string reason)
+        {
+            var error = Assert.Throws<DetourException>(() => Detour.CheckSignatures(Method("InstanceTarget"), Method(detour)));
+            Assert.Contains(reason, error.Message);
+        }
+
+        [Fact]
+        public void CheckSignaturesTakesWrappedIntsAndObjects()
+        {
+            Detour.CheckSignatures(Method("InstanceTarget"), Method("GoodDetour"));
+            // A static target has no instance, so the same detour has one parameter too many.
+            Assert.Throws<DetourException>(() => Detour.CheckSignatures(Method("StaticTarget"), Method("GoodDetour")));
+        }
+
+        [Fact]
+        public void BindRefusesMissingOrMismatchedTables()
+        {
+            Assert.Equal("no native API table", NativeApi.Bind(IntPtr.Zero));
+            IntPtr table = Marshal.AllocHGlobal(296);
+            try
+            {
+                // The size is checked before the version, so a table wrong in both reports its size.
+                Marshal.WriteInt32(table, 0, 288);
+                Marshal.WriteInt32(table, 4, 19);
+                Assert.Equal("native API table size 288, expected 296", NativeApi.Bind(table));
+                Marshal.WriteInt32(table, 0, 296);
+                Assert.Equal("native API version 19, expected 20", NativeApi.Bind(table));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(table);
+            }
+        }
+
+        [Fact]
+        public void WalkWorkersCoverTheRangeOnceAndSurfaceAWorkersFailure()
+        {
+            WalkWorkers.Start(2);
+            WalkWorkers.Begin();
+            try
+            {
+                var visits = new int[128 * 40 + 5];
+                WalkWorkers.Run(visits.Length, (first, end) =>
+                {
+                    for (int i = first; i < end; i++)
+                        Interlocked.Increment(ref visits[i]);
+                    Thread.Sleep(1);
+                }, true);
+                Assert.All(visits, count => Assert.Equal(1, count));
+
+                var failure = new InvalidTimeZoneException("worker");
+                var error = Assert.Throws<InvalidOperationException>(() => WalkWorkers.Run(128 * 40, (first, end) =>
+                {
+                    // Only the workers fail; the caller's chunks take long enough that workers claim some.
+                    if (Thread.CurrentThread.Name != null && Thread.CurrentThread.Name.StartsWith("RTHWAccel walk"))
+                        throw failure;
+                    Thread.Sleep(2);
+                }, true));
+                Assert.Same(failure, error.InnerException);
+            }
+            finally
+            {
+                WalkWorkers.End();
+            }
+        }
+
+        [Fact]
+        public void PhotoControlsScaleMoveRollAndZoomWithinLimits()
+        {
+            Assert.Equal(5f * 0.2f, PhotoControls.SpeedFactor(true, true), 5);
+            var down = PhotoControls.Move(new Vector3(0f, -1f, 1f), true, 5f);
+            Assert.Equal(-5f, down.Y);
+            Assert.Equal(5f, down.Z);
+            Assert.Equal(0f, PhotoControls.Roll(0f, 1f, 1f));
+            // Shift's factor 5 would give 0.05 per step; the cap keeps it at 0.02, so 0.2 at speed 1.
+            Assert.Equal(-0.2f, PhotoControls.Roll(-3f, 1f, 5f), 5);
+            Assert.Equal(1f * 0.9f, PhotoControls.Fov(1f, 120), 5);
+            Assert.Equal(PhotoControls.MaxFov, PhotoControls.Fov(2f, -1200));
+            Assert.Equal(PhotoControls.MinFov, PhotoControls.Fov(0.1f, 1200));
+        }
+    }
+}
