@@ -1,6 +1,6 @@
 // Stands in for the game's GUI: screens with their controls, the screen manager, message boxes,
-// the graphics options screen, the main menu and gameplay screens. The classes keep state only
-// (positions, sizes, values, events); the game program shows them. Screen positions are in
+// the graphics options screen, the main menu and the game-play screen with its keys. The classes
+// keep state only (positions, sizes, values, events); the game program shows them. Screen positions are in
 // normalized screen units (0..1, centre 0.5); control positions are relative to the screen's
 // centre, in the same units.
 using System;
@@ -9,8 +9,13 @@ using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Sandbox;
+using Sandbox.Engine.Utils;
 using Sandbox.Game.World;
 using Sandbox.Graphics.GUI;
+using VRage.Game;
+using VRage.Game.Utils;
+using VRage.Input;
+using VRage.Utils;
 using VRageMath;
 
 namespace Sandbox.Graphics.GUI
@@ -470,6 +475,7 @@ namespace Sandbox.Graphics.GUI
         {
             lock (s_lock)
                 s_screens.Add(screen);
+            MyLog.Default.WriteLine("Screen added: " + screen.GetFriendlyName());
             ScreenAdded?.Invoke(screen);
         }
 
@@ -478,8 +484,10 @@ namespace Sandbox.Graphics.GUI
             bool removed;
             lock (s_lock)
                 removed = s_screens.Remove(screen);
-            if (removed)
-                ScreenRemoved?.Invoke(screen);
+            if (!removed)
+                return;
+            MyLog.Default.WriteLine("Screen removed: " + screen.GetFriendlyName());
+            ScreenRemoved?.Invoke(screen);
         }
 
         public static MyGuiScreenBase GetScreenWithFocus()
@@ -585,13 +593,36 @@ namespace SpaceEngineers.Game.GUI
             Controls.Add(anisotropic);
             y += 0.05f;
 
+            // The checkbox sits in the middle column; the right one of this row is free.
             Controls.Add(new MyGuiControlLabel(new Vector2(left, y), text: "Post-processing"));
-            Controls.Add(new MyGuiControlCheckbox(new Vector2(right, y), isChecked: true,
-                originAlign: MyGuiDrawAlignEnum.HORISONTAL_RIGHT_AND_VERTICAL_CENTER) { Name = "PostProcessing" });
+            Controls.Add(new MyGuiControlCheckbox(new Vector2(left + 0.22f, y), isChecked: true,
+                originAlign: MyGuiDrawAlignEnum.HORISONTAL_LEFT_AND_VERTICAL_CENTER) { Name = "PostProcessing" });
             y += 0.1f;
 
             Controls.Add(new MyGuiControlButton(new Vector2(0f, size.Y / 2f - 0.07f), text: new StringBuilder("Done"),
                 onButtonClick: _ => CloseScreen()) { Name = "Done" });
+        }
+    }
+
+    /// <summary>The main menu: load the world, the graphics options, exit.</summary>
+    public class MyGuiScreenMainMenu : Sandbox.Game.Screens.MyGuiScreenMainMenuBase
+    {
+        public MyGuiScreenMainMenu()
+        {
+            RecreateControls(true);
+        }
+
+        public override void RecreateControls(bool constructor)
+        {
+            base.RecreateControls(constructor);
+            Controls.Add(new MyGuiControlLabel(new Vector2(0f, -0.2f), text: "SPACE ENGINEERS", textScale: 1.6f, font: "White",
+                originAlign: MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER) { Name = "Title" });
+            Controls.Add(new MyGuiControlButton(new Vector2(0f, -0.06f), text: new StringBuilder("Load world"),
+                onButtonClick: _ => MySessionLoader.LoadSingleplayerSession(MySessionLoader.Worlds[0])) { Name = "LoadWorld" });
+            Controls.Add(new MyGuiControlButton(new Vector2(0f, 0f), text: new StringBuilder("Graphics options"),
+                onButtonClick: _ => MyGuiSandbox.AddScreen(new MyGuiScreenOptionsGraphics())) { Name = "GraphicsOptions" });
+            Controls.Add(new MyGuiControlButton(new Vector2(0f, 0.06f), text: new StringBuilder("Exit"),
+                onButtonClick: _ => MySandboxGame.ExitThreadSafe()) { Name = "Exit" });
         }
     }
 }
@@ -630,5 +661,48 @@ namespace Sandbox.Game.Gui
         }
 
         public override string GetFriendlyName() => "MyGuiScreenGamePlay";
+
+        /// <summary>
+        /// The game's keys while this screen has the focus: Escape back to the main menu, F8 the spectator
+        /// camera (where allowed), F6 back to the character; while spectating, WASD, Space and C move it and
+        /// the mouse turns it.
+        /// </summary>
+        public void HandleInput()
+        {
+            MySession session = MySession.Static;
+            if (session == null)
+                return;
+            MyInput input = MyInput.Static;
+            if (input.IsNewKeyPressed(MyKeys.Escape))
+            {
+                MySessionLoader.UnloadSession();
+                return;
+            }
+            MySpectatorCameraController spectator = MySpectatorCameraController.Static;
+            if (input.IsNewKeyPressed(MyKeys.F8) && session.CameraController != MyCameraControllerEnum.Spectator)
+            {
+                if (SpectatorEnabled)
+                {
+                    // The spectator starts where the camera is, looking the same way.
+                    MyCamera camera = MySector.MainCamera;
+                    MatrixD orientation = camera.WorldMatrix;
+                    orientation.Translation = Vector3D.Zero;
+                    spectator.Orientation = orientation;
+                    session.SetCameraController(MyCameraControllerEnum.Spectator, null, camera.Position);
+                }
+                else
+                    MyLog.Default.WriteLine("The spectator camera is not allowed in this world.");
+            }
+            if (input.IsNewKeyPressed(MyKeys.F6) && session.CameraController != MyCameraControllerEnum.Entity)
+                session.SetCameraController(MyCameraControllerEnum.Entity, session.LocalCharacter, null);
+            if (session.CameraController == MyCameraControllerEnum.Spectator)
+            {
+                Vector3 move = new Vector3(Axis(input, MyKeys.D, MyKeys.A), Axis(input, MyKeys.Space, MyKeys.C), Axis(input, MyKeys.S, MyKeys.W));
+                spectator.MoveAndRotate(move, new Vector2(input.GetMouseYDelta(), input.GetMouseXDelta()), 0f);
+            }
+        }
+
+        static float Axis(MyInput input, MyKeys positive, MyKeys negative) =>
+            (input.IsKeyPress(positive) ? 1f : 0f) - (input.IsKeyPress(negative) ? 1f : 0f);
     }
 }

@@ -49,7 +49,7 @@ namespace VRageRender
 
         /// <summary>
         /// Saves the window's picture as PNG: (path, ignoreSprites). The game program sets it; it is
-        /// called on the thread that asks for the screenshot.
+        /// called on the thread that asks for the screenshot and logs the saved file.
         /// </summary>
         public static Action<string, bool> ScreenshotHandler;
 
@@ -85,8 +85,6 @@ namespace VRageRender
                 return;
             }
             handler(pathToSave, ignoreSprites);
-            if (showNotification)
-                MyLog.Default.WriteLine("Screenshot saved: " + pathToSave);
         }
 
         /// <summary>Stops the render thread (the game program calls it when closing).</summary>
