@@ -101,6 +101,8 @@ namespace SpaceEngineers.RTHWAccel.Tests
         public void WalkWorkersCoverTheRangeOnceAndSurfaceAWorkersFailure()
         {
             WalkWorkers.Start(2);
+            // Workers that have not gone to sleep yet are not woken by Begin.
+            Thread.Sleep(200);
             WalkWorkers.Begin();
             try
             {

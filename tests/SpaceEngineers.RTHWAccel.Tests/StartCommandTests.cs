@@ -3,23 +3,27 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace SpaceEngineers.RTHWAccel.Tests
 {
-    // One run of the start command with diagnostics on and the test world loaded: what the plugin's mirrors, frame
-    // hook and shader patch did with the game's renderer, read back from the log.
-    public sealed class RendererRun : IDisposable
+    // One run of the start command as a user plays it: diagnostics on, the test world loaded, then on the game's
+    // window (xdotool, in the tests' Xvfb display) the tracing toggle twice, F8 and a flight forward. What the
+    // native layer, the plugin's mirrors, frame hook, shader patch and hotkeys did is read back from the log.
+    public sealed class PlayedRun : IDisposable
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "RTHWAccel-renderer-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "RTHWAccel-played-" + Guid.NewGuid().ToString("N"));
 
         public readonly string[] Log;
 
-        public RendererRun()
+        public PlayedRun()
         {
             string settings = Path.Combine(m_folder, "SpaceEngineers.RTHWAccel.ini");
+            string log = Path.Combine(m_folder, "SpaceEngineers.RTHWAccel.log");
             Directory.CreateDirectory(m_folder);
-            File.WriteAllLines(settings, new[] { "[General]", "Diagnostics = true", "[Debug]", "AutoLoadWorld = Test world", "AutoQuitSeconds = 20" });
+            File.WriteAllLines(settings, new[] { "[General]", "Diagnostics = true", "[Debug]", "AutoLoadWorld = Test world",
+                "FreeCamera = true", "TracingToggleKey = F2", "AutoQuitSeconds = 25" });
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(folder, "RTHWAccel.slnx")))
                 folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
@@ -34,10 +38,52 @@ namespace SpaceEngineers.RTHWAccel.Tests
             {
                 game.OutputDataReceived += delegate { };
                 game.BeginOutputReadLine();
+                if (Ready(log))
+                {
+                    string window = Xdotool("search --onlyvisible --pid " + game.Id).Split('\n')[0].Trim();
+                    Xdotool("windowfocus " + window);
+                    Press("F2", 200);
+                    Thread.Sleep(500);
+                    Press("F2", 200);
+                    Press("F8", 200);
+                    Press("w", 1500);
+                }
                 if (!game.WaitForExit(180000))
                     game.Kill();
             }
-            Log = File.ReadAllLines(Path.Combine(m_folder, "SpaceEngineers.RTHWAccel.log"));
+            Log = File.ReadAllLines(log);
+        }
+
+        // Waits until the world is loaded; false after two minutes.
+        private static bool Ready(string log)
+        {
+            for (int wait = 0; wait < 1200; wait++)
+            {
+                Thread.Sleep(100);
+                using (var reader = new StreamReader(new FileStream(log, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                    if (reader.ReadToEnd().Contains("INFO Debug: the world 'Test world' is ready."))
+                        return true;
+            }
+            return false;
+        }
+
+        // A key held on the focused window for a while, longer than the hotkeys' poll and a game update.
+        private static void Press(string key, int milliseconds)
+        {
+            Xdotool("keydown " + key);
+            Thread.Sleep(milliseconds);
+            Xdotool("keyup " + key);
+            Thread.Sleep(300);
+        }
+
+        private static string Xdotool(string arguments)
+        {
+            using (var tool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string output = tool.StandardOutput.ReadToEnd();
+                tool.WaitForExit();
+                return output;
+            }
         }
 
         public void Dispose()
@@ -46,16 +92,16 @@ namespace SpaceEngineers.RTHWAccel.Tests
         }
     }
 
-    public sealed class RendererTests : IClassFixture<RendererRun>
+    public sealed class StartCommandTests : IClassFixture<PlayedRun>
     {
         // The recorder's summary of what the core holds, as the frame hook logs it.
         private static readonly Regex Summary = new Regex(@"^INFO Recorder: frame (\d+), .*camera \(([^)]*)\), .* (\d+) instances, "
             + @"(\d+) buckets \(\d+ blocks\), (\d+) skins \((\d+) bones\), \d+ lights \((\d+) point, (\d+) spot, (\d+) masked\), "
             + @"(\d+) decals, (\d+) voxel materials, environment far set close set, refused: (.*)\.$");
 
-        private readonly RendererRun m_run;
+        private readonly PlayedRun m_run;
 
-        public RendererTests(RendererRun run)
+        public StartCommandTests(PlayedRun run)
         {
             m_run = run;
         }
@@ -102,10 +148,26 @@ namespace SpaceEngineers.RTHWAccel.Tests
         }
 
         [Fact]
-        public void TheFramesCameraFollowsTheGame()
+        public void TheNativeLayerStartsThePlugin()
+        {
+            int passed = Array.IndexOf(m_run.Log, "INFO Detour self-test passed.");
+            Assert.True(passed >= 0 && passed < Array.IndexOf(m_run.Log, "INFO Plugin.Start returned 0."), string.Join("\n", m_run.Log.Take(20)));
+            Assert.Matches(@"^INFO Recorder: frame 1, 1280x800, ", m_run.Log.First(line => line.StartsWith("INFO Recorder: frame ")));
+        }
+
+        [Fact]
+        public void TheTracingToggleKeyFiresOnTheGamesWindow()
+        {
+            int off = Array.IndexOf(m_run.Log, "INFO Tracing toggle: gate mode Off.");
+            Assert.True(off >= 0, string.Join("\n", m_run.Log.Where(line => line.Contains("oggle"))));
+            Assert.Contains("INFO Tracing toggle: gate mode Replace.", m_run.Log.Skip(off));
+        }
+
+        [Fact]
+        public void TheFramesCameraFollowsTheFreeCamera()
         {
             Assert.True(Summaries().Select(summary => summary.Groups[2].Value).Distinct().Count() > 1,
-                "The camera did not move:\n" + string.Join("\n", m_run.Log.Where(line => Summary.IsMatch(line))));
+                "The camera did not move:\n" + string.Join("\n", m_run.Log.Where(line => Summary.IsMatch(line) || line.StartsWith("GAME"))));
         }
     }
 }
