@@ -5,6 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
+// The tests read back what the recorder kept.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SpaceEngineers.RTHWAccel.Tests")]
+
 namespace NativeLayer
 {
     internal static unsafe class Recorder

@@ -13,6 +13,9 @@ using VRage.Render11.Resources;
 using VRageMath;
 using VRageMath.PackedVector;
 
+// The tests build their scenes with the renderer's own classes.
+[assembly: InternalsVisibleTo("SpaceEngineers.RTHWAccel.Tests")]
+
 namespace VRage.Render11.GeometryStage2.Model
 {
     public sealed class MyModel

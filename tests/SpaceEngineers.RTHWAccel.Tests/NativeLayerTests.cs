@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -11,19 +10,12 @@ namespace SpaceEngineers.RTHWAccel.Tests
     // HookTransaction. The table is bound once for the whole process, as Plugin.Start binds it.
     public sealed unsafe class NativeLayerTests
     {
-        private static readonly string s_folder = Path.Combine(Path.GetTempPath(), "RTHWAccel-native-" + Guid.NewGuid().ToString("N"));
-
         [DllImport("libc")]
         private static extern int mprotect(IntPtr address, UIntPtr length, int protection);
 
         static NativeLayerTests()
         {
-            // The settings file need not exist; its folder takes the native layer's log.
-            Directory.CreateDirectory(s_folder);
-            string error = NativeApi.Bind(NativeLayer.Loader.CreateTable(Path.Combine(s_folder, "SpaceEngineers.RTHWAccel.ini")));
-            if (error != null)
-                throw new InvalidOperationException(error);
-            AppDomain.CurrentDomain.ProcessExit += delegate { Directory.Delete(s_folder, true); };
+            NativeTable.Bind();
         }
 
         // Each test hooks targets of its own, so the tests do not depend on their order.
