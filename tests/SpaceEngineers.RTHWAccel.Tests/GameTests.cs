@@ -43,6 +43,23 @@ namespace SpaceEngineers.RTHWAccel.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(settings));
             File.WriteAllLines(settings, new[] { "[Debug]" }.Concat(debug));
+            bool quit;
+            using (var game = StartCommand.Start(settings))
+            {
+                quit = game.WaitForExit(180000);
+                if (!quit)
+                    game.Kill();
+            }
+            string[] log = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(settings), "SpaceEngineers.RTHWAccel.log"));
+            return quit ? log : log.Concat(new[] { "(The game did not quit by itself and was ended.)" }).ToArray();
+        }
+    }
+
+    // The start command, as the README gives it, with a settings file of the test's own.
+    internal static class StartCommand
+    {
+        public static Process Start(string settings)
+        {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(folder, "RTHWAccel.slnx")))
                 folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
@@ -53,18 +70,11 @@ namespace SpaceEngineers.RTHWAccel.Tests
                 RedirectStandardOutput = true,
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            bool quit;
-            using (var game = Process.Start(start))
-            {
-                // The lines also go to the log file; the output is only drained.
-                game.OutputDataReceived += delegate { };
-                game.BeginOutputReadLine();
-                quit = game.WaitForExit(180000);
-                if (!quit)
-                    game.Kill();
-            }
-            string[] log = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(settings), "SpaceEngineers.RTHWAccel.log"));
-            return quit ? log : log.Concat(new[] { "(The game did not quit by itself and was ended.)" }).ToArray();
+            var game = Process.Start(start);
+            // The lines also go to the log file; the output is only drained.
+            game.OutputDataReceived += delegate { };
+            game.BeginOutputReadLine();
+            return game;
         }
     }
 

@@ -24,20 +24,8 @@ namespace SpaceEngineers.RTHWAccel.Tests
             Directory.CreateDirectory(m_folder);
             File.WriteAllLines(settings, new[] { "[General]", "Diagnostics = true", "[Debug]", "AutoLoadWorld = Test world",
                 "FreeCamera = true", "TracingToggleKey = F2", "AutoQuitSeconds = 25" });
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "RTHWAccel.slnx")))
-                folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
-            var start = new ProcessStartInfo("mono", "SpaceEngineers.exe -ini \"" + settings + "\"")
+            using (var game = StartCommand.Start(settings))
             {
-                WorkingDirectory = Path.Combine(folder, "build", "Bin64"),
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var game = Process.Start(start))
-            {
-                game.OutputDataReceived += delegate { };
-                game.BeginOutputReadLine();
                 if (Ready(log))
                 {
                     string window = Xdotool("search --onlyvisible --pid " + game.Id).Split('\n')[0].Trim();
