@@ -116,10 +116,9 @@ namespace SpaceEngineers.RTHWAccel
                 frame.CameraPosition[0] = camera.X;
                 frame.CameraPosition[1] = camera.Y;
                 frame.CameraPosition[2] = camera.Z;
-                float*[] targets = { frame.ViewAt0, frame.InvViewAt0, frame.Projection, frame.InvProjection,
-                    frame.ViewProjectionAt0, frame.InvViewProjectionAt0 };
+                // The six matrices lie one after the other in RtFrame, in the order of s_matrixFields.
                 for (int i = 0; i < s_matrixFields.Length; i++)
-                    Copy((Matrix)s_matrixFields[i].GetValue(matrices), targets[i]);
+                    Copy((Matrix)s_matrixFields[i].GetValue(matrices), frame.ViewAt0 + 16 * i);
                 var sun = (MyEnvironmentData)s_environmentDataField.GetValue(environment);
                 frame.SunDirection[0] = sun.SunDirection.X;
                 frame.SunDirection[1] = sun.SunDirection.Y;

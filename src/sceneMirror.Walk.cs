@@ -152,23 +152,20 @@ namespace SpaceEngineers.RTHWAccel
             var random = s_randomTexture();
             IntPtr randomPointer = random != null && s_generatedTextureType.IsInstanceOfType(random)
                 ? s_textureResource(random)?.NativePointer ?? IntPtr.Zero : IntPtr.Zero;
-            var paths = new string[count * 18];
+            // The signature is taken from the names as they are, so an unchanged table allocates nothing.
             long signature = count * 31 + randomPointer.ToInt64();
             for (int i = 0; i < count; i++)
                 for (int map = 0; map < 6; map++)
                 {
                     var names = s_voxelPaths[map](i);
                     for (int slot = 0; slot < 3; slot++)
-                    {
-                        var name = names != null && slot < names.Length ? names[slot] : null;
-                        paths[i * 18 + map * 3 + slot] = name;
-                        signature = signature * 1099511628211L ^ (name ?? "").GetHashCode();
-                    }
+                        signature = signature * 1099511628211L ^ (names != null && slot < names.Length ? names[slot] ?? "" : "").GetHashCode();
                 }
             if (signature == s_voxelSignature && count == s_voxelTable.Length)
                 return;
             s_voxelSignature = signature;
             var table = new RtVoxelMaterial[count];
+            var paths = new string[count * 18];
             for (int i = 0; i < count; i++)
             {
                 fixed (RtVoxelMaterial* material = &table[i])
@@ -184,7 +181,8 @@ namespace SpaceEngineers.RTHWAccel
                     for (int t = 0; t < 18; t++)
                     {
                         // A texture name the game cannot resolve stays without a material.
-                        var name = paths[i * 18 + t];
+                        var names = s_voxelPaths[t / 3](i);
+                        var name = names != null && t % 3 < names.Length ? names[t % 3] : null;
                         var full = string.IsNullOrEmpty(name) ? null : s_textureFullPath(name);
                         paths[i * 18 + t] = full;
                         textures[t] = string.IsNullOrEmpty(full) ? 0 : NativeApi.RtMaterialCreate(0u, full, null, null, null, s_noTextures);
