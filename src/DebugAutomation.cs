@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Sandbox;
@@ -19,10 +20,13 @@ namespace SpaceEngineers.RTHWAccel
             if (!apply())
                 return;
             long patched = clock.ElapsedMilliseconds;
-            // The reload is queued on the game thread, so a later item of that queue runs once it is done.
+            // The reload is queued on the game thread, which queues it on the render thread, so a later item of
+            // each queue runs once it is done.
             var reloaded = new ManualResetEventSlim();
             MySandboxGame.Static.Invoke(() => reloaded.Set(), Plugin.Name);
             bool done = reloaded.Wait(TimeSpan.FromMinutes(1));
+            if (done)
+                RenderThread.Run(() => { });
             Log.Info($"Shader patch: patched in {patched} ms; the game's reload "
                 + (done ? $"took {clock.ElapsedMilliseconds - patched} ms." : "did not run within a minute."));
         }
@@ -93,6 +97,8 @@ namespace SpaceEngineers.RTHWAccel
                     var item = combobox.GetItemByIndex(i);
                     OnGameThread(() => combobox.SelectItemByKey(item.Key, true));
                     Log.Info($"Debug: test menu: chose {item.Value}.");
+                    // A box that the choice opened is answered before the next choice.
+                    OnGameThread(() => (MyScreenManager.GetScreenWithFocus() as MyGuiScreenMessageBox)?.CloseScreen());
                 }
             }
             OnGameThread(() =>
@@ -106,12 +112,21 @@ namespace SpaceEngineers.RTHWAccel
         // Shots of the inspector's views: as it is, with the traced light toggled, and zoomed in.
         static void InspectorSequence()
         {
-            Log.Info("Debug: inspector: shot " + (Hotkeys.TakeNow() ?? "not taken (no screenshot key)") + ".");
-            Log.Info($"Debug: inspector: toggled to {Hotkeys.ToggleNow()}; shot " + (Hotkeys.TakeNow() ?? "not taken") + ".");
+            Log.Info("Debug: inspector: shot " + (Shot() ?? "not taken (no screenshot key)") + ".");
+            Log.Info($"Debug: inspector: toggled to {Hotkeys.ToggleNow()}; shot " + (Shot() ?? "not taken") + ".");
             Log.Info($"Debug: inspector: toggled back to {Hotkeys.ToggleNow()}.");
             Log.Info($"Debug: inspector: zoomed in to a field of view of {FreeCamera.ZoomNow(120)}; shot "
-                + (Hotkeys.TakeNow() ?? "not taken") + ".");
+                + (Shot() ?? "not taken") + ".");
             Log.Info($"Debug: inspector: zoomed out to {FreeCamera.ZoomNow(-120)}.");
+        }
+
+        // A shot is only queued on the game thread: the next step changes the view once its file exists (a minute at most).
+        static string Shot()
+        {
+            string path = Hotkeys.TakeNow();
+            if (path != null && !Plugin.WaitUntil(() => File.Exists(path), TimeSpan.FromMinutes(1)))
+                Log.Warning($"Debug: inspector: the shot {path} was not written within a minute.");
+            return path;
         }
 
         // Runs an action on the game thread and waits for it; its exception is thrown here.

@@ -278,10 +278,10 @@ namespace SpaceEngineers.RTHWAccel
         }
 
         // The game rebuilt an instancing's cube records: they are uploaded again at their next use.
-        private static unsafe void UpdateCubeDetour(int instancing, object a, object b, int d)
+        private static unsafe void UpdateCubeDetour(int id, object instanceData, object debugName, int capacity)
         {
-            s_dirtyInstancings.Add(instancing);
-            s_updateCube(instancing, a, b, d);
+            s_dirtyInstancings.Add(id);
+            s_updateCube(id, instanceData, debugName, capacity);
         }
 
         private static unsafe void RebuildGenericDetour(int instancing)
@@ -291,7 +291,7 @@ namespace SpaceEngineers.RTHWAccel
         }
 
         /// <summary>
-        /// The mirror's game methods and their detours, each pair checked before anything is hooked.
+        /// The mirror's game methods and their detours, as Rearm installs them.
         /// </summary>
         private sealed class InterceptPatches
         {
@@ -299,12 +299,6 @@ namespace SpaceEngineers.RTHWAccel
 
             public static InterceptPatches Set((MethodInfo Game, MethodInfo Own)[] hooks)
             {
-                foreach (var hook in hooks)
-                {
-                    if (hook.Game == null || hook.Own == null)
-                        throw new DetourException("a scene mirror method or its detour is missing");
-                    Detour.CheckSignatures(hook.Game, hook.Own);
-                }
                 return new InterceptPatches { Hooks = hooks };
             }
         }

@@ -102,12 +102,20 @@ namespace NativeLayer
             return (IntPtr)table;
         }
 
-        // What the game does when it loads the native layer: a fresh log, the table, and the plugin's start.
+        // What the game does when it loads the native layer: a fresh log, the table, and the plugin's start unless
+        // the settings file disables it.
         public static int Start(string pluginDirectory, string iniPath)
         {
             string folder = Path.GetDirectoryName(Path.GetFullPath(iniPath));
             File.WriteAllText(Path.Combine(folder, "SpaceEngineers.RTHWAccel.log"), "");
             IntPtr table = CreateTable(iniPath);
+            // [General] Enabled = false keeps the plugin out; the game runs on without it.
+            string enabled = (ReadIni(iniPath, "General", "Enabled") ?? "").ToLowerInvariant();
+            if (enabled == "false" || enabled == "no" || enabled == "off" || enabled == "0")
+            {
+                Log(1, "The plugin is disabled in its settings file (" + iniPath + "); not started.");
+                return 0;
+            }
             int code;
             try
             {

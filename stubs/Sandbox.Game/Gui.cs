@@ -475,7 +475,9 @@ namespace Sandbox.Graphics.GUI
         {
             lock (s_lock)
                 s_screens.Add(screen);
-            MyLog.Default.WriteLine("Screen added: " + screen.GetFriendlyName());
+            // A message box is logged with its style and text, as it shows them.
+            MyLog.Default.WriteLine("Screen added: " + screen.GetFriendlyName()
+                + (screen is MyGuiScreenMessageBox box ? " (" + box.Style + ": " + box.MessageText + ")" : ""));
             ScreenAdded?.Invoke(screen);
         }
 

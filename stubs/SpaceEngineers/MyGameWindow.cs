@@ -220,8 +220,10 @@ namespace SpaceEngineers.Program
                     {
                         using (Graphics graphics = Graphics.FromImage(bitmap))
                             graphics.CopyFromScreen(PointToScreen(Point.Empty), Point.Empty, ClientSize);
-                        bitmap.Save(path, ImageFormat.Png);
+                        // Written under another name first, so the file appears whole.
+                        bitmap.Save(path + ".part", ImageFormat.Png);
                     }
+                    File.Move(path + ".part", path);
                     MyLog.Default.WriteLine("Screenshot saved: " + path);
                 }
                 catch (Exception exception)

@@ -44,8 +44,8 @@ namespace SpaceEngineers.Program
             using (MyGameWindow window = new MyGameWindow())
                 Application.Run(window);
             MyLog.Default.WriteLine("Game closed.");
-            // The process ends here, as the game's does; background threads (the plugin's too) end with it.
-            Environment.Exit(0);
+            // The process ends when Main returns: every thread left is a background thread (the plugin's too) and
+            // ends with it. Environment.Exit would hang under Mono while threads wait on one SemaphoreSlim.
             return 0;
         }
     }

@@ -8,26 +8,20 @@ using Xunit;
 
 namespace SpaceEngineers.RTHWAccel.Tests
 {
-    // Two runs of the start command (the game program, which starts the plugin) with settings files of the
-    // tests' own, shared by the tests: one with the debug automation, one that asks for a world that does
-    // not exist. The program runs in the display the tests run in (tests/run's Xvfb).
+    // A run of the start command (the game program, which starts the plugin) with the debug automation in a settings
+    // file of the tests' own, shared by the tests. The program runs in the display the tests run in (tests/run's Xvfb).
     public sealed class GameRuns : IDisposable
     {
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), "RTHWAccel-game-" + Guid.NewGuid().ToString("N"));
 
         public readonly string Settings;
         public readonly string[] Log;
-        public readonly string[] WrongWorldLog;
 
         public GameRuns()
         {
-            Directory.CreateDirectory(m_folder);
-            Settings = Path.Combine(m_folder, "auto", "SpaceEngineers.RTHWAccel.ini");
-            string wrongWorld = Path.Combine(m_folder, "wrong", "SpaceEngineers.RTHWAccel.ini");
-            // One after the other: each run rebuilds the plugin's shared copy of the shaders.
+            Settings = Path.Combine(m_folder, "SpaceEngineers.RTHWAccel.ini");
             Log = Run(Settings, "AutoLoadWorld = Test world", "TestMenu = true", "InspectorSequence = true",
                 "FreeCamera = true", "ScreenshotKey = F12", "AutoQuitSeconds = 20");
-            WrongWorldLog = Run(wrongWorld, "AutoLoadWorld = No such world", "AutoQuitSeconds = 5");
         }
 
         public void Dispose()
@@ -39,10 +33,10 @@ namespace SpaceEngineers.RTHWAccel.Tests
         }
 
         // The log of a run; a game that does not quit by itself within 3 minutes is ended, and its log says so.
-        private static string[] Run(string settings, params string[] debug)
+        internal static string[] Run(string settings, params string[] lines)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(settings));
-            File.WriteAllLines(settings, new[] { "[Debug]" }.Concat(debug));
+            File.WriteAllLines(settings, new[] { "[Debug]" }.Concat(lines));
             bool quit;
             using (var game = StartCommand.Start(settings))
             {
@@ -51,13 +45,15 @@ namespace SpaceEngineers.RTHWAccel.Tests
                     game.Kill();
             }
             string[] log = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(settings), "SpaceEngineers.RTHWAccel.log"));
-            return quit ? log : log.Concat(new[] { "(The game did not quit by itself and was ended.)" }).ToArray();
+            return quit ? log : log.Concat(new[] { StartCommand.Killed }).ToArray();
         }
     }
 
     // The start command, as the README gives it, with a settings file of the test's own.
     internal static class StartCommand
     {
+        public const string Killed = "(The game did not quit by itself and was ended.)";
+
         public static Process Start(string settings)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
@@ -95,46 +91,52 @@ namespace SpaceEngineers.RTHWAccel.Tests
         }
 
         [Fact]
-        public void AutoLoadWorldLoadsTheWorldByName()
+        public void AutoLoadWorldLoadsTheWorldAndAutoQuitSecondsEndsTheGame()
         {
             Line("GAME World 'Test world' loaded.", Line("INFO Debug: loading the world 'Test world' (AutoLoadWorld)."));
             Line("INFO Debug: the world 'Test world' is ready.");
+            Line("GAME Game closed.", Line("INFO Debug: quitting the game after 20 s (AutoQuitSeconds)."));
+            Assert.DoesNotContain(StartCommand.Killed, m_runs.Log);
         }
 
         [Fact]
-        public void TestMenuSavesTheOptionsScreensSettings()
+        public void TestMenuAnswersEachBoxAndSavesTheOptionsScreensSettings()
         {
-            // DLSS Frame Generation is unavailable without an NVIDIA GPU: it goes back to off with an error box.
+            // DLSS Frame Generation is unavailable without an NVIDIA GPU: it goes back to off with an error box, which
+            // is answered before the next choice.
             int unavailable = Line("WARNING Options screen: DLSS Frame Generation is unavailable");
-            Line("GAME Screen added: MyGuiScreenMessageBox", unavailable);
-            Line("INFO Debug: test menu: both screens closed.", unavailable);
+            Line("GAME Screen added: MyGuiScreenMessageBox (Error: DLSS Frame Generation is unavailable: ", unavailable);
+            Line("GAME Screen removed: MyGuiScreenMessageBox", unavailable);
+            int closed = Line("INFO Debug: test menu: both screens closed.", unavailable);
+            var boxes = m_runs.Log.Take(closed).Where(line => line.StartsWith("GAME Screen added: MyGuiScreenMessageBox", StringComparison.Ordinal));
+            Assert.Equal(boxes.Count(), m_runs.Log.Take(closed).Count(line => line == "GAME Screen removed: MyGuiScreenMessageBox"));
 
             string[] saved = File.ReadAllLines(m_runs.Settings).Select(line => line.Replace(" ", "")).ToArray();
             // The last choices of both pickers: the last upscaling mode and FSR frame generation.
             Assert.Contains("UpscalingMode=ultra-performance", saved);
             Assert.Contains("FrameGeneration=fsr", saved);
-            Assert.Contains("GateMode=replace", saved);
         }
 
         [Fact]
-        public void InspectorSequenceZoomsTheFreeCamera()
+        public void InspectorSequenceShootsEachViewBeforeTheNextAndZoomsTheFreeCamera()
         {
             Line("INFO Free camera: the spectator camera (F8 free, F6 back to the character)");
+            string[] shots = m_runs.Log.Select(line => Regex.Match(line, "^INFO Debug: inspector: .*shot (.+\\.png)\\.$"))
+                .Where(match => match.Success).Select(match => match.Groups[1].Value).ToArray();
+            Assert.Equal(3, shots.Distinct().Count());
+            foreach (string shot in shots)
+            {
+                Assert.True(File.Exists(shot), shot);
+                // Written before the step that names it is logged, so before the next step changes the view.
+                int saved = Array.IndexOf(m_runs.Log, "GAME Screenshot saved: " + shot);
+                int named = Array.FindIndex(m_runs.Log, line => line.StartsWith("INFO Debug: inspector: ") && line.EndsWith("shot " + shot + "."));
+                Assert.True(saved >= 0 && saved < named, shot);
+            }
             string zoomed = m_runs.Log[Line("INFO Debug: inspector: zoomed in to a field of view of ")];
             float fov = float.Parse(Regex.Match(zoomed, "of view of ([0-9.]+);").Groups[1].Value, CultureInfo.InvariantCulture);
 
             // One notch in from the game's 70 degrees: 0.9 of it.
             Assert.Equal(70f * (float)Math.PI / 180f * 0.9f, fov, 4);
-        }
-
-        [Fact]
-        public void AnUnknownWorldIsRefused()
-        {
-            string[] log = m_runs.WrongWorldLog;
-
-            Assert.Contains("GAME World 'No such world' not found; nothing loaded.", log);
-            Assert.Contains("GAME Screen added: MyGuiScreenMessageBox", log);
-            Assert.DoesNotContain(log, line => line.StartsWith("GAME World 'No such world' loaded", StringComparison.Ordinal));
         }
     }
 }

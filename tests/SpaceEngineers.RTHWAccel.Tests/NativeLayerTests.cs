@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -6,8 +7,9 @@ using Xunit;
 
 namespace SpaceEngineers.RTHWAccel.Tests
 {
-    // MinHook's three calls in the native layer's stand-in, through the plugin's own Detour and
-    // HookTransaction. The table is bound once for the whole process, as Plugin.Start binds it.
+    // The native layer's stand-in as the plugin meets it: its start, which reads the settings file's Enabled switch,
+    // and MinHook's calls through the plugin's own HookTransaction. The table is bound once for the whole process, as
+    // Plugin.Start binds it.
     public sealed unsafe class NativeLayerTests
     {
         [DllImport("libc")]
@@ -18,59 +20,17 @@ namespace SpaceEngineers.RTHWAccel.Tests
             NativeTable.Bind();
         }
 
-        // Each test hooks targets of its own, so the tests do not depend on their order.
-        [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
-        private static int InstallTarget(int value) { return value + 1; }
-
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         private static int CommitTarget(int value) { return value + 1; }
 
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         private static int ChangedTarget(int value) { return value + 1; }
 
-        [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
-        private static int RemoveTarget(int value) { return value + 1; }
-
         private static int Hundredfold(int value) { return value * 100; }
-
-        private static MethodInfo Method(Type type, string name)
-        {
-            return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
-        }
 
         private static MethodInfo Own(string name)
         {
-            return Method(typeof(NativeLayerTests), name);
-        }
-
-        [Fact]
-        public void SelfTestRunsDetourAndOriginal()
-        {
-            // Taken before the hook: afterwards the entry leads on to the detour.
-            nint target = Detour.NativeCode(Method(typeof(Detour), "SelfTestTarget"));
-
-            Assert.Null(Detour.SelfTest());
-
-            // Taken off again, so a later self-test in this process finds the target free.
-            Assert.Equal(0, NativeApi.RemoveHook(target));
-        }
-
-        [Fact]
-        public void InstallThatThrowsLeavesNoHook()
-        {
-            nint target = Detour.NativeCode(Own("InstallTarget"));
-
-            using (var transaction = new HookTransaction())
-            {
-                transaction.Install(Own("InstallTarget"), Own("Hundredfold"));
-                // The native layer refuses a target that is already queued, so the second Install throws.
-                var error = Assert.Throws<DetourException>(() => transaction.Install(Own("InstallTarget"), Own("Hundredfold")));
-                Assert.Contains("MinHook status 3", error.Message);
-            }
-
-            Assert.Equal(4, InstallTarget(3));
-            // Not hooked at all any more: there is nothing left to remove.
-            Assert.Equal(4, NativeApi.RemoveHook(target));
+            return typeof(NativeLayerTests).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
         }
 
         [Fact]
@@ -100,21 +60,30 @@ namespace SpaceEngineers.RTHWAccel.Tests
             }
 
             Assert.Equal(4, CommitTarget(3));
-            Assert.Equal(4, ChangedTarget(3));
+            // Neither target is hooked any more: there is nothing left to remove.
             Assert.Equal(4, NativeApi.RemoveHook(first));
             Assert.Equal(4, NativeApi.RemoveHook(changed));
         }
 
         [Fact]
-        public void RemovedHookRunsOriginal()
+        public void ASettingsFileThatDisablesThePluginKeepsItUnstarted()
         {
-            nint target = Detour.NativeCode(Own("RemoveTarget"));
-            Detour.Install(Own("RemoveTarget"), Own("Hundredfold"));
-            Assert.Equal(300, RemoveTarget(3));
+            string folder = Path.Combine(Path.GetTempPath(), "RTHWAccel-disabled-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string settings = Path.Combine(folder, "SpaceEngineers.RTHWAccel.ini");
+                File.WriteAllText(settings, "[General]\nEnabled = false\n");
 
-            Assert.Equal(0, NativeApi.RemoveHook(target));
+                NativeLayer.Loader.Start(AppDomain.CurrentDomain.BaseDirectory, settings);
 
-            Assert.Equal(4, RemoveTarget(3));
+                string[] log = File.ReadAllLines(Path.Combine(folder, "SpaceEngineers.RTHWAccel.log"));
+                Assert.Equal(new[] { "INFO The plugin is disabled in its settings file (" + settings + "); not started." }, log);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

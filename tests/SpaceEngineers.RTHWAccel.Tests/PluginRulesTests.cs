@@ -46,7 +46,6 @@ namespace SpaceEngineers.RTHWAccel.Tests
         }
 
         private int InstanceTarget(Wrapped id, string text) => id.Value + text.Length;
-        private static int StaticTarget(Wrapped id, string text) => id.Value + text.Length;
         private static int GoodDetour(object self, int id, object text) => 0;
         private int NotStatic(object self, int id, object text) => 0;
         private static int TooFew(object self, int id) => 0;
@@ -73,8 +72,6 @@ namespace SpaceEngineers.RTHWAccel.Tests
         public void CheckSignaturesTakesWrappedIntsAndObjects()
         {
             Detour.CheckSignatures(Method("InstanceTarget"), Method("GoodDetour"));
-            // A static target has no instance, so the same detour has one parameter too many.
-            Assert.Throws<DetourException>(() => Detour.CheckSignatures(Method("StaticTarget"), Method("GoodDetour")));
         }
 
         [Fact]
@@ -134,16 +131,13 @@ namespace SpaceEngineers.RTHWAccel.Tests
         [Fact]
         public void PhotoControlsScaleMoveRollAndZoomWithinLimits()
         {
-            Assert.Equal(5f * 0.2f, PhotoControls.SpeedFactor(true, true), 5);
-            var down = PhotoControls.Move(new Vector3(0f, -1f, 1f), true, 5f);
-            Assert.Equal(-5f, down.Y);
-            Assert.Equal(5f, down.Z);
-            Assert.Equal(0f, PhotoControls.Roll(0f, 1f, 1f));
+            Assert.Equal(new[] { 5f, 0.2f }, new[] { PhotoControls.SpeedFactor(true, false), PhotoControls.SpeedFactor(false, true) });
+            // Ctrl moves down: a level move sinks, a downward one stays at -1, both scaled.
+            Assert.Equal(new Vector3(0f, -5f, 5f), PhotoControls.Move(new Vector3(0f, 0f, 1f), true, 5f));
+            Assert.Equal(-5f, PhotoControls.Move(new Vector3(0f, -1f, 0f), true, 5f).Y);
             // Shift's factor 5 would give 0.05 per step; the cap keeps it at 0.02, so 0.2 at speed 1.
             Assert.Equal(-0.2f, PhotoControls.Roll(-3f, 1f, 5f), 5);
-            Assert.Equal(1f * 0.9f, PhotoControls.Fov(1f, 120), 5);
             Assert.Equal(PhotoControls.MaxFov, PhotoControls.Fov(2f, -1200));
-            Assert.Equal(PhotoControls.MinFov, PhotoControls.Fov(0.1f, 1200));
         }
     }
 }

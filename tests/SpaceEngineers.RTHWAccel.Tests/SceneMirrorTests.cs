@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -13,6 +14,8 @@ using VRage.Render11.Scene.Components;
 using VRageMath;
 using VRageMath.PackedVector;
 using VRageRender;
+using VRageRender.Messages;
+using VRage.Utils;
 using Xunit;
 
 namespace SpaceEngineers.RTHWAccel.Tests
@@ -42,8 +45,8 @@ namespace SpaceEngineers.RTHWAccel.Tests
         }
     }
 
-    // The scene mirror's walk as the render thread runs it (Resolve, then one Snapshot a frame) over small scenes
-    // built with the renderer stand-in's classes; what the walk hands over is read back from the recorder.
+    // The scene and decal mirrors' walk as the render thread runs it (Resolve, then one Snapshot a frame) over small
+    // scenes built with the renderer stand-in's classes; what the walk hands over is read back from the recorder.
     public sealed class SceneMirrorTests
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
@@ -231,6 +234,32 @@ namespace SpaceEngineers.RTHWAccel.Tests
 
             Assert.False(Meshes.Contains(droppedMesh));
             Assert.True(Meshes.Contains(keptMesh));
+        }
+        [Fact]
+        public void ClosedFadedAndDistantDecalsAreLeftOutAndAFadingOneKeepsItsFade()
+        {
+            const uint now = 100000;
+            typeof(DecalMirror).GetField("s_now", Private).SetValue(null, (Func<uint>)(() => now));
+            MyScreenDecals.AddMaterial("TestDecal", new MyScreenDecals.MyDecalTextures { ColorMetalTexture = s_armor[0] });
+            Func<double, MyDecalFlags, uint, MyScreenDecals.MyScreenDecal> decal = (x, flags, fadeTimestamp) => new MyScreenDecals.MyScreenDecal
+            {
+                TopoData = new MyDecalTopoData { WorldMatrix = new MatrixD { M11 = 1, M22 = 1, M33 = 1, M44 = 1, Translation = new Vector3D(x, 0, 0) } },
+                Flags = MyDecalFlags.World | flags, FadeTimestamp = fadeTimestamp, RenderSqDistance = 100f, ParentIDs = new uint[0],
+            };
+            var toDraw = ((Dictionary<MyScreenDecals.MyMaterialIdentity, List<MyScreenDecals.MyScreenDecal>>[])typeof(MyScreenDecals)
+                .GetField("m_materialsToDraw", Private).GetValue(null))[0];
+            toDraw.Clear();
+            // Whole, half way through its fade, faded out, closed, and beyond its render distance of 10 m.
+            toDraw[new MyScreenDecals.MyMaterialIdentity { Material = MyStringId.GetOrCompute("TestDecal") }] = new List<MyScreenDecals.MyScreenDecal>
+            {
+                decal(1, 0, uint.MaxValue), decal(2, 0, now - 3000), decal(3, 0, now - 6000), decal(4, MyDecalFlags.Closed, uint.MaxValue),
+                decal(11, 0, uint.MaxValue),
+            };
+            MyRender11.Environment.Matrices.CameraPosition = Vector3D.Zero;
+
+            DecalMirror.Snapshot();
+
+            Assert.Equal(new[] { 1f, 0.5f }, Recorded<NativeLayer.RtDecal[]>("s_decals").Select(added => added.Fade));
         }
     }
 }

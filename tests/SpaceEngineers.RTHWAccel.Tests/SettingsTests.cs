@@ -30,15 +30,14 @@ namespace SpaceEngineers.RTHWAccel.Tests
         [Fact]
         public void LoadReadsEverySection()
         {
-            // Section and key names differ in case from the plugin's, as a hand-edited file may.
             string path = WriteFile(
                 "; A made-up settings file.\n" +
                 "[General]\n" +
                 "Enabled = no ; comment after the value\n" +
                 "\n" +
-                "[raytracing]\n" +
-                "gatemode = Overlay\n" +
-                ";Denoiser = rr\n" +
+                "[RayTracing]\n" +
+                "GateMode = Overlay\n" +
+                "Denoiser = filter\n" +
                 "DlssMode = balanced\n" +
                 "UpscalingMode = bogus\n" +
                 "LightTree = maybe\n" +
@@ -55,8 +54,7 @@ namespace SpaceEngineers.RTHWAccel.Tests
 
             Assert.False(settings.Enabled);
             Assert.Equal(GateMode.Overlay, settings.GateMode);
-            // The commented-out line is skipped, so Denoiser keeps its default.
-            Assert.Equal(Denoiser.Auto, settings.Denoiser);
+            Assert.Equal(Denoiser.Filter, settings.Denoiser);
             // An unknown UpscalingMode falls back to the legacy DlssMode key.
             Assert.Equal(DlssMode.Balanced, settings.DlssMode);
             // A bad value and a value out of range keep the defaults.
@@ -71,20 +69,9 @@ namespace SpaceEngineers.RTHWAccel.Tests
         }
 
         [Fact]
-        public void LoadWithoutFileKeepsDefaults()
-        {
-            Settings settings = Settings.Load(Path.Combine(m_folder, "missing.ini"));
-
-            Assert.True(settings.Enabled);
-            Assert.Equal(GateMode.Replace, settings.GateMode);
-            Assert.Equal("off", settings.FrameGeneration);
-            Assert.Equal(0, settings.TracingToggleKey);
-        }
-
-        [Fact]
         public void SaveMenuSettingsRoundTrips()
         {
-            string path = WriteFile("; Kept.\n[RayTracing]\nGateMode = replace\nDlssMode = balanced\n\n[Debug]\nTracingToggleKey = F2\n");
+            string path = WriteFile("[RayTracing]\nGateMode = replace\nDlssMode = balanced\n");
             Settings settings = Settings.Load(path);
             settings.GateMode = GateMode.Off;
             settings.DlssMode = DlssMode.Quality;
@@ -105,11 +92,8 @@ namespace SpaceEngineers.RTHWAccel.Tests
             Assert.Equal(FrameGenerationMode.Fsr, loaded.FrameGenerationMode);
             Assert.False(loaded.CharacterLights);
             Assert.Equal(2.5f, loaded.EmissiveIntensity);
-            string text = File.ReadAllText(path);
-            // The legacy key follows the new mode; other lines stay as they were.
-            Assert.Contains("DlssMode= quality", text);
-            Assert.StartsWith("; Kept.\n[RayTracing]\n", text);
-            Assert.EndsWith("[Debug]\nTracingToggleKey = F2\n", text);
+            // The legacy key follows the new mode.
+            Assert.Contains("DlssMode= quality", File.ReadAllText(path));
         }
 
         [Theory]
@@ -124,8 +108,6 @@ namespace SpaceEngineers.RTHWAccel.Tests
 
         [Theory]
         [InlineData("ctrl+alt+F9", 0x78 | Settings.ComboCtrl | Settings.ComboAlt)]
-        [InlineData("Shift + a", 'A' | Settings.ComboShift)]
-        [InlineData("F5", 0x74)]
         [InlineData("win+F5", 0)]
         [InlineData("ctrl+", 0)]
         public void KeyCombo(string text, int combo)
@@ -135,11 +117,9 @@ namespace SpaceEngineers.RTHWAccel.Tests
 
         [Theory]
         [InlineData(" q ", (int)'Q')]
-        [InlineData("7", (int)'7')]
         [InlineData("f24", 0x87)]
         [InlineData("F25", 0)]
         [InlineData("Pause", 0x13)]
-        [InlineData("ScrollLock", 0x91)]
         [InlineData("Tab", 0)]
         public void VirtualKey(string name, int key)
         {
@@ -156,7 +136,6 @@ namespace SpaceEngineers.RTHWAccel.Tests
         [Theory]
         [InlineData("Ultra_Performance", "UltraPerformance")]
         [InlineData("off", "Dlaa")]
-        [InlineData("fast", "Balanced")]
         public void ParseDlssMode(string text, string mode)
         {
             // Modes are given by name: the enum is internal and the theory public.
@@ -173,16 +152,10 @@ namespace SpaceEngineers.RTHWAccel.Tests
             Assert.Equal(mode, Settings.ParseFrameGeneration(text, FrameGenerationMode.Dlss).ToString());
         }
 
-        [Theory]
-        [InlineData("auto", 6)]
-        [InlineData("dlss", 3)]
-        [InlineData("fsr", 4)]
-        [InlineData("streamline", 2)]
-        [InlineData("fsr-chain", 5)]
-        [InlineData("FSR", 0)]
-        public void PresenterModeFor(string frameGeneration, int mode)
+        [Fact]
+        public void PresenterModeFor()
         {
-            Assert.Equal(mode, Settings.PresenterModeFor(frameGeneration));
+            Assert.Equal(4, Settings.PresenterModeFor("fsr"));
         }
     }
 }

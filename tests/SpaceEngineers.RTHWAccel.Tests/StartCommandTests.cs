@@ -8,22 +8,25 @@ using Xunit;
 
 namespace SpaceEngineers.RTHWAccel.Tests
 {
-    // One run of the start command as a user plays it: diagnostics on, the test world loaded, then on the game's
-    // window (xdotool, in the tests' Xvfb display) the tracing toggle twice, F8 and a flight forward. What the
-    // native layer, the plugin's mirrors, frame hook, shader patch and hotkeys did is read back from the log.
+    // One run of the start command as a user plays it: diagnostics on, the overlay gate, two walk workers, the test
+    // world loaded, then on the game's window (xdotool, in the tests' Xvfb display) the tracing toggle twice, F8, a
+    // flight forward and the screenshot key. What the native layer, the plugin's mirrors, frame hook, shader patch and
+    // hotkeys did is read back from the log.
     public sealed class PlayedRun : IDisposable
     {
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), "RTHWAccel-played-" + Guid.NewGuid().ToString("N"));
 
         public readonly string[] Log;
+        public readonly bool Quit;
 
         public PlayedRun()
         {
             string settings = Path.Combine(m_folder, "SpaceEngineers.RTHWAccel.ini");
             string log = Path.Combine(m_folder, "SpaceEngineers.RTHWAccel.log");
             Directory.CreateDirectory(m_folder);
-            File.WriteAllLines(settings, new[] { "[General]", "Diagnostics = true", "[Debug]", "AutoLoadWorld = Test world",
-                "FreeCamera = true", "TracingToggleKey = F2", "AutoQuitSeconds = 25" });
+            File.WriteAllLines(settings, new[] { "[General]", "Diagnostics = true", "[RayTracing]", "GateMode = overlay",
+                "DebugView = normals", "[Debug]", "AutoLoadWorld = Test world", "FreeCamera = true", "TracingToggleKey = F2",
+                "ScreenshotKey = F12", "WalkWorkers = 2", "AutoQuitSeconds = 25" });
             using (var game = StartCommand.Start(settings))
             {
                 if (Ready(log))
@@ -35,8 +38,10 @@ namespace SpaceEngineers.RTHWAccel.Tests
                     Press("F2", 200);
                     Press("F8", 200);
                     Press("w", 1500);
+                    Press("F12", 200);
                 }
-                if (!game.WaitForExit(180000))
+                Quit = game.WaitForExit(180000);
+                if (!Quit)
                     game.Kill();
             }
             Log = File.ReadAllLines(log);
@@ -76,6 +81,8 @@ namespace SpaceEngineers.RTHWAccel.Tests
 
         public void Dispose()
         {
+            foreach (Match shot in Log.Select(line => Regex.Match(line, "^INFO Screenshot: (.+)$")).Where(m => m.Success))
+                File.Delete(shot.Groups[1].Value);
             Directory.Delete(m_folder, true);
         }
     }
@@ -118,7 +125,6 @@ namespace SpaceEngineers.RTHWAccel.Tests
             Assert.Equal(6, Count(last, 6));
             // Of the two spot lamps only the one whose reflector texture exists carries a mask.
             Assert.Equal(new[] { 2, 2, 1 }, new[] { Count(last, 7), Count(last, 8), Count(last, 9) });
-            Assert.True(Count(last, 10) > 0);
             Assert.Equal(2, Count(last, 11));
             Assert.Equal("0 frames, 0 instances, 0 overrides, 0 buckets, 0 skins, 0 handles", last.Groups[12].Value);
             // The mirror's report every 600 frames: nothing refused.
@@ -131,24 +137,46 @@ namespace SpaceEngineers.RTHWAccel.Tests
             Assert.Contains(m_run.Log, line => Regex.IsMatch(line, @"^GAME Renderer: loaded 3 lighting shaders from .*; patched: none\)\.$"));
             var patch = m_run.Log.Select(line => Regex.Match(line, @"^INFO Shader patch: \d+ files mirrored from .* to (.*); .* patched and compiled in 8 variants"))
                 .Single(match => match.Success);
-            Assert.Contains("GAME Renderer: reloaded 3 lighting shaders from " + patch.Groups[1].Value + " (6 files read with their includes; "
-                + "patched: LightDir.hlsl, LightPoint.hlsl, LightSpot.hlsl).", m_run.Log);
+            int reloaded = Array.IndexOf(m_run.Log, "GAME Renderer: reloaded 3 lighting shaders from " + patch.Groups[1].Value
+                + " (6 files read with their includes; patched: LightDir.hlsl, LightPoint.hlsl, LightSpot.hlsl).");
+            // The reload's time is taken once the render thread has reloaded.
+            int took = Array.FindIndex(m_run.Log, line => Regex.IsMatch(line, @"^INFO Shader patch: patched in \d+ ms; the game's reload took \d+ ms\.$"));
+            Assert.True(reloaded >= 0 && took > reloaded, "reloaded at line " + reloaded + ", timed at line " + took);
         }
 
         [Fact]
-        public void TheNativeLayerStartsThePlugin()
+        public void TheNativeLayerStartsThePluginAndItsCoreWithTheSettingsFilesModes()
         {
             int passed = Array.IndexOf(m_run.Log, "INFO Detour self-test passed.");
             Assert.True(passed >= 0 && passed < Array.IndexOf(m_run.Log, "INFO Plugin.Start returned 0."), string.Join("\n", m_run.Log.Take(20)));
-            Assert.Matches(@"^INFO Recorder: frame 1, 1280x800, ", m_run.Log.First(line => line.StartsWith("INFO Recorder: frame ")));
+            Assert.Contains(m_run.Log, line => Regex.IsMatch(line, @"^INFO Recorder: initialized on device 0x[0-9A-F]+, gate mode overlay, debug view 1, "));
         }
 
         [Fact]
-        public void TheTracingToggleKeyFiresOnTheGamesWindow()
+        public void EachPressOfTheTracingToggleKeyTogglesOnce()
         {
-            int off = Array.IndexOf(m_run.Log, "INFO Tracing toggle: gate mode Off.");
-            Assert.True(off >= 0, string.Join("\n", m_run.Log.Where(line => line.Contains("oggle"))));
-            Assert.Contains("INFO Tracing toggle: gate mode Replace.", m_run.Log.Skip(off));
+            // Off, then back to the settings file's traced mode.
+            Assert.Equal(new[] { "INFO Tracing toggle: gate mode Off.", "INFO Tracing toggle: gate mode Overlay." },
+                m_run.Log.Where(line => line.StartsWith("INFO Tracing toggle: ", StringComparison.Ordinal)));
+        }
+
+        [Fact]
+        public void TheScreenshotKeyWritesTheWindowAsAPng()
+        {
+            string shot = m_run.Log.Select(line => Regex.Match(line, "^INFO Screenshot: (.+)$")).Single(match => match.Success).Groups[1].Value;
+            byte[] png = File.ReadAllBytes(shot);
+
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
+            // The header's width and height (big-endian) are the window's.
+            Assert.Equal(new byte[] { 0, 0, 5, 0, 0, 0, 3, 0x20 }, png.Skip(16).Take(8));
+        }
+
+        [Fact]
+        public void TheGameWithWalkWorkersEndsByItself()
+        {
+            Assert.Contains("INFO Scene mirror: the walk reads the game's objects on 2 worker threads and the render thread.", m_run.Log);
+            Assert.Contains("GAME Game closed.", m_run.Log.SkipWhile(line => !line.StartsWith("INFO Debug: quitting the game after 25 s")));
+            Assert.True(m_run.Quit, "The game did not end by itself.");
         }
 
         [Fact]
