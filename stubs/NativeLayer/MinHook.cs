@@ -22,7 +22,6 @@ namespace NativeLayer
         {
             public IntPtr Target;
             public IntPtr Detour;
-            public IntPtr Trampoline;
             // The target's own bytes that the jump covers, written back on removal.
             public byte[] Saved;
             public bool Applied;
@@ -98,7 +97,7 @@ namespace NativeLayer
 
                 var saved = new byte[JumpSize];
                 Array.Copy(code, saved, JumpSize);
-                s_hooks[(long)target] = new Hook { Target = target, Detour = detour, Trampoline = page, Saved = saved };
+                s_hooks[(long)target] = new Hook { Target = target, Detour = detour, Saved = saved };
                 if (original != null)
                     *original = page;
                 return Ok;

@@ -1,6 +1,6 @@
 // Stand-in for the native layer's path-tracing core: a recorder. It keeps what the plugin hands it (options,
-// gate mode, frame, meshes, materials, instances, buckets, skins, lights, decals, environment, presenter),
-// checks the references a caller could get wrong, and logs a summary; there is no GPU work.
+// gate mode, probes, frame, the lighting hooks' calls, meshes, materials, instances, buckets, skins, lights, decals,
+// environment, presenter), checks the references a caller could get wrong, and logs a summary; there is no GPU work.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -17,29 +17,40 @@ namespace NativeLayer
             public uint PartCount;
             // Zero for a mesh of its own; the base mesh's handle for a variant.
             public uint Base;
-            public uint[] Materials;
         }
 
-        // A block of instancing records as it was handed over.
+        // A block of instancing records: how many were handed over.
         sealed class Instancing
         {
             public uint Count;
-            public byte[] Records;
         }
 
         static readonly object s_lock = new object();
         static readonly string[] s_gateModes = { "off", "round trip", "overlay", "replace" };
+        static readonly string[] s_switch = { "off", "on" };
+        static readonly string[] s_dlssModes = { "native", "quality", "balanced", "performance", "ultra performance" };
+        // RtSetOption's options by index (the plugin's RtOption), as the summary names them and, where they have
+        // names, their values.
+        static readonly string[] s_optionNames = { "denoiser", "suit lights", "lamp light", "emissive light",
+            "hand-off order", "frame limit", "present sync", "reflex", "sample threads", "upscaler", "FSR sharpening",
+            "FSR debug view" };
+        static readonly string[][] s_optionValues = { new[] { "auto", "ray reconstruction", "filter" }, s_switch, null,
+            null, new[] { "after", "before", "alternate" }, null, null, null, s_switch, new[] { "auto", "FSR", "off" } };
 
-        static bool s_initialized, s_gateInstalled, s_shutdown;
-        static RtOptions s_options;
+        static bool s_initialized, s_gateInstalled;
         static string s_tracePath;
-        static int s_gateMode, s_debugView, s_dlssMode, s_lightTree, s_decalLights, s_hudlessCaptures;
+        static int s_gateMode, s_debugView, s_dlssMode, s_lightTree, s_decalLights;
         static readonly Dictionary<int, float> s_settings = new Dictionary<int, float>();
         static uint[] s_probes = new uint[0];
 
         static long s_frames;
         static RtFrame s_frame;
-        static IntPtr s_lightingList, s_lightingContext, s_sunPassContext;
+        // The lighting hooks' calls in the frame under way: its command list, how many contexts were bound (the sun
+        // pass's and the lamp pass's) and the sun pass's context. The frames that got them are counted until the
+        // next summary.
+        static IntPtr s_lightingList, s_sunPassContext;
+        static int s_lightingBinds;
+        static long s_windowFrames, s_listFrames, s_lampBindFrames, s_sunPassFrames;
 
         static uint s_nextHandle = 1;
         static readonly Dictionary<uint, Mesh> s_meshes = new Dictionary<uint, Mesh>();
@@ -50,14 +61,12 @@ namespace NativeLayer
         static RtBucket[] s_buckets = new RtBucket[0];
         static float[] s_overrides = new float[0];
         static RtSkin[] s_skins = new RtSkin[0];
-        static float[] s_bones = new float[0];
-        static uint[] s_palettes = new uint[0];
         static RtLight[] s_lights = new RtLight[0];
         static RtDecal[] s_decals = new RtDecal[0];
         static RtVoxelMaterial[] s_voxelMaterials = new RtVoxelMaterial[0];
-        static IntPtr s_voxelRandom, s_environmentFar, s_environmentClose;
+        static IntPtr s_environmentFar, s_environmentClose;
         static long s_refusedFrames, s_refusedInstances, s_refusedOverrides, s_refusedBuckets, s_refusedSkins,
-            s_refusedHandles;
+            s_refusedHandles, s_refusedLists, s_refusedBinds, s_refusedSunPasses;
 
         static IntPtr s_window;
         static int s_presenterMode;
@@ -78,13 +87,19 @@ namespace NativeLayer
                         ", expected " + sizeof(RtOptions) + ".");
                     return 2;
                 }
-                s_options = *options;
                 s_tracePath = options->TracePath == IntPtr.Zero ? "" : new string((char*)options->TracePath);
                 s_gateMode = options->GateMode;
                 s_debugView = options->DebugView;
                 s_dlssMode = options->DlssMode;
                 s_lightTree = options->LightTree;
                 s_decalLights = options->DecalLights;
+                // The options screen's options start as the settings file gives them.
+                s_settings[0] = options->Denoiser;
+                s_settings[1] = options->CharacterLights;
+                s_settings[2] = options->LampIntensity;
+                s_settings[3] = options->EmissiveIntensity;
+                s_settings[9] = options->Upscaler;
+                s_settings[10] = options->FsrSharpness;
                 s_initialized = true;
                 Loader.Log(1, "Recorder: initialized on device 0x" + ((long)device).ToString("X") + ", gate mode " +
                     GateName(s_gateMode) + ", debug view " + s_debugView + ", trace path \"" + s_tracePath + "\".");
@@ -107,17 +122,43 @@ namespace NativeLayer
             }
         }
 
-        public static void RtSetLightingList(IntPtr commandList) { lock (s_lock) s_lightingList = commandList; }
-        public static void RtBindLighting(IntPtr context) { lock (s_lock) s_lightingContext = context; }
-        public static void RtSunPassRecorded(IntPtr context) { lock (s_lock) s_sunPassContext = context; }
+        // A zero pointer from a lighting hook is refused.
+        public static void RtSetLightingList(IntPtr commandList)
+        {
+            lock (s_lock)
+                if (commandList == IntPtr.Zero)
+                    s_refusedLists++;
+                else
+                    s_lightingList = commandList;
+        }
+
+        public static void RtBindLighting(IntPtr context)
+        {
+            lock (s_lock)
+                if (context == IntPtr.Zero)
+                    s_refusedBinds++;
+                else
+                    s_lightingBinds++;
+        }
+
+        public static void RtSunPassRecorded(IntPtr context)
+        {
+            lock (s_lock)
+                if (context == IntPtr.Zero)
+                    s_refusedSunPasses++;
+                else
+                    s_sunPassContext = context;
+        }
+
         public static void RtSetGateMode(int mode) { lock (s_lock) s_gateMode = mode; }
-        public static void RtShutdown() { lock (s_lock) s_shutdown = true; }
-        public static void RtSetDebugView(int view) { lock (s_lock) s_debugView = view; }
+        // The plugin never calls these two (nor RtCaptureHudless): their table slots do nothing.
+        public static void RtShutdown() { }
+        public static void RtSetDebugView(int view) { }
         public static void RtSetDecalLights(int on) { lock (s_lock) s_decalLights = on; }
         public static void RtSetLightTree(int on) { lock (s_lock) s_lightTree = on; }
         public static void RtSetDlssMode(int mode) { lock (s_lock) s_dlssMode = mode; }
         public static void RtSetOption(int option, float value) { lock (s_lock) s_settings[option] = value; }
-        public static void RtCaptureHudless() { lock (s_lock) s_hudlessCaptures++; }
+        public static void RtCaptureHudless() { }
 
         public static void RtSetProbes(uint* pixels, uint count)
         {
@@ -134,10 +175,27 @@ namespace NativeLayer
                     s_refusedFrames++;
                     return;
                 }
+                // The frame before this one is over: what its lighting hooks sent is counted.
+                if (s_frames > 0)
+                {
+                    s_windowFrames++;
+                    if (s_lightingList != IntPtr.Zero)
+                        s_listFrames++;
+                    // The sun pass binds a context too; a bind beyond it is the lamp pass's.
+                    if (s_lightingBinds > (s_sunPassContext != IntPtr.Zero ? 1 : 0))
+                        s_lampBindFrames++;
+                    if (s_sunPassContext != IntPtr.Zero)
+                        s_sunPassFrames++;
+                    s_lightingList = s_sunPassContext = IntPtr.Zero;
+                    s_lightingBinds = 0;
+                }
                 s_frame = *frame;
                 s_frames++;
                 if (s_frames == 1 || s_frames % 300 == 0)
+                {
                     Loader.Log(1, Summary());
+                    s_windowFrames = s_listFrames = s_lampBindFrames = s_sunPassFrames = 0;
+                }
             }
         }
 
@@ -149,12 +207,8 @@ namespace NativeLayer
                 if (desc == null || desc->PartCount == 0 || desc->Parts == IntPtr.Zero || desc->VertexBuffer == IntPtr.Zero ||
                     desc->IndexBuffer == IntPtr.Zero)
                     return 0;
-                var parts = (RtMeshPart*)desc->Parts;
-                var materials = new uint[desc->PartCount];
-                for (int i = 0; i < materials.Length; i++)
-                    materials[i] = parts[i].Material;
                 uint handle = s_nextHandle++;
-                s_meshes[handle] = new Mesh { PartCount = desc->PartCount, Materials = materials };
+                s_meshes[handle] = new Mesh { PartCount = desc->PartCount };
                 return handle;
             }
         }
@@ -178,7 +232,7 @@ namespace NativeLayer
                     return 0;
                 }
                 uint handle = s_nextHandle++;
-                s_meshes[handle] = new Mesh { PartCount = count, Base = mesh, Materials = Copy(materials, count) };
+                s_meshes[handle] = new Mesh { PartCount = count, Base = mesh };
                 return handle;
             }
         }
@@ -212,10 +266,7 @@ namespace NativeLayer
                 }
                 if (handle == 0)
                     handle = s_nextHandle++;
-                var records = new byte[count * stride];
-                for (int i = 0; i < records.Length; i++)
-                    records[i] = data[i];
-                s_instancings[handle] = new Instancing { Count = count, Records = records };
+                s_instancings[handle] = new Instancing { Count = count };
                 return handle;
             }
         }
@@ -269,8 +320,6 @@ namespace NativeLayer
         {
             lock (s_lock)
             {
-                s_bones = Copy(bones, boneCount * 12);
-                s_palettes = Copy(palettes, paletteCount);
                 var kept = new List<RtSkin>();
                 for (int i = 0; i < skinCount; i++)
                 {
@@ -300,7 +349,6 @@ namespace NativeLayer
             lock (s_lock)
             {
                 s_voxelMaterials = Copy(materials, count);
-                s_voxelRandom = random;
             }
         }
 
@@ -369,23 +417,47 @@ namespace NativeLayer
                 blocks += bucket.Count;
             foreach (var skin in s_skins)
                 bones += skin.BoneCount;
+            // The options by index, then the upscaling mode and the two switches that have calls of their own.
+            var options = new List<string>();
+            for (int option = 0; option < s_optionNames.Length; option++)
+            {
+                float value;
+                if (s_settings.TryGetValue(option, out value))
+                    options.Add(s_optionNames[option] + " " +
+                        Name(option < s_optionValues.Length ? s_optionValues[option] : null, value));
+            }
+            options.Add("upscaling mode " + Name(s_dlssModes, s_dlssMode));
+            options.Add("light tree " + Name(s_switch, s_lightTree));
+            options.Add("decal lights " + Name(s_switch, s_decalLights));
             var camera = s_frame;
             return string.Format(CultureInfo.InvariantCulture,
-                "Recorder: frame {0}, {1}x{2}, camera ({3:0.##}, {4:0.##}, {5:0.##}), gate {6}, {7} meshes, {8} variants, " +
-                "{9} materials, {10} instances, {11} buckets ({12} blocks), {13} skins ({14} bones), {15} lights ({16} point, " +
-                "{17} spot, {18} masked), {19} decals, {20} voxel materials, environment far {21} close {22}, refused: " +
-                "{23} frames, {24} instances, {25} overrides, {26} buckets, {27} skins, {28} handles.",
+                "Recorder: frame {0}, {1}x{2}, camera ({3:0.##}, {4:0.##}, {5:0.##}), gate {6}, {7}, {8} probes, {9} frames " +
+                "since the last summary ({10} with a lighting list, {11} with a lamp-pass bind, {12} with a sun pass), " +
+                "{13} meshes, {14} variants, {15} materials, {16} instances, {17} buckets ({18} blocks), {19} skins ({20} " +
+                "bones), {21} lights ({22} point, {23} spot, {24} masked), {25} decals, {26} voxel materials, environment " +
+                "far {27} close {28}, refused: {29} frames, {30} instances, {31} overrides, {32} buckets, {33} skins, " +
+                "{34} handles, {35} lighting lists, {36} lighting binds, {37} sun passes.",
                 s_frames, camera.Width, camera.Height, camera.CameraPosition[0], camera.CameraPosition[1],
-                camera.CameraPosition[2], GateName(s_gateMode), s_meshes.Count - variants, variants, s_materials.Count,
-                s_instances.Length, s_buckets.Length, blocks, s_skins.Length, bones, s_lights.Length, point, spot, masked,
-                s_decals.Length, s_voxelMaterials.Length, s_environmentFar != IntPtr.Zero ? "set" : "unset",
-                s_environmentClose != IntPtr.Zero ? "set" : "unset", s_refusedFrames, s_refusedInstances,
-                s_refusedOverrides, s_refusedBuckets, s_refusedSkins, s_refusedHandles);
+                camera.CameraPosition[2], GateName(s_gateMode), string.Join(", ", options), s_probes.Length / 2,
+                s_windowFrames, s_listFrames, s_lampBindFrames, s_sunPassFrames, s_meshes.Count - variants, variants,
+                s_materials.Count, s_instances.Length, s_buckets.Length, blocks, s_skins.Length, bones, s_lights.Length,
+                point, spot, masked, s_decals.Length, s_voxelMaterials.Length,
+                s_environmentFar != IntPtr.Zero ? "set" : "unset", s_environmentClose != IntPtr.Zero ? "set" : "unset",
+                s_refusedFrames, s_refusedInstances, s_refusedOverrides, s_refusedBuckets, s_refusedSkins, s_refusedHandles,
+                s_refusedLists, s_refusedBinds, s_refusedSunPasses);
         }
 
         static string GateName(int mode)
         {
             return mode >= 0 && mode < s_gateModes.Length ? s_gateModes[mode] : mode.ToString();
+        }
+
+        // A value's name where it is a whole number that has one, else the number.
+        static string Name(string[] names, float value)
+        {
+            int index = (int)value;
+            return names != null && index == value && index >= 0 && index < names.Length ? names[index] :
+                value.ToString("0.##", CultureInfo.InvariantCulture);
         }
 
         // A NUL-terminated UTF-16 path, or "" for none.

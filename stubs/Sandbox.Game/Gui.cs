@@ -22,36 +22,25 @@ namespace Sandbox.Graphics.GUI
 {
     public enum MyGuiDrawAlignEnum
     {
-        HORISONTAL_LEFT_AND_VERTICAL_TOP,
         HORISONTAL_LEFT_AND_VERTICAL_CENTER,
-        HORISONTAL_LEFT_AND_VERTICAL_BOTTOM,
-        HORISONTAL_CENTER_AND_VERTICAL_TOP,
         HORISONTAL_CENTER_AND_VERTICAL_CENTER,
-        HORISONTAL_CENTER_AND_VERTICAL_BOTTOM,
         HORISONTAL_RIGHT_AND_VERTICAL_TOP,
         HORISONTAL_RIGHT_AND_VERTICAL_CENTER,
-        HORISONTAL_RIGHT_AND_VERTICAL_BOTTOM,
     }
 
     public enum MyGuiControlButtonStyleEnum
     {
         Default,
-        Small,
-        Close,
     }
 
     public enum MyGuiControlHighlightType
     {
-        NEVER,
         WHEN_ACTIVE,
-        WHEN_CURSOR_OVER,
-        FORCED,
     }
 
     public enum MyGuiControlSliderStyleEnum
     {
         Default,
-        Hue,
     }
 
     public enum MyMessageBoxStyleEnum
@@ -64,7 +53,6 @@ namespace Sandbox.Graphics.GUI
     {
         NONE,
         OK,
-        YES_NO,
     }
 
     public static class MyGuiConstants
@@ -112,10 +100,6 @@ namespace Sandbox.Graphics.GUI
             Position = position ?? new Vector2(0.5f, 0.5f);
             BackgroundColor = backgroundColor;
             Size = size;
-            IsTopMostScreen = isTopMostScreen;
-            BackgroundTexture = backgroundTexture;
-            BackgroundTransition = backgroundTransition;
-            GuiTransition = guiTransition;
         }
 
         public MyGuiControls Controls { get; } = new MyGuiControls();
@@ -127,19 +111,7 @@ namespace Sandbox.Graphics.GUI
         public Vector2? Size { get; set; }
 
         public Vector4? BackgroundColor { get; set; }
-        public bool IsTopMostScreen { get; }
-        public string BackgroundTexture { get; set; }
-        public float BackgroundTransition { get; set; }
-        public float GuiTransition { get; set; }
         public bool EnabledBackgroundFade { get; set; }
-
-        /// <summary>The caption text set by AddCaption, or null.</summary>
-        public string CaptionText { get; private set; }
-
-        public bool IsClosed => m_closed;
-
-        /// <summary>Raised once, when the screen closes.</summary>
-        public event Action<MyGuiScreenBase> Closed;
 
         public abstract string GetFriendlyName();
 
@@ -147,13 +119,11 @@ namespace Sandbox.Graphics.GUI
         public virtual void RecreateControls(bool constructor)
         {
             Controls.Clear();
-            CaptionText = null;
         }
 
         /// <summary>Adds the caption label at the top of the screen.</summary>
         public MyGuiControlLabel AddCaption(string text, Vector4? captionTextColor = null, Vector2? captionOffset = null, float captionScale = 0.8f)
         {
-            CaptionText = text;
             Vector2 size = Size ?? Vector2.One;
             MyGuiControlLabel caption = new MyGuiControlLabel(
                 new Vector2(0f, -size.Y / 2f + 0.04f) + (captionOffset ?? Vector2.Zero), null, text, captionTextColor,
@@ -163,14 +133,13 @@ namespace Sandbox.Graphics.GUI
             return caption;
         }
 
-        /// <summary>Closes the screen: removes it from the screen manager and raises Closed. False if it was already closed.</summary>
+        /// <summary>Closes the screen: removes it from the screen manager. False if it was already closed.</summary>
         public virtual bool CloseScreen()
         {
             if (m_closed)
                 return false;
             m_closed = true;
             MyScreenManager.RemoveScreen(this);
-            Closed?.Invoke(this);
             return true;
         }
     }
@@ -184,7 +153,6 @@ namespace Sandbox.Graphics.GUI
         {
             Position = position ?? Vector2.Zero;
             Size = size ?? Vector2.Zero;
-            ColorMask = colorMask ?? Vector4.One;
             ToolTip = toolTip;
             OriginAlign = originAlign;
         }
@@ -195,10 +163,9 @@ namespace Sandbox.Graphics.GUI
         public Vector2 Position { get; set; }
 
         public Vector2 Size { get; set; }
-        public Vector4 ColorMask { get; set; }
         public string ToolTip { get; set; }
         public MyGuiDrawAlignEnum OriginAlign { get; set; }
-        public bool Visible { get; set; } = true;
+        public bool Visible { get; } = true;
 
         public bool Enabled
         {
@@ -208,11 +175,8 @@ namespace Sandbox.Graphics.GUI
                 if (m_enabled == value)
                     return;
                 m_enabled = value;
-                EnabledChanged?.Invoke(this);
             }
         }
-
-        public event Action<MyGuiControlBase> EnabledChanged;
     }
 
     public class MyGuiControlButton : MyGuiControlBase
@@ -222,25 +186,18 @@ namespace Sandbox.Graphics.GUI
             Vector2? size = null, Vector4? colorMask = null,
             MyGuiDrawAlignEnum originAlign = MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER,
             string toolTip = null, StringBuilder text = null, float textScale = 0.8f,
-            MyGuiDrawAlignEnum textAlignment = MyGuiDrawAlignEnum.HORISONTAL_CENTER_AND_VERTICAL_CENTER,
             MyGuiControlHighlightType highlightType = MyGuiControlHighlightType.WHEN_ACTIVE,
             Action<MyGuiControlButton> onButtonClick = null)
             : base(position, size ?? new Vector2(0.25f, 0.05f), colorMask, toolTip, originAlign)
         {
-            VisualStyle = visualStyle;
             Text = text?.ToString() ?? "";
             TextScale = textScale;
-            TextAlignment = textAlignment;
-            HighlightType = highlightType;
             if (onButtonClick != null)
                 ButtonClicked += onButtonClick;
         }
 
-        public MyGuiControlButtonStyleEnum VisualStyle { get; set; }
         public string Text { get; set; }
         public float TextScale { get; set; }
-        public MyGuiDrawAlignEnum TextAlignment { get; set; }
-        public MyGuiControlHighlightType HighlightType { get; set; }
 
         public event Action<MyGuiControlButton> ButtonClicked;
 
@@ -306,7 +263,6 @@ namespace Sandbox.Graphics.GUI
         {
             public long Key;
             public string Value;
-            public string ToolTip;
         }
 
         readonly List<Item> m_items = new List<Item>();
@@ -330,9 +286,9 @@ namespace Sandbox.Graphics.GUI
 
         public IReadOnlyList<Item> Items => m_items;
 
-        public void AddItem(long key, string value, int? sortOrder = null, string toolTip = null)
+        public void AddItem(long key, string value, int? sortOrder = null)
         {
-            Item item = new Item { Key = key, Value = value, ToolTip = toolTip };
+            Item item = new Item { Key = key, Value = value };
             if (sortOrder.HasValue && sortOrder.Value >= 0 && sortOrder.Value < m_items.Count)
             {
                 m_items.Insert(sortOrder.Value, item);
@@ -341,12 +297,6 @@ namespace Sandbox.Graphics.GUI
             }
             else
                 m_items.Add(item);
-        }
-
-        public void ClearItems()
-        {
-            m_items.Clear();
-            m_selected = -1;
         }
 
         public int GetItemsCount() => m_items.Count;
@@ -374,8 +324,6 @@ namespace Sandbox.Graphics.GUI
         public long GetSelectedKey() => m_selected >= 0 ? m_items[m_selected].Key : -1;
 
         public int GetSelectedIndex() => m_selected;
-
-        public Item GetSelectedItem() => m_selected >= 0 ? m_items[m_selected] : null;
     }
 
     public class MyGuiControlSlider : MyGuiControlBase
@@ -393,16 +341,12 @@ namespace Sandbox.Graphics.GUI
             MinValue = minValue;
             MaxValue = maxValue;
             IntValue = intValue;
-            VisualStyle = visualStyle;
-            DefaultValue = defaultValue;
             m_value = Snap(defaultValue ?? minValue);
         }
 
         public float MinValue { get; }
         public float MaxValue { get; }
         public bool IntValue { get; }
-        public float? DefaultValue { get; }
-        public MyGuiControlSliderStyleEnum VisualStyle { get; }
 
         /// <summary>Clamped to [MinValue, MaxValue] (rounded for an int slider); a change raises ValueChanged.</summary>
         public float Value
@@ -445,11 +389,6 @@ namespace Sandbox.Graphics.GUI
         public void AddHorizontal(Vector2 start, float length, float width = 0f, Vector4? color = null)
         {
             Separators.Add(new Separator { Start = start, Size = new Vector2(length, width), Color = color ?? Vector4.One });
-        }
-
-        public void AddVertical(Vector2 start, float length, float width = 0f, Vector4? color = null)
-        {
-            Separators.Add(new Separator { Start = start, Size = new Vector2(width, length), Color = color ?? Vector4.One });
         }
     }
 
@@ -502,11 +441,6 @@ namespace Sandbox.Graphics.GUI
         public static void AddScreen(MyGuiScreenBase screen)
         {
             MyScreenManager.AddScreen(screen ?? throw new ArgumentNullException(nameof(screen)));
-        }
-
-        public static void RemoveScreen(MyGuiScreenBase screen)
-        {
-            MyScreenManager.RemoveScreen(screen);
         }
 
         public static MyGuiScreenMessageBox CreateMessageBox(

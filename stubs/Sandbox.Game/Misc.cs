@@ -20,16 +20,12 @@ namespace Sandbox
 
         public static MyConfig Config { get; } = new MyConfig();
 
-        /// <summary>True once ExitThreadSafe was called.</summary>
-        public static bool IsExiting { get; private set; }
-
         /// <summary>Raised by ExitThreadSafe on the calling thread; the game program closes its window.</summary>
         public static event Action ExitRequested;
 
         /// <summary>Asks the game to close; callable from any thread.</summary>
         public static void ExitThreadSafe()
         {
-            IsExiting = true;
             ExitRequested?.Invoke();
         }
 
@@ -67,11 +63,11 @@ namespace Sandbox.Engine.Utils
     /// <summary>The game's user settings that the GUI reads.</summary>
     public class MyConfig
     {
-        public float UIOpacity { get; set; } = 1f;
-        public float UIBkOpacity { get; set; } = 0.8f;
+        public float UIOpacity { get; } = 1f;
+        public float UIBkOpacity { get; } = 0.8f;
 
         /// <summary>The player's field of view in radians.</summary>
-        public float FieldOfView { get; set; } = VRageMath.MathHelper.ToRadians(70f);
+        public float FieldOfView { get; } = VRageMath.MathHelper.ToRadians(70f);
     }
 }
 
@@ -102,7 +98,7 @@ namespace VRage.FileSystem
 namespace VRage.Utils
 {
     /// <summary>An interned string: the same text always gets the same Id; Id 0 is the empty string.</summary>
-    public struct MyStringId : IEquatable<MyStringId>
+    public struct MyStringId
     {
         static readonly object s_lock = new object();
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int> { { "", 0 } };
@@ -145,7 +141,6 @@ namespace VRage.Utils
         public static bool operator ==(MyStringId a, MyStringId b) => a.Id == b.Id;
         public static bool operator !=(MyStringId a, MyStringId b) => a.Id != b.Id;
 
-        public bool Equals(MyStringId other) => Id == other.Id;
         public override bool Equals(object obj) => obj is MyStringId other && Id == other.Id;
         public override int GetHashCode() => Id;
         public override string ToString() => String;
@@ -177,11 +172,6 @@ namespace VRage.Generics
         {
             Active.Add(item);
             return item;
-        }
-
-        public void Deallocate(T item)
-        {
-            Active.Remove(item);
         }
     }
 }

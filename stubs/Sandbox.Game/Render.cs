@@ -111,10 +111,6 @@ namespace VRageRender.ExternalApp
 
         public Thread SystemThread { get; private set; }
 
-        /// <summary>The number of frames drawn so far.</summary>
-        public long FrameCount => Interlocked.Read(ref m_frameCount);
-        long m_frameCount;
-
         internal MyRenderThread(IMyRender render)
         {
             m_render = render;
@@ -162,7 +158,6 @@ namespace VRageRender.ExternalApp
                     }
                     BeforeDraw?.Invoke();
                     m_render.Draw();
-                    Interlocked.Increment(ref m_frameCount);
                     next += FrameMilliseconds;
                     double wait = next - clock.Elapsed.TotalMilliseconds;
                     if (wait > 0)

@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace VRageMath
 {
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float X;
         public float Y;
@@ -20,22 +20,16 @@ namespace VRageMath
         }
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.X + b.X, a.Y + b.Y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.X - b.X, a.Y - b.Y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.X, -a.Y);
-        public static Vector2 operator *(Vector2 a, float s) => new Vector2(a.X * s, a.Y * s);
-        public static Vector2 operator *(float s, Vector2 a) => new Vector2(a.X * s, a.Y * s);
-        public static Vector2 operator /(Vector2 a, float s) => new Vector2(a.X / s, a.Y / s);
         public static bool operator ==(Vector2 a, Vector2 b) => a.X == b.X && a.Y == b.Y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
-        public bool Equals(Vector2 other) => this == other;
         public override bool Equals(object obj) => obj is Vector2 other && this == other;
         public override int GetHashCode() => X.GetHashCode() * 31 + Y.GetHashCode();
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{{X:{0} Y:{1}}}", X, Y);
     }
 
     /// <summary>An integer pair, such as a resolution in pixels.</summary>
-    public struct Vector2I : IEquatable<Vector2I>
+    public struct Vector2I
     {
         public int X;
         public int Y;
@@ -49,13 +43,12 @@ namespace VRageMath
         public static bool operator ==(Vector2I a, Vector2I b) => a.X == b.X && a.Y == b.Y;
         public static bool operator !=(Vector2I a, Vector2I b) => !(a == b);
 
-        public bool Equals(Vector2I other) => this == other;
         public override bool Equals(object obj) => obj is Vector2I other && this == other;
         public override int GetHashCode() => X * 31 + Y;
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{{X:{0} Y:{1}}}", X, Y);
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public float X;
         public float Y;
@@ -78,7 +71,6 @@ namespace VRageMath
         }
 
         public float Length() => (float)Math.Sqrt(X * X + Y * Y + Z * Z);
-        public float LengthSquared() => X * X + Y * Y + Z * Z;
 
         public static Vector3 Normalize(Vector3 v)
         {
@@ -89,51 +81,26 @@ namespace VRageMath
         public static Vector3 Cross(Vector3 a, Vector3 b) =>
             new Vector3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 
-        public static float Dot(Vector3 a, Vector3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-
-        /// <summary>The point times the matrix, translation included.</summary>
-        public static Vector3 Transform(Vector3 v, Matrix m) => new Vector3(
-            v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31 + m.M41,
-            v.X * m.M12 + v.Y * m.M22 + v.Z * m.M32 + m.M42,
-            v.X * m.M13 + v.Y * m.M23 + v.Z * m.M33 + m.M43);
-
-        /// <summary>The direction times the matrix's 3x3 part (no translation).</summary>
-        public static Vector3 TransformNormal(Vector3 v, Matrix m) => new Vector3(
-            v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31,
-            v.X * m.M12 + v.Y * m.M22 + v.Z * m.M32,
-            v.X * m.M13 + v.Y * m.M23 + v.Z * m.M33);
-
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.X, -a.Y, -a.Z);
         public static Vector3 operator *(Vector3 a, float s) => new Vector3(a.X * s, a.Y * s, a.Z * s);
-        public static Vector3 operator *(float s, Vector3 a) => new Vector3(a.X * s, a.Y * s, a.Z * s);
         public static Vector3 operator /(Vector3 a, float s) => new Vector3(a.X / s, a.Y / s, a.Z / s);
         public static bool operator ==(Vector3 a, Vector3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
         public static explicit operator Vector3(Vector3D v) => new Vector3((float)v.X, (float)v.Y, (float)v.Z);
 
-        public bool Equals(Vector3 other) => this == other;
         public override bool Equals(object obj) => obj is Vector3 other && this == other;
         public override int GetHashCode() => (X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode();
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{{X:{0} Y:{1} Z:{2}}}", X, Y, Z);
     }
 
-    public struct Vector3D : IEquatable<Vector3D>
+    public struct Vector3D
     {
         public double X;
         public double Y;
         public double Z;
 
         public static readonly Vector3D Zero = new Vector3D(0, 0, 0);
-        public static readonly Vector3D One = new Vector3D(1, 1, 1);
-        public static readonly Vector3D Forward = new Vector3D(0, 0, -1);
-        public static readonly Vector3D Backward = new Vector3D(0, 0, 1);
-        public static readonly Vector3D Up = new Vector3D(0, 1, 0);
-        public static readonly Vector3D Down = new Vector3D(0, -1, 0);
-        public static readonly Vector3D Right = new Vector3D(1, 0, 0);
-        public static readonly Vector3D Left = new Vector3D(-1, 0, 0);
 
         public Vector3D(double x, double y, double z)
         {
@@ -143,7 +110,6 @@ namespace VRageMath
         }
 
         public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public double LengthSquared() => X * X + Y * Y + Z * Z;
 
         public static Vector3D Normalize(Vector3D v)
         {
@@ -153,14 +119,6 @@ namespace VRageMath
 
         public static Vector3D Cross(Vector3D a, Vector3D b) =>
             new Vector3D(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-
-        public static double Dot(Vector3D a, Vector3D b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-
-        /// <summary>The point times the matrix, translation included.</summary>
-        public static Vector3D Transform(Vector3D v, MatrixD m) => new Vector3D(
-            v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31 + m.M41,
-            v.X * m.M12 + v.Y * m.M22 + v.Z * m.M32 + m.M42,
-            v.X * m.M13 + v.Y * m.M23 + v.Z * m.M33 + m.M43);
 
         /// <summary>The direction times the matrix's 3x3 part (no translation).</summary>
         public static Vector3D TransformNormal(Vector3D v, MatrixD m) => new Vector3D(
@@ -179,20 +137,18 @@ namespace VRageMath
 
         public static implicit operator Vector3D(Vector3 v) => new Vector3D(v.X, v.Y, v.Z);
 
-        public bool Equals(Vector3D other) => this == other;
         public override bool Equals(object obj) => obj is Vector3D other && this == other;
         public override int GetHashCode() => (X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode();
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{{X:{0} Y:{1} Z:{2}}}", X, Y, Z);
     }
 
-    public struct Vector4 : IEquatable<Vector4>
+    public struct Vector4
     {
         public float X;
         public float Y;
         public float Z;
         public float W;
 
-        public static readonly Vector4 Zero = new Vector4(0f, 0f, 0f, 0f);
         public static readonly Vector4 One = new Vector4(1f, 1f, 1f, 1f);
 
         public Vector4(float x, float y, float z, float w)
@@ -210,7 +166,6 @@ namespace VRageMath
         public static bool operator ==(Vector4 a, Vector4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
         public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
 
-        public bool Equals(Vector4 other) => this == other;
         public override bool Equals(object obj) => obj is Vector4 other && this == other;
         public override int GetHashCode() => ((X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode()) * 31 + W.GetHashCode();
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{{X:{0} Y:{1} Z:{2} W:{3}}}", X, Y, Z, W);
@@ -238,22 +193,9 @@ namespace VRageMath
             M41 = m41; M42 = m42; M43 = m43; M44 = m44;
         }
 
-        public Vector3 Translation
-        {
-            get => new Vector3(M41, M42, M43);
-            set { M41 = value.X; M42 = value.Y; M43 = value.Z; }
-        }
-
-        public Vector3 Forward => new Vector3(-M31, -M32, -M33);
-        public Vector3 Backward => new Vector3(M31, M32, M33);
-        public Vector3 Up => new Vector3(M21, M22, M23);
-        public Vector3 Right => new Vector3(M11, M12, M13);
-
         public static Matrix operator *(Matrix a, Matrix b) => (Matrix)((MatrixD)a * (MatrixD)b);
 
         public static Matrix Invert(Matrix m) => (Matrix)MatrixD.Invert(m);
-
-        public static Matrix CreateTranslation(Vector3 position) => CreateTranslation(position.X, position.Y, position.Z);
 
         public static Matrix CreateTranslation(float x, float y, float z)
         {
@@ -266,9 +208,6 @@ namespace VRageMath
 
         public static Matrix CreateFromYawPitchRoll(float yaw, float pitch, float roll) =>
             (Matrix)MatrixD.CreateFromYawPitchRoll(yaw, pitch, roll);
-
-        public static Matrix CreateLookAt(Vector3 cameraPosition, Vector3 cameraTarget, Vector3 cameraUp) =>
-            (Matrix)MatrixD.CreateLookAt(cameraPosition, cameraTarget, cameraUp);
 
         public static Matrix CreatePerspectiveFieldOfView(float fieldOfView, float aspectRatio, float nearPlaneDistance, float farPlaneDistance) =>
             (Matrix)MatrixD.CreatePerspectiveFieldOfView(fieldOfView, aspectRatio, nearPlaneDistance, farPlaneDistance);
@@ -308,9 +247,7 @@ namespace VRageMath
         }
 
         public Vector3D Forward => new Vector3D(-M31, -M32, -M33);
-        public Vector3D Backward => new Vector3D(M31, M32, M33);
         public Vector3D Up => new Vector3D(M21, M22, M23);
-        public Vector3D Right => new Vector3D(M11, M12, M13);
 
         double[] ToArray() => new[] { M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44 };
 
@@ -412,19 +349,6 @@ namespace VRageMath
         public static MatrixD CreateWorld(Vector3D position, Vector3 forward, Vector3 up) =>
             CreateWorld(position, (Vector3D)forward, (Vector3D)up);
 
-        /// <summary>The view matrix of a camera at the position looking at the target (right-handed, -Z forward).</summary>
-        public static MatrixD CreateLookAt(Vector3D cameraPosition, Vector3D cameraTarget, Vector3D cameraUp)
-        {
-            Vector3D z = Vector3D.Normalize(cameraPosition - cameraTarget);
-            Vector3D x = Vector3D.Normalize(Vector3D.Cross(cameraUp, z));
-            Vector3D y = Vector3D.Cross(z, x);
-            return new MatrixD(
-                x.X, y.X, z.X, 0,
-                x.Y, y.Y, z.Y, 0,
-                x.Z, y.Z, z.Z, 0,
-                -Vector3D.Dot(x, cameraPosition), -Vector3D.Dot(y, cameraPosition), -Vector3D.Dot(z, cameraPosition), 1);
-        }
-
         /// <summary>A right-handed perspective projection mapping depth to [0, 1] (XNA convention); fieldOfView is vertical, in radians.</summary>
         public static MatrixD CreatePerspectiveFieldOfView(double fieldOfView, double aspectRatio, double nearPlaneDistance, double farPlaneDistance)
         {
@@ -450,13 +374,9 @@ namespace VRageMath
     public static class MathHelper
     {
         public const float Pi = (float)Math.PI;
-        public const float TwoPi = (float)(Math.PI * 2);
-        public const float PiOver2 = (float)(Math.PI / 2);
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
         public static float ToRadians(float degrees) => degrees * (Pi / 180f);
-        public static float ToDegrees(float radians) => radians * (180f / Pi);
     }
 }
 
@@ -480,35 +400,19 @@ namespace VRageMath.PackedVector
             Unpack((ushort)PackedValue), Unpack((ushort)(PackedValue >> 16)),
             Unpack((ushort)(PackedValue >> 32)), Unpack((ushort)(PackedValue >> 48)));
 
-        /// <summary>Float to half, rounding to nearest even; too large gives infinity, too small zero or a subnormal.</summary>
+        /// <summary>Float to half, rounding to nearest even; the values converted here are zero or normal halves (too small gives zero).</summary>
         static unsafe ushort Pack(float value)
         {
             uint bits = *(uint*)&value;
             uint sign = (bits >> 16) & 0x8000u;
             int floatExponent = (int)((bits >> 23) & 0xff);
             uint mantissa = bits & 0x7fffffu;
-            if (floatExponent == 0xff)
-                return (ushort)(sign | 0x7c00u | (mantissa != 0 ? 0x200u : 0u));
             int exponent = floatExponent - 127 + 15;
-            if (exponent >= 31)
-                return (ushort)(sign | 0x7c00u);
             if (exponent <= 0)
-            {
-                // Subnormal half: the implicit 1 joins the mantissa, shifted down to 2^-24 units.
-                if (exponent < -10)
-                    return (ushort)sign;
-                mantissa |= 0x800000u;
-                int shift = 14 - exponent;
-                uint subnormal = mantissa >> shift;
-                uint rest = mantissa & ((1u << shift) - 1);
-                uint half = 1u << (shift - 1);
-                if (rest > half || (rest == half && (subnormal & 1) != 0))
-                    subnormal++;
-                return (ushort)(sign | subnormal);
-            }
+                return (ushort)sign;
             uint result = (uint)exponent << 10 | mantissa >> 13;
             uint dropped = mantissa & 0x1fffu;
-            // A carry out of the mantissa raises the exponent, up to infinity, as it should.
+            // A carry out of the mantissa raises the exponent, as it should.
             if (dropped > 0x1000u || (dropped == 0x1000u && (result & 1) != 0))
                 result++;
             return (ushort)(sign | result);
@@ -519,14 +423,8 @@ namespace VRageMath.PackedVector
             uint sign = (uint)(half & 0x8000) << 16;
             int exponent = (half >> 10) & 0x1f;
             uint mantissa = half & 0x3ffu;
-            if (exponent == 0)
-            {
-                float subnormal = mantissa * (1f / 16777216f);
-                return sign != 0 ? -subnormal : subnormal;
-            }
-            uint bits = exponent == 31
-                ? sign | 0x7f800000u | mantissa << 13
-                : sign | (uint)(exponent - 15 + 127) << 23 | mantissa << 13;
+            // Pack makes no subnormal, infinity or NaN: exponent 0 is a zero.
+            uint bits = exponent == 0 ? sign : sign | (uint)(exponent - 15 + 127) << 23 | mantissa << 13;
             return *(float*)&bits;
         }
 

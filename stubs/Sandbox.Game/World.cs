@@ -36,14 +36,14 @@ namespace Sandbox.Game.World
         public bool IsServer { get; set; }
 
         /// <summary>Creative worlds allow the spectator camera.</summary>
-        public bool CreativeMode { get; set; }
+        public bool CreativeMode { get; }
 
         /// <summary>The player's character.</summary>
         public MyCharacter LocalCharacter { get; set; }
 
         public MyCameraControllerEnum CameraController { get; private set; } = MyCameraControllerEnum.Entity;
 
-        /// <summary>The entity the camera follows (for Entity and ThirdPersonSpectator), or null.</summary>
+        /// <summary>The entity the camera follows (for Entity), or null.</summary>
         public IMyEntity CameraEntity { get; private set; }
 
         /// <summary>Switches the camera; a position moves the spectator camera there.</summary>
@@ -85,9 +85,6 @@ namespace Sandbox.Game.World
         /// <summary>The worlds in the game's saves, by name.</summary>
         public static readonly List<string> Worlds = new List<string> { "Test world" };
 
-        /// <summary>Raised on the loading thread after the session and main camera exist, before the world is ready.</summary>
-        public static event Action<MySession> SessionLoading;
-
         /// <summary>
         /// Loads the named world on the calling thread (the game thread): the session with its character and
         /// camera, the game-play screen in place of the menus, then the scene is shown. An unknown name is
@@ -112,7 +109,6 @@ namespace Sandbox.Game.World
             MySession.Static = session;
             session.SetCameraController(MyCameraControllerEnum.Entity, character);
             session.Update();
-            SessionLoading?.Invoke(session);
             session.Ready = true;
             MyRenderProxy.SceneVisible = true;
             MyGuiSandbox.AddScreen(new MyGuiScreenGamePlay());
@@ -206,7 +202,6 @@ namespace VRage.Game
     {
         Spectator,
         Entity,
-        ThirdPersonSpectator,
     }
 }
 

@@ -1,11 +1,10 @@
 // Stand-in for SharpDX.D3DCompiler (the HLSL compiler): ShaderBytecode.CompileFromFile. A compile reads the
-// file and every #include through the given Include, applies the macros to #define/#if/#ifdef/#ifndef/#else/
+// file and every #include through the given Include, applies the macros to #define/#ifdef/#ifndef/#else/
 // #endif, checks the profile and that the entry point is defined, and returns the preprocessed text as a
 // stand-in for the bytecode; otherwise it fails with the compiler's style of error text.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using SharpDX.Direct3D;
@@ -100,12 +99,10 @@ namespace SharpDX.D3DCompiler
                     string at = $"{file}({i + 1},{line.IndexOf('#') + 1})";
                     switch (directive)
                     {
-                        case "if":
                         case "ifdef":
                         case "ifndef":
                             // Inside an inactive branch nothing is evaluated.
-                            bool taken = active && (directive == "if" ? Evaluate(rest, at)
-                                : m_defines.ContainsKey(rest) == (directive == "ifdef"));
+                            bool taken = active && m_defines.ContainsKey(rest) == (directive == "ifdef");
                             open.Push((active, taken, i + 1));
                             active = taken;
                             break;
@@ -124,7 +121,7 @@ namespace SharpDX.D3DCompiler
                             if (directive == "define")
                             {
                                 // A function-like macro is kept under its name; its parameters are not needed
-                                // for #if.
+                                // for #ifdef.
                                 var define = Regex.Match(rest, @"^(\w+)(?:\([^)]*\))?\s*(.*)$");
                                 if (!define.Success)
                                     throw new Failure($"{at}: error X1504: invalid #define '{rest}'");
@@ -173,72 +170,6 @@ namespace SharpDX.D3DCompiler
                 {
                     m_include.Close(stream);
                 }
-            }
-
-            /// <summary>An #if expression of integers, macros, defined(), !, &amp;&amp;, || and parentheses; a
-            /// macro that is not defined, or not a number, counts as 0.</summary>
-            bool Evaluate(string expression, string at)
-            {
-                var tokens = Regex.Matches(expression, @"&&|\|\||[!()]|\w+|\S").Cast<Match>().Select(m => m.Value).ToList();
-                int position = 0;
-                Failure Invalid() => new Failure($"{at}: error X1517: invalid #if expression '{expression}'");
-                string Next() => position < tokens.Count ? tokens[position++] : throw Invalid();
-                bool Peek(string token) => position < tokens.Count && tokens[position] == token;
-                bool Or()
-                {
-                    var value = And();
-                    while (Peek("||"))
-                    {
-                        position++;
-                        // Both sides are parsed; only then are they combined.
-                        var right = And();
-                        value = value || right;
-                    }
-                    return value;
-                }
-                bool And()
-                {
-                    var value = Unary();
-                    while (Peek("&&"))
-                    {
-                        position++;
-                        var right = Unary();
-                        value = value && right;
-                    }
-                    return value;
-                }
-                bool Unary()
-                {
-                    var token = Next();
-                    if (token == "!")
-                        return !Unary();
-                    if (token == "(")
-                    {
-                        var value = Or();
-                        if (Next() != ")")
-                            throw Invalid();
-                        return value;
-                    }
-                    if (token == "defined")
-                    {
-                        bool parenthesized = Peek("(");
-                        if (parenthesized)
-                            position++;
-                        var name = Next();
-                        if (parenthesized && Next() != ")")
-                            throw Invalid();
-                        return m_defines.ContainsKey(name);
-                    }
-                    if (int.TryParse(token, out var number))
-                        return number != 0;
-                    if (!Regex.IsMatch(token, @"^[A-Za-z_]\w*$"))
-                        throw Invalid();
-                    return m_defines.TryGetValue(token, out var text) && int.TryParse(text, out number) && number != 0;
-                }
-                var result = Or();
-                if (position != tokens.Count)
-                    throw Invalid();
-                return result;
             }
 
             /// <summary>Blanks out // and /* */ comments, keeping every line break so line and column numbers

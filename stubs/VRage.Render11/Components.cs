@@ -66,7 +66,6 @@ namespace VRageRender
     [Flags]
     public enum MyDecalFlags
     {
-        None = 0,
         World = 1,
         Closed = 4,
     }
@@ -77,7 +76,6 @@ namespace VRageRender
     {
         ColorMetal = 1,
         NormalGloss = 2,
-        Extensions = 4,
     }
 
     public static class MyScreenDecals

@@ -20,13 +20,11 @@ namespace VRage.Render11.GeometryStage2.Model
 {
     public sealed class MyModel
     {
-        public readonly string Name;
         public bool IsValid = true;
         internal readonly List<MyLod> m_lods = new List<MyLod>();
 
         public MyModel(string name)
         {
-            Name = name;
         }
     }
 
@@ -303,7 +301,6 @@ namespace VRageRender
         public byte[] Data;
         public int VisibleCapacity;
         public int Stride;
-        public string DebugName;
         internal List<MyGenericInstanceData> GenericData;
     }
 
@@ -311,9 +308,9 @@ namespace VRageRender
     {
         public static readonly MyIndexedList<MyInstancingInfo> Instancings = new MyIndexedList<MyInstancingInfo>();
 
-        internal static InstancingId Create(string debugName, int stride)
+        internal static InstancingId Create(int stride)
         {
-            var info = new MyInstancingInfo { Stride = stride, DebugName = debugName, GenericData = new List<MyGenericInstanceData>() };
+            var info = new MyInstancingInfo { Stride = stride, GenericData = new List<MyGenericInstanceData>() };
             return new InstancingId { Index = Instancings.Allocate(info) };
         }
 
@@ -326,7 +323,6 @@ namespace VRageRender
                 info.Data = new byte[capacity * info.Stride];
             MyBuffer.Write(instanceData, info.Data, info.Stride);
             info.VisibleCapacity = instanceData.Count;
-            info.DebugName = debugName;
         }
 
         /// <summary>Writes a generic instancing's records from its instances.</summary>
@@ -350,7 +346,6 @@ namespace VRageRender
     [Flags]
     public enum MyRenderableProxyFlags
     {
-        None = 0,
         SkipInMainView = 4,
         MetalnessColorable = 2048,
     }

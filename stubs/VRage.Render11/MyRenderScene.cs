@@ -216,14 +216,14 @@ namespace VRageRender
             // A cube grid's blocks and a cloud of debris, each drawn instanced from its records.
             var block = MyMeshes.CreateLodMesh(BoxBuffers(new Vector3(BlockSize / 2, BlockSize / 2, BlockSize / 2)), MyVertexLayouts.GetLayout(false));
             s_grid = Actor(new Vector3D(-5, -5, -25));
-            s_cubes = new Instanced { Id = MyInstancing.Create("Grid", 64), Proxy = Proxy(block, 0, 36, MyTechnique.Mesh, armorMaterial) };
+            s_cubes = new Instanced { Id = MyInstancing.Create(64), Proxy = Proxy(block, 0, 36, MyTechnique.Mesh, armorMaterial) };
             s_cubes.Proxy.Instancing = s_cubes.Id;
             Renderable(s_grid, Vector3.Zero, s_cubes.Proxy);
             s_blocks.Clear();
             for (int i = 0; i < 4; i++)
                 s_blocks.Add(new MyCubeInstanceData { LocalMatrix = Matrix.CreateTranslation(i * BlockSize, 0, 0) });
             UpdateBlocks();
-            s_debris = new Instanced { Id = MyInstancing.Create("Debris", 32), Proxy = Proxy(block, 0, 36, MyTechnique.Mesh, armorMaterial) };
+            s_debris = new Instanced { Id = MyInstancing.Create(32), Proxy = Proxy(block, 0, 36, MyTechnique.Mesh, armorMaterial) };
             s_debris.Proxy.Instancing = s_debris.Id;
             Renderable(Actor(new Vector3D(0, 6, -30)), Vector3.Zero, s_debris.Proxy);
             var debris = MyInstancing.Instancings.Data[s_debris.Id.Index].GenericData;

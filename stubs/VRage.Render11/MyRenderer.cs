@@ -108,9 +108,9 @@ namespace VRageRender
             m_swapchain = new ComObject(swapchain);
             RC = new MyRenderContext(false);
             DeferredRC = new MyRenderContext(true);
-            s_backbuffer = new MyGeneratedTexture("Backbuffer");
-            GBuffer = new MyGeneratedTexture("GBuffer");
-            s_lightBuffer = new MyGeneratedTexture("LBuffer");
+            s_backbuffer = new MyGeneratedTexture();
+            GBuffer = new MyGeneratedTexture();
+            s_lightBuffer = new MyGeneratedTexture();
             MyGeneratedTextureManager.Init();
             MyManagers.EnvironmentProbe = new VRage.Render11.LightingStage.EnvironmentProbe.MyEnvironmentProbe();
             Environment.Data = new MyEnvironmentData

@@ -26,12 +26,10 @@ namespace VRage.Render11.Resources
 {
     public interface ISrvTexture
     {
-        string Name { get; }
     }
 
     public interface IRtvTexture
     {
-        string Name { get; }
     }
 
     public interface IRtvBindable
@@ -66,13 +64,11 @@ namespace VRage.Render11.Resources
     /// <summary>A texture the renderer makes itself (a render target, a cubemap, a generated pattern).</summary>
     public sealed class MyGeneratedTexture : IGeneratedTexture, IRtvBindable, IBorrowedRtvTexture
     {
-        public MyGeneratedTexture(string name)
+        public MyGeneratedTexture()
         {
-            Name = name;
             Resource = new Texture2D(MyRender11.NativeBlock(64));
         }
 
-        public string Name { get; }
         public SharpDX.Direct3D11.Resource Resource { get; }
     }
 
@@ -120,18 +116,12 @@ namespace VRage.Render11.Resources
 
     public sealed class MyRasterizerState
     {
-        public readonly string Name;
-
-        public MyRasterizerState(string name)
-        {
-            Name = name;
-        }
     }
 
     public static class MyRasterizerStateManager
     {
-        public static readonly MyRasterizerState CullBackRasterizerState = new MyRasterizerState("CullBack");
-        public static readonly MyRasterizerState NocullRasterizerState = new MyRasterizerState("Nocull");
+        public static readonly MyRasterizerState CullBackRasterizerState = new MyRasterizerState();
+        public static readonly MyRasterizerState NocullRasterizerState = new MyRasterizerState();
     }
 
     /// <summary>How a part is drawn; the values the plugin tells apart.</summary>
@@ -162,8 +152,8 @@ namespace VRage.Render11.Resources
 
         internal static void Init()
         {
-            RandomTex = new MyGeneratedTexture("RandomTex");
-            ZeroTex = new MyGeneratedTexture("ZeroTex");
+            RandomTex = new MyGeneratedTexture();
+            ZeroTex = new MyGeneratedTexture();
         }
     }
 
@@ -177,7 +167,7 @@ namespace VRage.Render11.Resources
             if (!s_textures.TryGetValue(name, out MyFileTexture texture))
             {
                 // A file that is missing keeps its name as its path, as the game's missing-texture fallback does.
-                texture = new MyFileTexture(name, MyResourceUtils.GetTextureFullPath(name) ?? name);
+                texture = new MyFileTexture(MyResourceUtils.GetTextureFullPath(name) ?? name);
                 s_textures[name] = texture;
             }
             return texture;
@@ -191,24 +181,20 @@ namespace VRage.Render11.Resources.Internal
     {
         internal string m_path;
 
-        internal MyFileTexture(string name, string path)
+        internal MyFileTexture(string path)
         {
-            Name = name;
             m_path = path;
         }
-
-        public string Name { get; }
     }
 }
 
 namespace VRage.Render11.RenderContext
 {
-    /// <summary>A context the passes record into: SharpDX's context, the bound views and a count of draws.</summary>
+    /// <summary>A context the passes record into: SharpDX's context, the bound render target and a count of draws.</summary>
     public sealed class MyRenderContext
     {
         internal DeviceContext m_deviceContext;
         readonly MyFinishedContext m_finished = new MyFinishedContext();
-        ISrvTexture m_srv;
         IRtvTexture m_rtv;
         int m_draws;
 
@@ -219,12 +205,8 @@ namespace VRage.Render11.RenderContext
                 m_finished.CommandList = new CommandList(MyRender11.NativeBlock(64));
         }
 
-        /// <summary>The draws executed on this context so far.</summary>
-        internal long Executed { get; private set; }
-
         internal void Bind(ISrvTexture srv, IRtvTexture rtv)
         {
-            m_srv = srv;
             m_rtv = rtv;
         }
 
@@ -245,7 +227,6 @@ namespace VRage.Render11.RenderContext
 
         internal void ExecuteCommandList(MyFinishedContext finished)
         {
-            Executed += finished.Draws + m_draws;
             m_draws = 0;
         }
     }
@@ -353,8 +334,8 @@ namespace VRage.Render11.LightingStage.EnvironmentProbe
     /// <summary>The sky around the camera as cubemaps, far and close.</summary>
     public sealed class MyEnvironmentProbe
     {
-        public IResource FarCubemapFinal = new MyGeneratedTexture("FarCubemapFinal");
-        public IResource CloseCubemapFinal = new MyGeneratedTexture("CloseCubemapFinal");
+        public IResource FarCubemapFinal = new MyGeneratedTexture();
+        public IResource CloseCubemapFinal = new MyGeneratedTexture();
     }
 }
 
