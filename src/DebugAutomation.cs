@@ -120,7 +120,8 @@ namespace SpaceEngineers.RTHWAccel
             Log.Info($"Debug: inspector: zoomed out to {FreeCamera.ZoomNow(-120)}.");
         }
 
-        // A shot is only queued on the game thread: the next step changes the view once its file exists (a minute at most).
+        // A shot is only queued on the game thread: the next step changes the view once its file exists (a minute at
+        // most).
         static string Shot()
         {
             string path = Hotkeys.TakeNow();

@@ -115,6 +115,8 @@ namespace SpaceEngineers.RTHWAccel.Tests
             // The last choices of both pickers: the last upscaling mode and FSR frame generation.
             Assert.Contains("UpscalingMode=ultra-performance", saved);
             Assert.Contains("FrameGeneration=fsr", saved);
+            // The core got the last upscaling mode too.
+            Assert.Contains("upscaling mode ultra performance", m_runs.Log.Last(line => line.StartsWith("INFO Recorder: frame ", StringComparison.Ordinal)));
         }
 
         [Fact]

@@ -92,7 +92,10 @@ namespace SpaceEngineers.RTHWAccel.Tests
         // The recorder's summary of what the core holds, as the frame hook logs it.
         private static readonly Regex Summary = new Regex(@"^INFO Recorder: frame (\d+), .*camera \(([^)]*)\), .* (\d+) instances, "
             + @"(\d+) buckets \(\d+ blocks\), (\d+) skins \((\d+) bones\), \d+ lights \((\d+) point, (\d+) spot, (\d+) masked\), "
-            + @"(\d+) decals, (\d+) voxel materials, environment far set close set, refused: (.*)\.$");
+            + @"\d+ decals, (\d+) voxel materials, environment far set close set, refused: (.*)\.$");
+        // What the lighting hooks sent in the frames since the summary before.
+        private static readonly Regex Lighting = new Regex(@" (\d+) frames since the last summary \((\d+) with a lighting list, "
+            + @"(\d+) with a lamp-pass bind, (\d+) with a sun pass\), ");
 
         private readonly PlayedRun m_run;
 
@@ -125,8 +128,13 @@ namespace SpaceEngineers.RTHWAccel.Tests
             Assert.Equal(6, Count(last, 6));
             // Of the two spot lamps only the one whose reflector texture exists carries a mask.
             Assert.Equal(new[] { 2, 2, 1 }, new[] { Count(last, 7), Count(last, 8), Count(last, 9) });
-            Assert.Equal(2, Count(last, 11));
-            Assert.Equal("0 frames, 0 instances, 0 overrides, 0 buckets, 0 skins, 0 handles", last.Groups[12].Value);
+            Assert.Equal(2, Count(last, 10));
+            Assert.Equal("0 frames, 0 instances, 0 overrides, 0 buckets, 0 skins, 0 handles, 0 lighting lists, 0 lighting binds, "
+                + "0 sun passes", last.Groups[11].Value);
+            // Every frame got its lighting list, the lamp pass's bind and the sun pass.
+            var lighting = Lighting.Match(last.Value);
+            Assert.True(Count(lighting, 1) > 0, last.Value);
+            Assert.Equal(Enumerable.Repeat(Count(lighting, 1), 3), new[] { Count(lighting, 2), Count(lighting, 3), Count(lighting, 4) });
             // The mirror's report every 600 frames: nothing refused.
             Assert.Contains(m_run.Log, line => Regex.IsMatch(line, @"^INFO Scene mirror: walk .* 0 refused, "));
         }
