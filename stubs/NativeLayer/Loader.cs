@@ -91,8 +91,7 @@ namespace NativeLayer
         {
             string folder = Path.GetDirectoryName(Path.GetFullPath(iniPath));
             s_logPath = Path.Combine(folder, "SpaceEngineers.RTHWAccel.log");
-            string diagnostics = (ReadIni(iniPath, "General", "Diagnostics") ?? "").ToLowerInvariant();
-            s_diagnostics = diagnostics == "true" || diagnostics == "yes" || diagnostics == "on" || diagnostics == "1";
+            s_diagnostics = ReadSwitch(iniPath, "Diagnostics", false);
 
             byte* table = (byte*)Marshal.AllocHGlobal(8 + 8 * s_exports.Length);
             *(uint*)table = (uint)(8 + 8 * s_exports.Length);
@@ -110,8 +109,7 @@ namespace NativeLayer
             File.WriteAllText(Path.Combine(folder, "SpaceEngineers.RTHWAccel.log"), "");
             IntPtr table = CreateTable(iniPath);
             // [General] Enabled = false keeps the plugin out; the game runs on without it.
-            string enabled = (ReadIni(iniPath, "General", "Enabled") ?? "").ToLowerInvariant();
-            if (enabled == "false" || enabled == "no" || enabled == "off" || enabled == "0")
+            if (!ReadSwitch(iniPath, "Enabled", true))
             {
                 Log(1, "The plugin is disabled in its settings file (" + iniPath + "); not started.");
                 return 0;
@@ -166,6 +164,21 @@ namespace NativeLayer
         static int DiagnosticsEnabled()
         {
             return s_diagnostics ? 1 : 0;
+        }
+
+        // A [General] switch as the plugin reads one: true, yes, on or 1, and false, no, off or 0; anything else, or no
+        // value, gives the fallback.
+        static bool ReadSwitch(string path, string key, bool fallback)
+        {
+            switch ((ReadIni(path, "General", key) ?? "").ToLowerInvariant())
+            {
+                case "true": case "yes": case "on": case "1":
+                    return true;
+                case "false": case "no": case "off": case "0":
+                    return false;
+                default:
+                    return fallback;
+            }
         }
 
         // The value of a key in a section of an INI file, both names compared without case; null when the

@@ -33,7 +33,7 @@ namespace SpaceEngineers.RTHWAccel.Tests
         }
 
         // The log of a run; a game that does not quit by itself within 3 minutes is ended, and its log says so.
-        internal static string[] Run(string settings, params string[] lines)
+        private static string[] Run(string settings, params string[] lines)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(settings));
             File.WriteAllLines(settings, new[] { "[Debug]" }.Concat(lines));
