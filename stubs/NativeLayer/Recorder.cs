@@ -46,11 +46,11 @@ namespace NativeLayer
         static long s_frames;
         static RtFrame s_frame;
         // The lighting hooks' calls in the frame under way: its command list, how many contexts were bound (the sun
-        // pass's and the lamp pass's) and the sun pass's context. The frames that got them are counted until the
-        // next summary.
+        // pass's and the lamp pass's) and the sun pass's context. The frames that got them, and the frames that came
+        // with the game's frame constants, are counted until the next summary.
         static IntPtr s_lightingList, s_sunPassContext;
         static int s_lightingBinds;
-        static long s_windowFrames, s_listFrames, s_lampBindFrames, s_sunPassFrames;
+        static long s_windowFrames, s_listFrames, s_lampBindFrames, s_sunPassFrames, s_gameFrameFrames;
 
         static uint s_nextHandle = 1;
         static readonly Dictionary<uint, Mesh> s_meshes = new Dictionary<uint, Mesh>();
@@ -186,6 +186,9 @@ namespace NativeLayer
                         s_lampBindFrames++;
                     if (s_sunPassContext != IntPtr.Zero)
                         s_sunPassFrames++;
+                    // The game's frame constants are a copy of its 1280-byte FrameConstantsData.
+                    if (s_frame.GameFrame != IntPtr.Zero && s_frame.GameFrameSize == 1280)
+                        s_gameFrameFrames++;
                     s_lightingList = s_sunPassContext = IntPtr.Zero;
                     s_lightingBinds = 0;
                 }
@@ -194,7 +197,7 @@ namespace NativeLayer
                 if (s_frames == 1 || s_frames % 300 == 0)
                 {
                     Loader.Log(1, Summary());
-                    s_windowFrames = s_listFrames = s_lampBindFrames = s_sunPassFrames = 0;
+                    s_windowFrames = s_listFrames = s_lampBindFrames = s_sunPassFrames = s_gameFrameFrames = 0;
                 }
             }
         }
@@ -432,16 +435,16 @@ namespace NativeLayer
             var camera = s_frame;
             return string.Format(CultureInfo.InvariantCulture,
                 "Recorder: frame {0}, {1}x{2}, camera ({3:0.##}, {4:0.##}, {5:0.##}), gate {6}, {7}, {8} probes, {9} frames " +
-                "since the last summary ({10} with a lighting list, {11} with a lamp-pass bind, {12} with a sun pass), " +
-                "{13} meshes, {14} variants, {15} materials, {16} instances, {17} buckets ({18} blocks), {19} skins ({20} " +
-                "bones), {21} lights ({22} point, {23} spot, {24} masked), {25} decals, {26} voxel materials, environment " +
-                "far {27} close {28}, refused: {29} frames, {30} instances, {31} overrides, {32} buckets, {33} skins, " +
-                "{34} handles, {35} lighting lists, {36} lighting binds, {37} sun passes.",
+                "since the last summary ({10} with a lighting list, {11} with a lamp-pass bind, {12} with a sun pass, {13} " +
+                "with the game's frame constants), {14} meshes, {15} variants, {16} materials, {17} instances, {18} buckets " +
+                "({19} blocks), {20} skins ({21} bones), {22} lights ({23} point, {24} spot, {25} masked), {26} decals, {27} " +
+                "voxel materials, environment far {28} close {29}, refused: {30} frames, {31} instances, {32} overrides, " +
+                "{33} buckets, {34} skins, {35} handles, {36} lighting lists, {37} lighting binds, {38} sun passes.",
                 s_frames, camera.Width, camera.Height, camera.CameraPosition[0], camera.CameraPosition[1],
                 camera.CameraPosition[2], GateName(s_gateMode), string.Join(", ", options), s_probes.Length / 2,
-                s_windowFrames, s_listFrames, s_lampBindFrames, s_sunPassFrames, s_meshes.Count - variants, variants,
-                s_materials.Count, s_instances.Length, s_buckets.Length, blocks, s_skins.Length, bones, s_lights.Length,
-                point, spot, masked, s_decals.Length, s_voxelMaterials.Length,
+                s_windowFrames, s_listFrames, s_lampBindFrames, s_sunPassFrames, s_gameFrameFrames, s_meshes.Count - variants,
+                variants, s_materials.Count, s_instances.Length, s_buckets.Length, blocks, s_skins.Length, bones,
+                s_lights.Length, point, spot, masked, s_decals.Length, s_voxelMaterials.Length,
                 s_environmentFar != IntPtr.Zero ? "set" : "unset", s_environmentClose != IntPtr.Zero ? "set" : "unset",
                 s_refusedFrames, s_refusedInstances, s_refusedOverrides, s_refusedBuckets, s_refusedSkins, s_refusedHandles,
                 s_refusedLists, s_refusedBinds, s_refusedSunPasses);

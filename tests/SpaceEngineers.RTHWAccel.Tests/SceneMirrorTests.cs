@@ -261,5 +261,25 @@ namespace SpaceEngineers.RTHWAccel.Tests
 
             Assert.Equal(new[] { 1f, 0.5f }, Recorded<NativeLayer.RtDecal[]>("s_decals").Select(added => added.Fade));
         }
+
+        [Fact]
+        public void LampsOfHiddenOrDestroyedOwnersAndLampsWithBothLightsOffAreLeftOut()
+        {
+            Func<bool, MyActor> lamp = on =>
+            {
+                var actor = new MyActor { ID = s_nextId++ };
+                MyComponentFactory.Add(actor, new MyLightComponent { m_data = new UpdateRenderLightData { PointLightOn = on, SpotLightOn = on } });
+                return actor;
+            };
+            var lit = lamp(true);
+            lamp(true).IsVisible = false;
+            lamp(true).IsDestroyed = true;
+            lamp(false);
+
+            LampMirror.Snapshot(MyComponentFactory.m_pools);
+
+            // The lit lamp's point light (kind 0) and spot light (kind 1), and no other.
+            Assert.Equal(new[] { (0u, lit.ID), (1u, lit.ID) }, Recorded<NativeLayer.RtLight[]>("s_lights").Select(light => (light.Flags, light.Id)));
+        }
     }
 }

@@ -9,9 +9,9 @@ using Xunit;
 namespace SpaceEngineers.RTHWAccel.Tests
 {
     // One run of the start command as a user plays it: diagnostics on, the overlay gate, two walk workers, the test
-    // world loaded, then on the game's window (xdotool, in the tests' Xvfb display) the tracing toggle twice, F8, a
-    // flight forward and the screenshot key. What the native layer, the plugin's mirrors, frame hook, shader patch and
-    // hotkeys did is read back from the log.
+    // world loaded, then on the game's window (xdotool, in the tests' Xvfb display) the tracing toggle's key without its
+    // modifiers, the toggle twice, F8, a flight forward and the screenshot key. What the native layer, the plugin's
+    // mirrors, frame hook, shader patch and hotkeys did is read back from the log.
     public sealed class PlayedRun : IDisposable
     {
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), "RTHWAccel-played-" + Guid.NewGuid().ToString("N"));
@@ -25,7 +25,7 @@ namespace SpaceEngineers.RTHWAccel.Tests
             string log = Path.Combine(m_folder, "SpaceEngineers.RTHWAccel.log");
             Directory.CreateDirectory(m_folder);
             File.WriteAllLines(settings, new[] { "[General]", "Diagnostics = true", "[RayTracing]", "GateMode = overlay",
-                "DebugView = normals", "[Debug]", "AutoLoadWorld = Test world", "FreeCamera = true", "TracingToggleKey = F2",
+                "DebugView = normals", "[Debug]", "AutoLoadWorld = Test world", "FreeCamera = true", "TracingToggleKey = Ctrl+Shift+F2",
                 "ScreenshotKey = F12", "WalkWorkers = 2", "AutoQuitSeconds = 25" });
             using (var game = StartCommand.Start(settings))
             {
@@ -34,8 +34,9 @@ namespace SpaceEngineers.RTHWAccel.Tests
                     string window = Xdotool("search --onlyvisible --pid " + game.Id).Split('\n')[0].Trim();
                     Xdotool("windowfocus " + window);
                     Press("F2", 200);
+                    Press("ctrl+shift+F2", 200);
                     Thread.Sleep(500);
-                    Press("F2", 200);
+                    Press("ctrl+shift+F2", 200);
                     Press("F8", 200);
                     Press("w", 1500);
                     Press("F12", 200);
@@ -95,7 +96,7 @@ namespace SpaceEngineers.RTHWAccel.Tests
             + @"\d+ decals, (\d+) voxel materials, environment far set close set, refused: (.*)\.$");
         // What the lighting hooks sent in the frames since the summary before.
         private static readonly Regex Lighting = new Regex(@" (\d+) frames since the last summary \((\d+) with a lighting list, "
-            + @"(\d+) with a lamp-pass bind, (\d+) with a sun pass\), ");
+            + @"(\d+) with a lamp-pass bind, (\d+) with a sun pass, (\d+) with the game's frame constants\), ");
 
         private readonly PlayedRun m_run;
 
@@ -131,10 +132,10 @@ namespace SpaceEngineers.RTHWAccel.Tests
             Assert.Equal(2, Count(last, 10));
             Assert.Equal("0 frames, 0 instances, 0 overrides, 0 buckets, 0 skins, 0 handles, 0 lighting lists, 0 lighting binds, "
                 + "0 sun passes", last.Groups[11].Value);
-            // Every frame got its lighting list, the lamp pass's bind and the sun pass.
+            // Every frame got its lighting list, the lamp pass's bind and the sun pass, and came with the game's frame constants.
             var lighting = Lighting.Match(last.Value);
             Assert.True(Count(lighting, 1) > 0, last.Value);
-            Assert.Equal(Enumerable.Repeat(Count(lighting, 1), 3), new[] { Count(lighting, 2), Count(lighting, 3), Count(lighting, 4) });
+            Assert.Equal(Enumerable.Repeat(Count(lighting, 1), 4), new[] { 2, 3, 4, 5 }.Select(group => Count(lighting, group)));
             // The mirror's report every 600 frames: nothing refused.
             Assert.Contains(m_run.Log, line => Regex.IsMatch(line, @"^INFO Scene mirror: walk .* 0 refused, "));
         }
@@ -163,7 +164,7 @@ namespace SpaceEngineers.RTHWAccel.Tests
         [Fact]
         public void EachPressOfTheTracingToggleKeyTogglesOnce()
         {
-            // Off, then back to the settings file's traced mode.
+            // The key without its modifiers toggles nothing; with them, off, then back to the settings file's traced mode.
             Assert.Equal(new[] { "INFO Tracing toggle: gate mode Off.", "INFO Tracing toggle: gate mode Overlay." },
                 m_run.Log.Where(line => line.StartsWith("INFO Tracing toggle: ", StringComparison.Ordinal)));
         }
