@@ -97,13 +97,15 @@ namespace SpaceEngineers.RTHWAccel
 
             // The caller claims chunks alongside the workers.
             Drain(false);
+            // Closes the range so no worker starts another chunk of this call.
+            // It closes before the wait, with a full fence, so a claim after the wait gets Idle,
+            // never a start past this call's count that the next call's larger count would open.
+            Interlocked.Exchange(ref s_next, Idle);
             // A chunk a worker took is not over until its work returns.
             for (int spins = 1; Volatile.Read(ref s_inFlight) != 0; spins++)
             {
                 if (spins < 4096) Thread.SpinWait(16); else Thread.Yield();
             }
-            // Closes the range so no worker starts another chunk of this call.
-            Volatile.Write(ref s_next, Idle);
             Exception failure = s_failure;
             if (failure != null)
                 throw new InvalidOperationException("a scene walk worker failed", failure);

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -111,6 +112,21 @@ namespace SpaceEngineers.RTHWAccel.Tests
                     Thread.Sleep(1);
                 }, true);
                 Assert.All(visits, count => Assert.Equal(1, count));
+
+                // Each frame the walk runs a shorter call and then a longer one. A worker's claim as the
+                // shorter one ends must not run a chunk of the longer one, which the others also run.
+                var models = new int[200];
+                var renderables = new int[512];
+                Action<int, int> readModels = (first, end) => { for (int i = first; i < end; i++) Interlocked.Increment(ref models[i]); };
+                Action<int, int> readRenderables = (first, end) => { for (int i = first; i < end; i++) Interlocked.Increment(ref renderables[i]); };
+                int frames = 0;
+                for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 10000; frames++)
+                {
+                    WalkWorkers.Run(models.Length, readModels, true);
+                    WalkWorkers.Run(renderables.Length, readRenderables, true);
+                }
+                Assert.All(models, count => Assert.Equal(frames, count));
+                Assert.All(renderables, count => Assert.Equal(frames, count));
 
                 var failure = new InvalidTimeZoneException("worker");
                 var error = Assert.Throws<InvalidOperationException>(() => WalkWorkers.Run(128 * 40, (first, end) =>
