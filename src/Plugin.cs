@@ -1,505 +1,419 @@
-namespace SpaceEngineers.RTHWAccel;
-
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
-using System.Text;
+using System.Threading;
 using Sandbox;
+using Sandbox.Game.Screens;
 using Sandbox.Graphics.GUI;
-using SpaceEngineers.Game.GUI;
-using VRage.Game;
-using VRage.Utils;
-using VRageMath;
+using VRageRender;
+using VRageRender.ExternalApp;
 
-/// <summary>
-/// Adds a "Path tracing" button to the game's graphics options screen that opens the plugin's own
-/// settings screen.
-/// </summary>
-/// <remarks>
-/// The game builds that screen's controls in <c>MyGuiScreenOptionsGraphics.RecreateControls(bool)</c>;
-/// the hook on it adds the button.
-/// </remarks>
-internal static class OptionsMenu
+
+
+namespace SpaceEngineers.RTHWAccel
 {
+  public static class Plugin
+  {
+    public const string Name = "SpaceEngineers.RTHWAccel";
+
+    static int s_started;
+
+    internal static Settings Settings { get; private set; }
+    internal static string Directory { get; private set; }
+
     /// <summary>
-    /// Set in Install from what the transaction returns for the hooked RecreateControls; it stays
-    /// null until then.
+    /// Returns 0 when started or when already started, 1 when an exception is thrown here, 2 when
+    /// the native API cannot be bound, and 3 when detours do not work.
     /// </summary>
-    static unsafe delegate*<object, bool, void> s_recreateControls;
-    static Settings s_settings;
-    static bool s_failureLogged;
-
-    public static unsafe void Install(Settings settings)
+    public static int Start(string argument)
     {
-        s_settings = settings;
+      // Only the first call does anything. Later calls return 0 at once, even if the first call
+      // failed.
+      if(Interlocked.Exchange(ref s_started, 1) != 0)
+        return 0;
 
-        var target = typeof(MyGuiScreenOptionsGraphics);
-        var recreateControls = target.GetMethod(
-            nameof(MyGuiScreenOptionsGraphics.RecreateControls),
-            BindingFlags.Public | BindingFlags.Instance,
-            null, new[] { typeof(bool) }, null);
-        // GetMethod also finds inherited public methods, so a RecreateControls declared only on a
-        // base screen would be returned here, and hooking it would reach every screen sharing that
-        // base. The DeclaringType check rejects that case.
-        if (recreateControls == null || recreateControls.DeclaringType != target)
-            throw new DetourException(
-                $"the game's graphics options have no {nameof(MyGuiScreenOptionsGraphics.RecreateControls)} of their own (MyGuiScreenOptionsGraphics)");
+      var arguments = ParseArguments(argument);
+      string apiText;
+      // The "api" value is read as hex after its first two characters, so "api=0x1A2B" gives
+      // 0x1A2B. Without it, IntPtr.Zero is passed. A non-null result from Bind means binding
+      // failed.
+      if(NativeApi.Bind(arguments.TryGetValue("api", out apiText) ? new IntPtr(Int64.Parse(apiText.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture)) : IntPtr.Zero) != null)
+        return 2;
 
-        using (HookTransaction transaction = new())
+      try
+      {
+        string directory;
+        Directory = arguments.TryGetValue("dir", out directory) ? directory : "";
+
+        string ini;
+        Settings = Settings.Load(arguments.TryGetValue("ini", out ini) ? ini : "");
+        Log.Diagnostics = Settings.Diagnostics || NativeApi.DiagnosticsEnabled;
+        Log.Info($"Managed part running on .NET {Environment.Version}; {Settings}");
+
+        // Installing the managed-method detours has to work in this game, or ray tracing and
+        // the free camera cannot work at all. Check it once; when this fails the feature is
+        // simply left off and the game keeps rendering as usual.
+        string detourError = Detour.SelfTest();
+        if(detourError != null)
         {
-            s_recreateControls = (delegate*<object, bool, void>)(void*)transaction.Install(
-                recreateControls,
-                typeof(OptionsMenu).GetMethod("RecreateControlsDetour",
-                    BindingFlags.NonPublic | BindingFlags.Static));
-            transaction.Commit();
+          Log.Error("Hooking does not work in this process (" + detourError + "); the game runs unmodified.");
+          return 3;
         }
+        Log.Info("Detour self-test passed.");
 
-        Log.Info("Options screen: a \"Path tracing\" button in the game's graphics options opens the plugin's settings.");
+        // Every hook wants the managed game assemblies, which are not loaded yet when this
+        // function is called, so they are installed on a background thread.
+        new Thread(StartupThread){IsBackground = true, Name = Name + " startup"}.Start();
+        return 0;
+      }
+      catch(Exception error)
+      {
+        Log.Error("Managed start failed", error);
+        return 1;
+      }
     }
 
-    /// <summary>
-    /// The game builds its controls first; then the button goes in. A failure there is logged once and the game's
-    /// screen opens without it.
-    /// </summary>
-    private static unsafe void RecreateControlsDetour(object screen, bool constructor)
+    static void StartupThread()
     {
-        s_recreateControls(screen, constructor);
+      try
+      {
+        if(WaitForAssembly("Sandbox.Game", TimeSpan.FromMinutes(5)) == null)
+        {
+          Log.Error("Sandbox.Game was never loaded; the game runs unmodified.");
+          return;
+        }
+
+        // The renderer classes live in VRage.Render11.
+        var render11 = WaitForAssembly("VRage.Render11", TimeSpan.FromMinutes(5));
+        if(render11 == null)
+        {
+          Log.Error("VRage.Render11 was never loaded; the game runs unmodified.");
+          return;
+        }
+
+        // Without a running core, nothing else is installed: no options screen, shader patch, free
+        // camera or hotkeys.
+        if(!RayTracing.Start(Settings, render11))
+          return;
+
+        // The options screen is added to the game's own options.
         try
         {
-            AddButton((MyGuiScreenBase)screen);
+          OptionsMenu.Install(Settings);
         }
-        catch (Exception exception)
+        catch(Exception error)
         {
-            Failed(exception);
+          Log.Error("The \"Path tracing\" options screen could not be added to the game's options", error);
         }
+
+        if(!WaitUntil(() => MySandboxGame.IsGameReady && MySandboxGame.Static != null, TimeSpan.FromMinutes(5)))
+          Log.Warning("The game did not report ready within 5 minutes.");
+        if(!WaitUntil(() => MyScreenManager.GetScreenWithFocus() is MyGuiScreenMainMenuBase, TimeSpan.FromMinutes(2)))
+          Log.Warning("The main menu did not come up; continuing.");
+        Thread.Sleep(1000);
+
+        // The shaders are replaced afterwards, so the game always finishes its own startup
+        // with the plain shaders.
+        if(Settings.PatchShaders)
+          DebugAutomation.MeasureReload(() => ShaderPatcher.Apply(render11));
+
+        if(Settings.FreeCamera)
+        {
+          try
+          {
+            FreeCamera.Install();
+          }
+          catch(Exception error)
+          {
+            Log.Error("The free camera could not be installed", error);
+          }
+        }
+
+        Hotkeys.Start(Settings);
+        DebugAutomation.Run(Settings);
+      }
+      catch(Exception error)
+      {
+        Log.Error("Startup failed; features that were not installed stay off", error);
+      }
+    }
+
+    internal static bool WaitUntil(Func<bool> condition, TimeSpan timeout)
+    {
+      var limit = DateTime.UtcNow + timeout;
+      while(DateTime.UtcNow < limit)
+      {
+        try
+        {
+          // A condition that throws counts as not yet true, because the game objects it reads may
+          // not exist yet. It is polled every 100 ms until the timeout.
+          if(condition())
+            return true;
+        }
+        catch(Exception) { }
+        Thread.Sleep(100);
+      }
+      return false;
+    }
+
+    static Assembly WaitForAssembly(string name, TimeSpan timeout)
+    {
+      var limit = DateTime.UtcNow + timeout;
+      while(DateTime.UtcNow < limit)
+      {
+        var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
+        if(assembly != null)
+          return assembly;
+        Thread.Sleep(10);
+      }
+      return null;
     }
 
     /// <summary>
-    /// Creates a new instance of the game's graphics options screen.
+    /// "dir = C:\x;INI=a.ini" gives dir and ini, looked up in any case. Pairs with no key or no '='
+    /// are skipped. A repeated key keeps its last value. A value may itself contain '='. A null
+    /// argument gives an empty map.
     /// </summary>
-    internal static MyGuiScreenBase CreateGraphicsOptionsScreen() =>
-        (MyGuiScreenBase)Activator.CreateInstance(typeof(MyGuiScreenOptionsGraphics), nonPublic: true);
-
-    /// <summary>
-    /// Places the button relative to the game's own controls, found by name: at the horizontal
-    /// position of the anisotropic filtering drop-down and the height of the post-processing
-    /// checkbox. If either is missing, the failure is logged once (<see cref="Failed"/>).
-    /// </summary>
-    private static void AddButton(MyGuiScreenBase screen)
+    static Dictionary<string, string> ParseArguments(string argument)
     {
-        MyGuiControlBase postProcessing = null;
-        MyGuiControlBase anisotropic = null;
-        // If two controls share a name, the later one in the list wins.
-        foreach (MyGuiControlBase control in screen.Controls)
+      var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+      foreach(string pair in (argument ?? "").Split(';'))
+      {
+        var index = pair.IndexOf('=');
+        if(index > 0)
+          result[pair.Substring(0, index).Trim()] = pair.Substring(index + 1).Trim();
+      }
+      return result;
+    }
+  }
+
+  static class RayTracing
+  {
+    static Type s_render;
+    static bool s_presenterStarted;
+
+    // The presenter's window has to be made on the game's window thread, so the attach is
+    // queued there and reported from there.
+    static void AttachPresenter(IntPtr window)
+    {
+      var form = System.Windows.Forms.Control.FromHandle(window);
+      if(form == null)
+      {
+        // Not a WinForms form: the game's swap chain keeps presenting.
+        Log.Warning("Presenter: the game's window is no WinForms form here; the game's swap chain presents.");
+        return;
+      }
+      // The attach is only queued, so StartPresenter does not wait for it. A failure there is only
+      // logged.
+      form.BeginInvoke((Action)(() =>
         {
-            if (control.Name == "PostProcessing")
-                postProcessing = control;
-            else if (control.Name == "AnisotropicFiltering")
-                anisotropic = control;
+          try
+          {
+            if(!NativeApi.RtPresenterAttach())
+              Log.Warning("Presenter: no window over the game's (see above); the game's swap chain presents.");
+          }
+          catch(Exception error)
+          {
+            Log.Error("Presenter: making its window failed; the game's swap chain presents", error);
+          }
+        }));
+    }
+
+    // Takes the game's swap chain over for the presenter, in the requested mode.
+    static bool StartPresenter(Type render, int mode)
+    {
+      try
+      {
+        var swapchain = Compiled.StaticGetter<object>(render, "m_swapchain")() as SharpDX.ComObject;
+        if(swapchain == null || swapchain.NativePointer == IntPtr.Zero)
+        {
+          Log.Warning("Presenter: the game has no swap chain yet; it presents as usual.");
+          return false;
         }
-        // Without either control, no button is added and the rest of the game's screen is left as
-        // it was.
-        if (postProcessing == null || anisotropic == null)
+        IntPtr window;
+        if(!NativeApi.RtSetPresenter(swapchain.NativePointer, mode, out window))
         {
-            Failed(new InvalidOperationException("the game's graphics options have no PostProcessing checkbox or AnisotropicFiltering drop-down"));
+          Log.Warning("Presenter: the native core could not take over the presentation (see above).");
+          return false;
+        }
+        // The presenter's own window goes up with the first start; later starts find it there.
+        if(!s_presenterStarted)
+          AttachPresenter(window);
+        s_presenterStarted = true;
+        return true;
+      }
+      catch(Exception error)
+      {
+        Log.Error("Presenter: the game's swap chain could not be read; it presents as usual", error);
+        return false;
+      }
+    }
+
+    // Switches the frame generation while the game runs. The presenter is (re)started in the
+    // mode that fits the new setting when one is on, or when a presenter is already running.
+    internal static int SetFrameGeneration(FrameGenerationMode mode, out string note)
+    {
+      note = "";
+      if(s_render == null)
+      {
+        note = "the ray-tracing core is not running";
+        return 2;
+      }
+      bool enable = mode != FrameGenerationMode.Off;
+      // When frame generation is turned off while a presenter runs, the presenter is still
+      // restarted, in the mode for "off".
+      if(mode != FrameGenerationMode.Off || s_presenterStarted)
+        StartPresenter(s_render, Settings.PresenterModeFor(Settings.FrameGenerationName(mode)));
+      if(!enable)
+        return 0;
+      // Returns 2 when the core is not running and 0 when frame generation is off. Otherwise it
+      // returns the native status.
+      return NativeApi.RtFrameGenStatus(out note);
+    }
+
+    public static bool Start(Settings settings, Assembly render11)
+    {
+      var render = GameReflection.Type(render11, "VRageRender.MyRender11");
+      var deviceProperty = GameReflection.Property(render, "DeviceInstance");
+
+      // Nothing is read before the renderer has been created.
+      SharpDX.Direct3D11.Device device = null;
+      // The lambda stores the device as a side effect, so device is set once the wait succeeds.
+      if(!Plugin.WaitUntil(() => (device = deviceProperty.GetValue(null) as SharpDX.Direct3D11.Device) != null, TimeSpan.FromMinutes(5)))
+      {
+        Log.Error("The game's D3D11 device never appeared; ray tracing stays off.");
+        return false;
+      }
+      var result = NativeApi.RtInitialize(((SharpDX.CppObject)device).NativePointer, settings.GateMode, settings.DebugView, settings.PatternStrength, settings.TracePath, settings.Denoiser, settings.CharacterLights, settings.LampIntensity, settings.EmissiveIntensity, settings.DecalLights, settings.LightTree, settings.DlssMode, settings.Upscaler, settings.FsrSharpness);
+      if(result != 0)
+      {
+        Log.Error($"The ray-tracing core did not start (step {result}, see above); the game renders as usual.");
+        return false;
+      }
+      // Where the plugin's D3D12 commands are recorded relative to the hand-off; sent only
+      // when configured.
+      if(settings.HandOffOrder.Length != 0)
+      {
+        // "after" maps to 0 and "alternate" to 2. Any other non-empty value, "before" included,
+        // maps to 1.
+        int order = settings.HandOffOrder == "after" ? 0 : settings.HandOffOrder == "alternate" ? 2 : 1;
+        NativeApi.RtSetOption(RtOption.HandOffOrder, order);
+        Log.Info("Gate: D3D12 commands recorded " + (order == 1 ? "before" : order == 0 ? "after" : "by turns before and after") + " the hand-off.");
+      }
+      // A limit of zero or less, like a negative sync or Reflex value, leaves the core's own
+      // setting.
+      if(settings.FrameLimit > 0)
+        NativeApi.RtSetOption(RtOption.FrameLimit, settings.FrameLimit);
+      if(settings.PresentSync >= 0)
+        NativeApi.RtSetOption(RtOption.PresentSync, settings.PresentSync);
+      if(settings.FrameGenReflex >= 0)
+        NativeApi.RtSetOption(RtOption.ReflexMode, settings.FrameGenReflex);
+      if(settings.SampleThreads)
+        NativeApi.RtSetOption(RtOption.SampleThreads, 1f);
+      // s_render is set only after the core has started. Until then SetFrameGeneration reports the
+      // core as not running.
+      s_render = render;
+
+      // The swap chain is taken over by the presenter when a frame generation is asked for,
+      // or when Presenter=d3d12 forces it.
+      if(settings.Presenter == "d3d12" || settings.FrameGeneration != "off")
+        StartPresenter(render, settings.FrameGeneration == "off" ? 1 : Settings.PresenterModeFor(settings.FrameGeneration));
+
+      try
+      {
+        GameFrame.Resolve(render11);
+        if(GameFrame.Size != 1280)
+          Log.Warning($"The game's frame constants are {GameFrame.Size} bytes, not {1280}; traced lighting uses defaults.");
+      }
+      catch(Exception error)
+      {
+        Log.Error("The game's frame constants cannot be read; traced lighting uses defaults", error);
+      }
+
+      LightingHooks.Install(render11);
+      if(settings.SceneMirror)
+      {
+        try
+        {
+          SceneMirror.Install(render11, settings.MirrorTransparent);
+          WalkWorkers.Start(settings.WalkWorkers);
+          SceneMirror.AlternateWalk = settings.WalkAlternate;
+          Log.Info($"Scene mirror: the walk reads the game's objects on {WalkWorkers.Count} worker threads "
+            + "and the render thread" + (settings.WalkAlternate ? " by turns with the render thread alone" : "") + ".");
+        }
+        catch(Exception error)
+        {
+          Log.Error("The scene mirror could not be installed; traced views stay empty", error);
+        }
+      }
+      return true;
+    }
+  }
+
+  static class RenderThread
+  {
+    // The render thread exists only after the engine has started it; until then
+    // MyRenderProxy.RenderThread is null.
+    public static MyRenderThread WaitFor(TimeSpan timeout)
+    {
+      var limit = DateTime.UtcNow + timeout;
+      while(DateTime.UtcNow < limit)
+      {
+        var thread = MyRenderProxy.RenderThread;
+        if(thread != null)
+          return thread;
+        Thread.Sleep(10);
+      }
+      return null;
+    }
+
+    // Runs an action on the game's render thread, before its next draw, and waits for it.
+    public static void Run(Action action)
+    {
+      var thread = WaitFor(TimeSpan.FromMinutes(5))
+        ?? throw new DetourException("the render thread never started");
+      Exception failure = null;
+      int ran = 0;
+      using(var done = new ManualResetEventSlim())
+      {
+        Action handler = null;
+        handler = () =>
+        {
+          // The guard lets the action run at most once, even if a draw fires while the timeout is
+          // handled.
+          if(Interlocked.Exchange(ref ran, 1) != 0)
             return;
+          thread.BeforeDraw -= handler;
+          try
+          {
+            action();
+          }
+          catch(Exception error)
+          {
+            failure = error;
+          }
+          finally
+          {
+            done.Set();
+          }
+        };
+        thread.BeforeDraw += handler;
+        // Up to 5 minutes for the thread to appear, plus 5 more for a draw.
+        if(!done.Wait(TimeSpan.FromMinutes(5)))
+        {
+          thread.BeforeDraw -= handler;
+          // If the handler has already claimed the run, wait for it to finish. Otherwise done
+          // would be disposed before the handler sets it.
+          if(Interlocked.Exchange(ref ran, 1) == 0)
+            throw new DetourException("the render thread did not draw within 5 minutes");
+          done.Wait();
         }
-
-        // Top right corner at the drop-down's X and the checkbox's Y.
-        Vector2? position = new Vector2(anisotropic.Position.X, postProcessing.Position.Y);
-        MyGuiControlButtonStyleEnum style = MyGuiControlButtonStyleEnum.Default;
-        StringBuilder text = new("Path tracing");
-        MyGuiControlButton button = new(
-            position, style,
-            originAlign: MyGuiDrawAlignEnum.HORISONTAL_RIGHT_AND_VERTICAL_TOP,
-            toolTip: "The plugin's settings: lighting, denoiser, DLSS mode, DLSS Frame Generation, lamps.",
-            text: text,
-            textScale: 0.8f,
-            highlightType: MyGuiControlHighlightType.WHEN_ACTIVE,
-            onButtonClick: _ => MyGuiSandbox.AddScreen(new PathTracingScreen(s_settings)));
-        button.Name = "PathTracing";
-        screen.Controls.Add(button);
+      }
+      // An exception thrown by the action is rethrown here, on the caller's thread.
+      if(failure != null)
+        throw failure;
     }
-
-    /// <summary>
-    /// The flag is static, so only the first failure in the process is logged and later ones are
-    /// dropped silently.
-    /// </summary>
-    static void Failed(Exception exception)
-    {
-        if (s_failureLogged)
-            return;
-        s_failureLogged = true;
-        Log.Error("The \"Path tracing\" button could not be added to the game's graphics options", exception);
-    }
-}
-
-/// <summary>
-/// The plugin's options screen, opened by the button in the game's graphics options: its own screen,
-/// over the options page.
-/// </summary>
-internal sealed class PathTracingScreen : MyGuiScreenBase
-{
-    static readonly Vector2 kSize = new(0.56f, 0.81f);
-    /// <summary>
-    /// This also serves as the FSR sharpening slider's step, so changing the row spacing changes
-    /// that step too.
-    /// </summary>
-    const float kRowStep = 0.05f;
-
-    const string FrameGenerationToolTip =
-        "A frame made between each two the game draws, for smoother motion at slightly more latency. DLSS Frame Generation needs an NVIDIA GeForce RTX 40 or 50 series GPU and hardware-accelerated GPU scheduling; AMD FSR Frame Generation runs on any GPU the plugin runs on (not tested on AMD GPUs). Auto takes DLSS where it runs, else FSR. RivaTuner's on-screen display slows it down a lot.";
-    internal const string Caption = "Path tracing";
-
-    readonly Settings m_settings;
-    MyGuiControlCombobox m_upscaler;
-    MyGuiControlCombobox m_dlssMode;
-    MyGuiControlSlider m_fsrSharpness;
-    MyGuiControlCombobox m_frameGeneration;
-
-    /// <summary>One failed save logs, not every checkbox click until the game closes.</summary>
-    bool m_saveFailureLogged;
-    /// <summary>The success message also logs once, however many settings move afterwards.</summary>
-    static bool s_savedLogged;
-
-    public PathTracingScreen(Settings settings) : base(
-        new Vector2(0.5f, 0.5f),
-        MyGuiConstants.SCREEN_BACKGROUND_COLOR,
-        kSize,
-        isTopMostScreen: false,
-        backgroundTexture: null,
-        backgroundTransition: MySandboxGame.Config.UIBkOpacity,
-        guiTransition: MySandboxGame.Config.UIOpacity)
-    {
-        m_settings = settings;
-        EnabledBackgroundFade = true;
-        // m_settings must be assigned before this call, because building the controls reads it.
-        RecreateControls(true);
-    }
-
-    public override string GetFriendlyName() => "PathTracingSettings";
-
-    internal MyGuiControlCombobox DlssModeCombobox => m_dlssMode;
-    internal MyGuiControlCombobox FrameGenerationCombobox => m_frameGeneration;
-
-    public override void RecreateControls(bool constructor)
-    {
-        base.RecreateControls(constructor);
-
-        Vector2 size = Size ?? kSize;
-        AddCaption(Caption, captionOffset: new Vector2(0f, 0.003f));
-
-        // Two horizontal lines, like the game's graphics options: one below the caption, one above
-        // the Done button.
-        float inset = size.X * 0.83f;
-        MyGuiControlSeparatorList separators = new();
-        separators.AddHorizontal(new Vector2(-inset / 2f, -size.Y / 2f + 0.075f), inset);
-        separators.AddHorizontal(new Vector2(-inset / 2f, size.Y / 2f - 0.123f), inset);
-        Controls.Add(separators);
-
-        float left = -inset / 2f;
-        float right = inset / 2f;
-        // With the default height of 0.81, rows start at -0.29. The 11th row lands at 0.21 and the
-        // bottom separator sits at 0.282, so one more row still fits at 0.26 but a 13th would
-        // cross the line.
-        float y = -size.Y / 2f + 0.115f;
-
-        Label("Lighting", left, y);
-        MyGuiControlCombobox lighting = Combobox(right, y,
-            "Replace: the path tracer lights every surface. Overlay: only where its geometry matches the game's. Off: the game's own lighting (F2 switches between off and the traced light).");
-        lighting.AddItem((long)GateMode.Replace, "Path traced");
-        lighting.AddItem((long)GateMode.Overlay, "Path traced (overlay)");
-        lighting.AddItem((long)GateMode.Off, "The game's own");
-        lighting.SelectItemByKey(m_settings.GateMode == GateMode.RoundTrip ? (long)GateMode.Replace : (long)m_settings.GateMode, false);
-        // Settings, the native side and the hotkeys are all updated together, so F2 and the picker
-        // agree.
-        lighting.ItemSelected += () =>
-        {
-            GateMode mode = (GateMode)(int)lighting.GetSelectedKey();
-            m_settings.GateMode = mode;
-            NativeApi.RtSetGateMode(mode);
-            Hotkeys.SetTracedMode(mode);
-            Save();
-        };
-        y += kRowStep;
-
-        Label("Denoiser", left, y);
-        MyGuiControlCombobox denoiser = Combobox(right, y,
-            "DLSS Ray Reconstruction on NVIDIA RTX GPUs (sharper, steadier in motion), or the plugin's own filter.");
-        denoiser.AddItem((long)Denoiser.Auto, "Auto");
-        denoiser.AddItem((long)Denoiser.RayReconstruction, "DLSS Ray Reconstruction");
-        denoiser.AddItem((long)Denoiser.Filter, "The plugin's filter");
-        denoiser.SelectItemByKey((long)m_settings.Denoiser, false);
-        denoiser.ItemSelected += () =>
-        {
-            m_settings.Denoiser = (Denoiser)(int)denoiser.GetSelectedKey();
-            NativeApi.RtSetOption(RtOption.Denoiser, (int)m_settings.Denoiser);
-            // The denoiser decides which of the upscaler, sharpening and mode controls are
-            // enabled, so they are refreshed before saving.
-            UpdateEnabled();
-            Save();
-        };
-        y += kRowStep;
-
-        // The FSR status is read once, when the controls are built, so the tooltip shows it as of
-        // that moment.
-        NativeApi.RtFsrStatus(out string fsrStatus);
-        Label("Upscaler", left, y);
-        m_upscaler = Combobox(right, y,
-            "With the plugin's filter: AMD FSR upscales the light traced at the upscaling mode's resolution and smooths its edges (at Native, the light is traced at full resolution). DLSS Ray Reconstruction upscales by itself. Not tested on AMD GPUs. AMD FSR here: " + fsrStatus + ".");
-        m_upscaler.AddItem((long)Upscaler.Auto, "Auto");
-        m_upscaler.AddItem((long)Upscaler.Fsr, "AMD FSR");
-        m_upscaler.AddItem((long)Upscaler.Off, "Off");
-        m_upscaler.SelectItemByKey((long)m_settings.Upscaler, false);
-        m_upscaler.ItemSelected += () =>
-        {
-            m_settings.Upscaler = (Upscaler)(int)m_upscaler.GetSelectedKey();
-            NativeApi.RtSetOption(RtOption.Upscaler, (int)m_settings.Upscaler);
-            Log.Info($"Options screen: upscaler {m_settings.Upscaler}.");
-            UpdateEnabled();
-            Save();
-        };
-        y += kRowStep;
-
-        Label("Upscaling mode", left, y);
-        m_dlssMode = Combobox(right, y,
-            "Native traces the light at full resolution (DLAA with Ray Reconstruction, FSR's native AA); the other modes trace it smaller and let Ray Reconstruction or FSR upscale it (much cheaper, softer). The game's own rendering keeps its resolution.");
-        m_dlssMode.AddItem((long)DlssMode.Dlaa, "Native");
-        m_dlssMode.AddItem((long)DlssMode.Quality, "Quality");
-        m_dlssMode.AddItem((long)DlssMode.Balanced, "Balanced");
-        m_dlssMode.AddItem((long)DlssMode.Performance, "Performance");
-        m_dlssMode.AddItem((long)DlssMode.UltraPerformance, "Ultra performance");
-        m_dlssMode.SelectItemByKey((long)m_settings.DlssMode, false);
-        m_dlssMode.ItemSelected += () =>
-        {
-            m_settings.DlssMode = (DlssMode)(int)m_dlssMode.GetSelectedKey();
-            NativeApi.RtSetDlssMode(m_settings.DlssMode);
-            Log.Info($"Options screen: upscaling mode {m_settings.DlssMode}.");
-            Save();
-        };
-        y += kRowStep;
-
-        m_fsrSharpness = Slider("FSR sharpening", left, right, y,
-            m_settings.FsrSharpness, "AMD FSR's sharpening pass, 0 (off) to 1.", v =>
-            {
-                m_settings.FsrSharpness = v;
-                NativeApi.RtSetOption(RtOption.FsrSharpness, v);
-            }, maximum: 1f, step: kRowStep, format: "0.00");
-        y += kRowStep;
-
-        Label("Frame generation", left, y);
-        m_frameGeneration = Combobox(right, y, FrameGenerationToolTip);
-        m_frameGeneration.AddItem((long)FrameGenerationMode.Off, "Off");
-        m_frameGeneration.AddItem((long)FrameGenerationMode.Auto, "Auto");
-        m_frameGeneration.AddItem((long)FrameGenerationMode.Dlss, "DLSS Frame Generation");
-        m_frameGeneration.AddItem((long)FrameGenerationMode.Fsr, "AMD FSR Frame Generation");
-        // The initial selection comes before the handler is attached, so opening the screen never
-        // switches frame generation.
-        m_frameGeneration.SelectItemByKey((long)m_settings.FrameGenerationMode, false);
-        m_frameGeneration.ItemSelected += SwitchFrameGeneration;
-        // This must stay after the upscaler, mode and sharpening controls are created, because it
-        // writes to all three.
-        UpdateEnabled();
-        y += kRowStep;
-
-        Checkbox("Lamps light at any distance", left, right, y, m_settings.LightTree,
-            "Lamps and glowing surfaces light their surroundings with traced light at any distance; off: within 32 m of the camera (beyond it the game's own lamp light).",
-            on => { m_settings.LightTree = on; NativeApi.RtSetLightTree(on); });
-        y += kRowStep;
-
-        Checkbox("Suit lights light their surroundings", left, right, y, m_settings.CharacterLights,
-            "The glowing parts of characters' suits light what is around them, your own suit too.",
-            on => { m_settings.CharacterLights = on; NativeApi.RtSetOption(RtOption.CharacterLights, on ? 1f : 0f); });
-        y += kRowStep;
-
-        Checkbox("Glowing decals light their surroundings", left, right, y, m_settings.DecalLights,
-            "Indicator lights and signs painted on blocks light what is around them.",
-            on => { m_settings.DecalLights = on; NativeApi.RtSetDecalLights(on); });
-        y += kRowStep;
-
-        Slider("Lamp light", left, right, y, m_settings.LampIntensity,
-            "Multiplies the light of the game's lamps (1 = as the game sets them).", v =>
-            {
-                m_settings.LampIntensity = v;
-                NativeApi.RtSetOption(RtOption.LampIntensity, v);
-            }, maximum: 5f, step: 0.1f);
-        y += kRowStep;
-
-        Slider("Emissive light", left, right, y, m_settings.EmissiveIntensity,
-            "Multiplies the light that screens, keypads and glowing strips cast on their surroundings (their own glow stays as the game draws it).", v =>
-            {
-                m_settings.EmissiveIntensity = v;
-                NativeApi.RtSetOption(RtOption.EmissiveIntensity, v);
-            }, maximum: 5f, step: 0.1f);
-
-        // The Done button sits 0.07 above the bottom edge, below the lower separator.
-        MyGuiControlButton closeButton = new(
-            position: new Vector2(0f, size.Y / 2f - 0.07f),
-            visualStyle: MyGuiControlButtonStyleEnum.Default,
-            text: new StringBuilder("Done"),
-            highlightType: MyGuiControlHighlightType.WHEN_ACTIVE,
-            onButtonClick: _ => CloseScreen());
-        Controls.Add(closeButton);
-    }
-
-    /// <summary>
-    /// Enables the upscaler picker only without Ray Reconstruction, FSR sharpening only then and
-    /// with an upscaler, and the upscaling mode unless the plugin's filter runs without an upscaler.
-    /// </summary>
-    private void UpdateEnabled()
-    {
-        // Auto counts as the filter here. So Ray Reconstruction disables the upscaler and
-        // sharpening, while Auto with upscaler Off leaves the mode enabled and only Filter with
-        // Off disables it.
-        bool filter = m_settings.Denoiser != Denoiser.RayReconstruction;
-        m_upscaler.Enabled = filter;
-        m_fsrSharpness.Enabled = filter && m_settings.Upscaler != Upscaler.Off;
-        m_dlssMode.Enabled = m_settings.Denoiser != Denoiser.Filter || m_settings.Upscaler != Upscaler.Off;
-    }
-
-    private static string FrameGenerationLabel(FrameGenerationMode mode) => mode switch
-    {
-        FrameGenerationMode.Fsr => "AMD FSR Frame Generation",
-        FrameGenerationMode.Dlss => "DLSS Frame Generation",
-        _ => "Frame generation",
-    };
-
-    /// <summary>Switches frame generation live; if the chosen kind is unavailable, it switches back
-    /// to Off, resets the picker and says why in a message box.</summary>
-    private void SwitchFrameGeneration()
-    {
-        FrameGenerationMode mode = (FrameGenerationMode)(int)m_frameGeneration.GetSelectedKey();
-        // Choosing the current mode again does nothing, and this also absorbs a selection that
-        // repeats the stored value.
-        if (mode == m_settings.FrameGenerationMode)
-            return;
-        int status = RayTracing.SetFrameGeneration(mode, out string message);
-        // Status 2 is treated as unavailable only when turning something on. Any other status, or
-        // Off itself, is accepted.
-        if (mode != FrameGenerationMode.Off && status == 2)
-        {
-            Log.Warning($"Options screen: {FrameGenerationLabel(mode)} is unavailable: {message}.");
-            // The Off result is ignored. Off is what gets saved, so the next start does not retry
-            // the failed choice.
-            RayTracing.SetFrameGeneration(FrameGenerationMode.Off, out _);
-            m_settings.FrameGenerationMode = FrameGenerationMode.Off;
-            // Passing false here is meant to keep this reset from re-entering the handler; the
-            // equality check above would stop it anyway.
-            m_frameGeneration.SelectItemByKey((long)FrameGenerationMode.Off, false);
-            MyGuiSandbox.AddScreen(MyGuiSandbox.CreateMessageBox(
-                MyMessageBoxStyleEnum.Error,
-                MyMessageBoxButtonsType.OK,
-                new StringBuilder($"{FrameGenerationLabel(mode)} is unavailable: {message}."),
-                new StringBuilder(Caption)));
-            Save();
-            return;
-        }
-
-        m_settings.FrameGenerationMode = mode;
-        Log.Info($"Options screen: frame generation {Settings.FrameGenerationName(mode)}"
-            + (message.Length != 0 ? $" ({message})" : "") + ".");
-        // The info box appears only when something was turned on and the native side returned a
-        // note.
-        if (mode != FrameGenerationMode.Off && message.Length != 0)
-            MyGuiSandbox.AddScreen(MyGuiSandbox.CreateMessageBox(
-                MyMessageBoxStyleEnum.Info,
-                MyMessageBoxButtonsType.OK,
-                new StringBuilder($"{FrameGenerationLabel(mode)} is on. Note: {message}."),
-                new StringBuilder(Caption)));
-        Save();
-    }
-
-    private void Label(string text, float x, float y)
-    {
-        // The game's blue label font, left edge at the given point.
-        Controls.Add(new MyGuiControlLabel(
-            new Vector2(x, y), null, text, null, 0.8f, "Blue",
-            MyGuiDrawAlignEnum.HORISONTAL_LEFT_AND_VERTICAL_CENTER,
-            false, float.PositiveInfinity, false, 0.7f));
-    }
-
-    /// <summary>A dropdown in the right column at the given height; the caller adds its items.</summary>
-    private MyGuiControlCombobox Combobox(float right, float y, string toolTip)
-    {
-        MyGuiControlCombobox combobox = new(
-            new Vector2(right, y), new Vector2(0.24f, 0.04f), null, null, 10, null, false, toolTip,
-            MyGuiDrawAlignEnum.HORISONTAL_RIGHT_AND_VERTICAL_CENTER, null, false, false, 0.7f);
-        Controls.Add(combobox);
-        return combobox;
-    }
-
-    /// <summary>A checkbox with its label; the toggle applies the value and persists the settings.</summary>
-    private void Checkbox(string text, float left, float right, float y, bool value, string toolTip, Action<bool> apply)
-    {
-        Label(text, left, y);
-        MyGuiControlCheckbox checkbox = new(
-            position: new Vector2(right, y),
-            toolTip: toolTip,
-            isChecked: value,
-            originAlign: MyGuiDrawAlignEnum.HORISONTAL_RIGHT_AND_VERTICAL_CENTER);
-        // The value is applied before saving, so the written file includes the change.
-        checkbox.IsCheckedChanged += c =>
-        {
-            apply(c.IsChecked);
-            Save();
-        };
-        Controls.Add(checkbox);
-    }
-
-    private MyGuiControlSlider Slider(
-        string text, float left, float right, float y,
-        float value, string toolTip, Action<float> apply,
-        float maximum = 5f, float step = 0.1f, string format = "0.0")
-    {
-        Label(text, left, y);
-        MyGuiControlLabel shown = new(
-            new Vector2(right, y), null, Format(value, format), null, 0.8f, "Blue",
-            MyGuiDrawAlignEnum.HORISONTAL_RIGHT_AND_VERTICAL_CENTER,
-            false, float.PositiveInfinity, false, 0.7f);
-        MyGuiControlSlider slider = new(
-            new Vector2(right - 0.06f, y), 0f, maximum, 0.18f, Math.Min(value, maximum),
-            null, null, 1, 0.8f, 0f, "White", toolTip,
-            MyGuiControlSliderStyleEnum.Default, MyGuiDrawAlignEnum.HORISONTAL_RIGHT_AND_VERTICAL_CENTER,
-            false, false);
-        slider.ValueChanged += s =>
-        {
-            // The value is snapped to the step, for example 1.2347 becomes 1.2 and sharpening
-            // 0.537 becomes 0.55. Math.Round rounds exact halves to even. Only the applied value
-            // and the label are snapped; the knob keeps its raw position.
-            float snapped = (float)(Math.Round(s.Value / step) * step);
-            shown.Text = Format(snapped, format);
-            apply(snapped);
-            Save();
-        };
-        Controls.Add(slider);
-        Controls.Add(shown);
-        return slider;
-    }
-
-    /// <summary>
-    /// Invariant culture keeps a decimal point on every locale, so the label shows "0.55", never
-    /// "0,55".
-    /// </summary>
-    private static string Format(float value, string format) => value.ToString(format, CultureInfo.InvariantCulture);
-
-    /// <summary>
-    /// Saving runs after every change. Success is logged once per process; failure is logged once
-    /// per opened screen, and the values stay in memory.
-    /// </summary>
-    private void Save()
-    {
-        if (m_settings.SaveMenuSettings())
-        {
-            if (!s_savedLogged)
-            {
-                s_savedLogged = true;
-                Log.Info($"Options screen: settings saved to {m_settings.Path}.");
-            }
-        }
-        else if (!m_saveFailureLogged)
-        {
-            m_saveFailureLogged = true;
-            Log.Warning($"Options screen: the settings could not be written to the INI ({(string.IsNullOrEmpty(m_settings.Path) ? "none loaded" : m_settings.Path)}); they last until the game closes.");
-        }
-    }
+  }
 }

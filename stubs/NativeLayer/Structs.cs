@@ -1,5 +1,5 @@
 // Stand-in for the native layer's own copies of the structs it shares with the plugin (the plugin's
-// NativeApi.cs, DenoiserLink.cs and RTHWAccelPlugin.cs): same fields, same order, same 64-bit layout.
+// NativeApi.cs, NativeTypes.cs and RtVoxelMaterial.cs): same fields, same order, same 64-bit layout.
 using System;
 
 namespace NativeLayer
