@@ -172,12 +172,12 @@ namespace SpaceEngineers.RTHWAccel
                 {
                     var near = s_voxelDistanceAndScale(i);
                     Vector3 far1 = s_voxelFar1(i), far2 = s_voxelFar2(i), far3 = s_voxelFar3(i), color = s_voxelFar3Color(i);
-                    Set(&material->DistanceAndScale.FixedElementField, near.X, near.Y, near.Z, near.W);
-                    Set(&material->Far1.FixedElementField, far1.X, far1.Y, far1.Z, s_voxelTilingScale(i));
-                    Set(&material->Far2.FixedElementField, far2.X, far2.Y, far2.Z, 0f);
-                    Set(&material->Far3.FixedElementField, far3.X, far3.Y, far3.Z, 0f);
-                    Set(&material->ColorFar3.FixedElementField, color.X, color.Y, color.Z, 0f);
-                    long* textures = &material->Textures.FixedElementField;
+                    Set(material->DistanceAndScale, near.X, near.Y, near.Z, near.W);
+                    Set(material->Far1, far1.X, far1.Y, far1.Z, s_voxelTilingScale(i));
+                    Set(material->Far2, far2.X, far2.Y, far2.Z, 0f);
+                    Set(material->Far3, far3.X, far3.Y, far3.Z, 0f);
+                    Set(material->ColorFar3, color.X, color.Y, color.Z, 0f);
+                    long* textures = material->Textures;
                     for (int t = 0; t < 18; t++)
                     {
                         // A texture name the game cannot resolve stays without a material.
