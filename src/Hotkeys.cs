@@ -149,7 +149,8 @@ namespace SpaceEngineers.RTHWAccel
                 Thread.Sleep(PollMilliseconds);
                 // Modifiers held now in the Binding layout: Ctrl 256, Shift 512, Alt 1024;
                 // Ctrl+Shift+F5 is 0x74 | 256 | 512 = 0x374.
-                int held = (Down(VkControl) ? 256 : 0) | (Down(VkShift) ? 512 : 0) | (Down(VkMenu) ? 1024 : 0);
+                int held = (Down(VkControl) ? Settings.ComboCtrl : 0) | (Down(VkShift) ? Settings.ComboShift : 0)
+                    | (Down(VkMenu) ? Settings.ComboAlt : 0);
                 for (int i = 0; i < bindings.Length; i++)
                 {
                     bool now = Down(bindings[i].Combo & 0xff);

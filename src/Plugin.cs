@@ -324,8 +324,8 @@ namespace SpaceEngineers.RTHWAccel
       try
       {
         GameFrame.Resolve(render11);
-        if(GameFrame.Size != 1280)
-          Log.Warning($"The game's frame constants are {GameFrame.Size} bytes, not {1280}; traced lighting uses defaults.");
+        if(GameFrame.Size != GameFrame.ExpectedSize)
+          Log.Warning($"The game's frame constants are {GameFrame.Size} bytes, not {GameFrame.ExpectedSize}; traced lighting uses defaults.");
       }
       catch(Exception error)
       {
