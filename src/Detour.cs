@@ -113,7 +113,7 @@ namespace SpaceEngineers.RTHWAccel
     private static string Bytes(nint address)
     {
       var text = new System.Text.StringBuilder(64);
-      byte* code = (byte*) (void*) address;
+      byte* code = (byte*) address;
       for (int index = 0; index < 16; index++) text.Append(code[index].ToString("X2"));
       return text.ToString();
     }
@@ -170,7 +170,7 @@ namespace SpaceEngineers.RTHWAccel
       {
         var original = typeof(Detour).GetMethod("SelfTestTarget", BindingFlags.NonPublic | BindingFlags.Static);
         var replacement = typeof(Detour).GetMethod("SelfTestDetour", BindingFlags.NonPublic | BindingFlags.Static);
-        s_selfTestOriginal = (delegate* <int, int>) (void*) Install(original, replacement);
+        s_selfTestOriginal = (delegate* <int, int>) Install(original, replacement);
         int result = SelfTestTarget(4);
         // A result of 5 would mean the undetoured target ran.
         return result == 50 ? null : "self-test returned " + result + ", expected 50";

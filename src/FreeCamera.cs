@@ -31,9 +31,9 @@ namespace SpaceEngineers.RTHWAccel
       // they stay.
       using (var transaction = new HookTransaction())
       {
-        s_spectatorEnabled = (delegate* <bool>) (void*) transaction.Install(spectatorEnabled, Own(nameof(SpectatorEnabledDetour)));
-        s_moveAndRotate = (delegate* <object, VRageMath.Vector3, VRageMath.Vector2, float, void>) (void*) transaction.Install(moveAndRotate, Own(nameof(MoveAndRotateDetour)));
-        s_setCameraController = (delegate* <object, VRage.Game.MyCameraControllerEnum, VRage.ModAPI.IMyEntity, VRageMath.Vector3D?, void>) (void*)
+        s_spectatorEnabled = (delegate* <bool>) transaction.Install(spectatorEnabled, Own(nameof(SpectatorEnabledDetour)));
+        s_moveAndRotate = (delegate* <object, VRageMath.Vector3, VRageMath.Vector2, float, void>) transaction.Install(moveAndRotate, Own(nameof(MoveAndRotateDetour)));
+        s_setCameraController = (delegate* <object, VRage.Game.MyCameraControllerEnum, VRage.ModAPI.IMyEntity, VRageMath.Vector3D?, void>)
           transaction.Install(setCameraController, Own(nameof(SetCameraControllerDetour)));
         transaction.Commit();
       }

@@ -81,11 +81,11 @@ namespace SpaceEngineers.RTHWAccel
             {
                 using (var transaction = new HookTransaction())
                 {
-                    s_doWork = (delegate*<object, int>)(void*)transaction.Install(doWork,
+                    s_doWork = (delegate*<object, int>)transaction.Install(doWork,
                         Own("DoWorkDetour"));
-                    s_renderDirectional = (delegate*<object, object, object, void>)(void*)transaction.Install(directional,
+                    s_renderDirectional = (delegate*<object, object, object, void>)transaction.Install(directional,
                         Own("RenderDirectionalDetour"));
-                    s_renderLights = (delegate*<object, object, object, object, void>)(void*)transaction.Install(render,
+                    s_renderLights = (delegate*<object, object, object, object, void>)transaction.Install(render,
                         Own("RenderLightsDetour"));
                     // All three detours take effect together at Commit.
                     transaction.Commit();

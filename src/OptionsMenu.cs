@@ -47,7 +47,7 @@ internal static class OptionsMenu
 
         using (HookTransaction transaction = new())
         {
-            s_recreateControls = (delegate*<object, bool, void>)(void*)transaction.Install(
+            s_recreateControls = (delegate*<object, bool, void>)transaction.Install(
                 recreateControls,
                 typeof(OptionsMenu).GetMethod("RecreateControlsDetour",
                     BindingFlags.NonPublic | BindingFlags.Static));
@@ -215,7 +215,7 @@ internal sealed class PathTracingScreen : MyGuiScreenBase
         // agree.
         lighting.ItemSelected += () =>
         {
-            GateMode mode = (GateMode)(int)lighting.GetSelectedKey();
+            GateMode mode = (GateMode)lighting.GetSelectedKey();
             m_settings.GateMode = mode;
             NativeApi.RtSetGateMode(mode);
             Hotkeys.SetTracedMode(mode);
@@ -232,7 +232,7 @@ internal sealed class PathTracingScreen : MyGuiScreenBase
         denoiser.SelectItemByKey((long)m_settings.Denoiser, false);
         denoiser.ItemSelected += () =>
         {
-            m_settings.Denoiser = (Denoiser)(int)denoiser.GetSelectedKey();
+            m_settings.Denoiser = (Denoiser)denoiser.GetSelectedKey();
             NativeApi.RtSetOption(RtOption.Denoiser, (int)m_settings.Denoiser);
             // The denoiser decides which of the upscaler, sharpening and mode controls are
             // enabled, so they are refreshed before saving.
@@ -253,7 +253,7 @@ internal sealed class PathTracingScreen : MyGuiScreenBase
         m_upscaler.SelectItemByKey((long)m_settings.Upscaler, false);
         m_upscaler.ItemSelected += () =>
         {
-            m_settings.Upscaler = (Upscaler)(int)m_upscaler.GetSelectedKey();
+            m_settings.Upscaler = (Upscaler)m_upscaler.GetSelectedKey();
             NativeApi.RtSetOption(RtOption.Upscaler, (int)m_settings.Upscaler);
             Log.Info($"Options screen: upscaler {m_settings.Upscaler}.");
             UpdateEnabled();
@@ -272,7 +272,7 @@ internal sealed class PathTracingScreen : MyGuiScreenBase
         m_dlssMode.SelectItemByKey((long)m_settings.DlssMode, false);
         m_dlssMode.ItemSelected += () =>
         {
-            m_settings.DlssMode = (DlssMode)(int)m_dlssMode.GetSelectedKey();
+            m_settings.DlssMode = (DlssMode)m_dlssMode.GetSelectedKey();
             NativeApi.RtSetDlssMode(m_settings.DlssMode);
             Log.Info($"Options screen: upscaling mode {m_settings.DlssMode}.");
             Save();
@@ -368,7 +368,7 @@ internal sealed class PathTracingScreen : MyGuiScreenBase
     /// to Off, resets the picker and says why in a message box.</summary>
     private void SwitchFrameGeneration()
     {
-        FrameGenerationMode mode = (FrameGenerationMode)(int)m_frameGeneration.GetSelectedKey();
+        FrameGenerationMode mode = (FrameGenerationMode)m_frameGeneration.GetSelectedKey();
         // Choosing the current mode again does nothing, and this also absorbs a selection that
         // repeats the stored value.
         if (mode == m_settings.FrameGenerationMode)

@@ -286,7 +286,7 @@ namespace SpaceEngineers.RTHWAccel
         Log.Error("The game's D3D11 device never appeared; ray tracing stays off.");
         return false;
       }
-      var result = NativeApi.RtInitialize(((SharpDX.CppObject)device).NativePointer, settings.GateMode, settings.DebugView, settings.PatternStrength, settings.TracePath, settings.Denoiser, settings.CharacterLights, settings.LampIntensity, settings.EmissiveIntensity, settings.DecalLights, settings.LightTree, settings.DlssMode, settings.Upscaler, settings.FsrSharpness);
+      var result = NativeApi.RtInitialize(device.NativePointer, settings.GateMode, settings.DebugView, settings.PatternStrength, settings.TracePath, settings.Denoiser, settings.CharacterLights, settings.LampIntensity, settings.EmissiveIntensity, settings.DecalLights, settings.LightTree, settings.DlssMode, settings.Upscaler, settings.FsrSharpness);
       if(result != 0)
       {
         Log.Error($"The ray-tracing core did not start (step {result}, see above); the game renders as usual.");

@@ -1630,7 +1630,7 @@ namespace SpaceEngineers.RTHWAccel
         {
             // With no parts the native call is skipped. The entry is still cached with handle 0,
             // so the mesh is not tried again until its buffer changes.
-            uint handle = partCount > 0 ? (uint)NativeApi.RtMeshCreate(ref desc, s_parts, partCount) : 0u;
+            uint handle = partCount > 0 ? NativeApi.RtMeshCreate(ref desc, s_parts, partCount) : 0u;
             if (handle != 0)
                 s_registered++;
             else
