@@ -89,7 +89,7 @@ namespace SpaceEngineers.RTHWAccel
           set("Extensions", Compiled.Member(t, "ExtensionsTexture")), set("Alphamask", Compiled.Member(t, "AlphamaskTexture")),
         });
 
-      s_now = Expression.Lambda<Func<uint>>(Expression.Call(GameReflection.Method(type, "GetTimeStampSinceStart")), System.Array.Empty<ParameterExpression>()).Compile();
+      s_now = Expression.Lambda<Func<uint>>(Expression.Call(GameReflection.Method(type, "GetTimeStampSinceStart"))).Compile();
       s_quality = Compiled.StaticGetter<float>(type, "m_qualityFactor");
       s_camera = Compiled.StaticGetter<Vector3D>(GameReflection.Type(render11, "VRageRender.MyRender11"), "Environment.Matrices.CameraPosition");
     }
@@ -148,7 +148,7 @@ namespace SpaceEngineers.RTHWAccel
       var at = world.Translation;
       double x = at.X - camera.X, y = at.Y - camera.Y, z = at.Z - camera.Z;
       if (x * x + y * y + z * z > state.RenderSqDistance * quality * quality) return;
-      if (s_count == s_decals.Length) System.Array.Resize(ref s_decals, s_decals.Length * 2);
+      if (s_count == s_decals.Length) Array.Resize(ref s_decals, s_decals.Length * 2);
       ref var added = ref s_decals[s_count++];
       added.Translation[0] = at.X; added.Translation[1] = at.Y; added.Translation[2] = at.Z;
       added.Rotation[0] = (float)world.M11; added.Rotation[1] = (float)world.M12; added.Rotation[2] = (float)world.M13;

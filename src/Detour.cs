@@ -10,7 +10,7 @@ namespace SpaceEngineers.RTHWAccel
   }
 
   // A set of detours that are enabled together, and removed as a whole if the set could not be completed
-  internal sealed class HookTransaction : System.IDisposable
+  internal sealed class HookTransaction : IDisposable
   {
     /// <summary>
     /// These are target code addresses, the same ones passed to RemoveHook, not the returned hook

@@ -38,10 +38,7 @@ namespace SpaceEngineers.RTHWAccel
             var resourceUtils = GameReflection.Type(render11, "VRage.Render11.Resources.MyResourceUtils");
             // Single throws unless exactly one method has this name.
             MethodInfo resolve = resourceUtils.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance |
-                BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Single(delegate (MethodInfo m)
-            {
-                return m.Name == "GetTextureFullPath";
-            });
+                BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Single(m => m.Name == "GetTextureFullPath");
             ParameterExpression name = Expression.Parameter(typeof(string), "name");
             // The compiled delegate calls it with null as the second argument.
             s_textureFullPath = Expression.Lambda<Func<string, string>>(

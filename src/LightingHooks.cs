@@ -69,10 +69,7 @@ namespace SpaceEngineers.RTHWAccel
             s_cameraPositionField = GameReflection.Field(matricesType, "CameraPosition");
             // The array keeps the fields in the order of these names.
             s_matrixFields = new[] { "ViewAt0", "InvViewAt0", "Projection", "InvProjection",
-                "ViewProjectionAt0", "InvViewProjectionAt0" }.Select(delegate (string name)
-                {
-                    return GameReflection.Field(matricesType, name);
-                }).ToArray();
+                "ViewProjectionAt0", "InvViewProjectionAt0" }.Select(name => GameReflection.Field(matricesType, name)).ToArray();
 
             s_resolutionProperty = GameReflection.Property(render11Type, "ResolutionI");
 

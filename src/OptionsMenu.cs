@@ -106,14 +106,11 @@ internal static class OptionsMenu
         }
 
         // Top right corner at the drop-down's X and the checkbox's Y.
-        Vector2? position = new Vector2(anisotropic.Position.X, postProcessing.Position.Y);
-        MyGuiControlButtonStyleEnum style = MyGuiControlButtonStyleEnum.Default;
-        StringBuilder text = new("Path tracing");
         MyGuiControlButton button = new(
-            position, style,
+            new Vector2(anisotropic.Position.X, postProcessing.Position.Y), MyGuiControlButtonStyleEnum.Default,
             originAlign: MyGuiDrawAlignEnum.HORISONTAL_RIGHT_AND_VERTICAL_TOP,
             toolTip: "The plugin's settings: lighting, denoiser, DLSS mode, DLSS Frame Generation, lamps.",
-            text: text,
+            text: new StringBuilder("Path tracing"),
             textScale: 0.8f,
             highlightType: MyGuiControlHighlightType.WHEN_ACTIVE,
             onButtonClick: _ => MyGuiSandbox.AddScreen(new PathTracingScreen(s_settings)));

@@ -477,9 +477,8 @@ namespace SpaceEngineers.RTHWAccel
                             Expression.Constant(Vector4.One))), o, i).Compile();
             }
 
-            var fileTextureType = GameReflection.Type(render11, "VRage.Render11.Resources.Internal.MyFileTexture");
-            s_fileTextureType = fileTextureType;
-            s_texturePath = Compiled.Getter<string>(fileTextureType, "m_path");
+            s_fileTextureType = GameReflection.Type(render11, "VRage.Render11.Resources.Internal.MyFileTexture");
+            s_texturePath = Compiled.Getter<string>(s_fileTextureType, "m_path");
             s_generatedTextureType = GameReflection.Type(render11, "VRage.Render11.Resources.IGeneratedTexture");
             s_textureResource = Compiled.Getter<SharpDX.Direct3D11.Resource>(s_generatedTextureType, "Resource");
             // Proxy textures are looked up by material proxy index in the game's proxy pool array,
@@ -1404,7 +1403,7 @@ namespace SpaceEngineers.RTHWAccel
             }
             else
             {
-                var walked = new SceneMirror.ProxyState();
+                var walked = new ProxyState();
                 var materialsWalked = new List<uint>();
                 var hideableWalked = new List<bool>();
                 s_hideableParts.TryGetValue(index, out var hideableParts);
@@ -1417,7 +1416,7 @@ namespace SpaceEngineers.RTHWAccel
                         continue;
                     uint material = Material(s_proxyTextures(walked.MaterialProxy), PartMaterialFlags(in walked));
                     // A part once walked hidden stays hideable.
-                    bool hidden = (walked.Flags & SceneMirror.SkipInMainView) != 0 ||
+                    bool hidden = (walked.Flags & SkipInMainView) != 0 ||
                                   (hideableParts != null && hideableParts.Contains(materialsWalked.Count));
                     AddPart(ref partCount, walked.StartIndex, walked.IndexCount, walked.BaseVertex, walked.Technique,
                         walked.DoubleSided, material, hideable: hidden);

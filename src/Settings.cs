@@ -459,7 +459,7 @@ namespace SpaceEngineers.RTHWAccel
         // Unknown spellings keep the fallback.
         private static Upscaler ReadUpscaler(string path, string section, string key, Upscaler fallback)
         {
-            switch (Settings.ReadString(path, section, key, "").Trim().ToLowerInvariant())
+            switch (ReadString(path, section, key, "").Trim().ToLowerInvariant())
             {
                 case "auto":
                     return Upscaler.Auto;
