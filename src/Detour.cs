@@ -24,8 +24,7 @@ namespace SpaceEngineers.RTHWAccel
     /// </summary>
     public nint Install(MethodBase target, MethodBase detour)
     {
-      nint code;
-      var hook = Detour.Create(target, detour, out code);
+      var hook = Detour.Create(target, detour, out nint code);
       // Recorded only after Create succeeded, so Dispose removes nothing that was never created.
       m_targets.Add(code);
       return hook;
@@ -77,8 +76,7 @@ namespace SpaceEngineers.RTHWAccel
     // Creates and enables a single detour; the hook is removed again if it could not be enabled.
     public static nint Install(MethodBase target, MethodBase detour)
     {
-      nint code;
-      var hook = Create(target, detour, out code);
+      var hook = Create(target, detour, out nint code);
       var status = NativeApi.ApplyQueued();
       if (status != 0)
       {
@@ -99,8 +97,7 @@ namespace SpaceEngineers.RTHWAccel
       var detourCode = NativeCode(detour);
       Log.Debug("Hooking " + Describe(target) + ": entry " + Bytes(target.MethodHandle.GetFunctionPointer()) + ", "
         + string.Format("code 0x{0:X} {1}", (long) targetCode, Bytes(targetCode)));
-      nint hook;
-      var status = NativeApi.CreateHook(targetCode, detourCode, out hook);
+      var status = NativeApi.CreateHook(targetCode, detourCode, out nint hook);
       // A zero hook pointer counts as failure even with status 0.
       if (status != 0 || hook == IntPtr.Zero)
         throw new DetourException("MinHook status " + status + " for " + Describe(target) + " at 0x" + ((long) targetCode).ToString("X"));

@@ -173,8 +173,7 @@ namespace SpaceEngineers.RTHWAccel
 
         static bool InFront(uint self)
         {
-            uint owner;
-            GetWindowThreadProcessId(GetForegroundWindow(), out owner);
+            GetWindowThreadProcessId(GetForegroundWindow(), out uint owner);
             return owner == self;
         }
 

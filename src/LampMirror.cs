@@ -51,8 +51,7 @@ namespace SpaceEngineers.RTHWAccel
             // The count restarts each frame, so only this frame's lamps are sent; with no pool or
             // no light type, zero lights are submitted.
             s_count = 0;
-            MyRuntimeObjectsPool<MyActorComponent> pool;
-            if (pools != null && pools.TryGetValue(s_lightType, out pool))
+            if (pools != null && pools.TryGetValue(s_lightType, out MyRuntimeObjectsPool<MyActorComponent> pool))
             {
                 foreach (MyActorComponent component in pool.Active) Lamp(component);
             }
@@ -118,9 +117,8 @@ namespace SpaceEngineers.RTHWAccel
         static uint Mask(string texture)
         {
             if (string.IsNullOrEmpty(texture)) return 0u;
-            uint material;
             // Misses are cached as 0 too, so a missing texture is resolved and logged only once.
-            if (!s_masks.TryGetValue(texture, out material))
+            if (!s_masks.TryGetValue(texture, out uint material))
             {
                 string full = s_textureFullPath(texture);
                 material = string.IsNullOrEmpty(full)

@@ -35,20 +35,17 @@ namespace SpaceEngineers.RTHWAccel
         return 0;
 
       var arguments = ParseArguments(argument);
-      string apiText;
       // The "api" value is read as hex after its first two characters, so "api=0x1A2B" gives
       // 0x1A2B. Without it, IntPtr.Zero is passed. A non-null result from Bind means binding
       // failed.
-      if(NativeApi.Bind(arguments.TryGetValue("api", out apiText) ? new IntPtr(Int64.Parse(apiText.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture)) : IntPtr.Zero) != null)
+      if(NativeApi.Bind(arguments.TryGetValue("api", out string apiText) ? new IntPtr(Int64.Parse(apiText.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture)) : IntPtr.Zero) != null)
         return 2;
 
       try
       {
-        string directory;
-        Directory = arguments.TryGetValue("dir", out directory) ? directory : "";
+        Directory = arguments.TryGetValue("dir", out string directory) ? directory : "";
 
-        string ini;
-        Settings = Settings.Load(arguments.TryGetValue("ini", out ini) ? ini : "");
+        Settings = Settings.Load(arguments.TryGetValue("ini", out string ini) ? ini : "");
         Log.Diagnostics = Settings.Diagnostics || NativeApi.DiagnosticsEnabled;
         Log.Info($"Managed part running on .NET {Environment.Version}; {Settings}");
 
@@ -232,8 +229,7 @@ namespace SpaceEngineers.RTHWAccel
           Log.Warning("Presenter: the game has no swap chain yet; it presents as usual.");
           return false;
         }
-        IntPtr window;
-        if(!NativeApi.RtSetPresenter(swapchain.NativePointer, mode, out window))
+        if(!NativeApi.RtSetPresenter(swapchain.NativePointer, mode, out IntPtr window))
         {
           Log.Warning("Presenter: the native core could not take over the presentation (see above).");
           return false;

@@ -286,10 +286,9 @@ namespace SpaceEngineers.RTHWAccel
             settings.AutoQuitSeconds = ReadDouble(path, "Debug", "AutoQuitSeconds", settings.AutoQuitSeconds);
             settings.SampleThreads = ReadBool(path, "Debug", "SampleThreads", settings.SampleThreads);
             string walkWorkers = ReadString(path, "Debug", "WalkWorkers", "");
-            int walkParsed;
             // Non-numeric text, including "alternate", gives -1. Numbers are clamped, so "32"
             // gives 16 and "-5" gives -1.
-            settings.WalkWorkers = int.TryParse(walkWorkers, out walkParsed) ? Math.Max(-1, Math.Min(walkParsed, 16)) : -1;
+            settings.WalkWorkers = int.TryParse(walkWorkers, out int walkParsed) ? Math.Max(-1, Math.Min(walkParsed, 16)) : -1;
             // "alternate" sets this flag while WalkWorkers stays -1.
             settings.WalkAlternate = walkWorkers.Equals("alternate", StringComparison.OrdinalIgnoreCase);
             settings.HandOffOrder = ReadString(path, "Debug", "HandOffOrder", settings.HandOffOrder).ToLowerInvariant();
@@ -351,10 +350,9 @@ namespace SpaceEngineers.RTHWAccel
             {
                 return upper[0]; // VK_A-VK_Z are the ASCII codes; VK_0-VK_9 match their digits
             }
-            int function;
             // NumberStyles.None rejects signs and spaces, so "F+1" gives 0 while "F01" still reads
             // as F1. F0 and F25 upward give 0. F24 gives 0x70 + 23 = 0x87.
-            if (upper.Length >= 2 && upper[0] == 'F' && Int32.TryParse(upper.Substring(1), NumberStyles.None, CultureInfo.InvariantCulture, out function) && function >= 1 && function <= 24)
+            if (upper.Length >= 2 && upper[0] == 'F' && Int32.TryParse(upper.Substring(1), NumberStyles.None, CultureInfo.InvariantCulture, out int function) && function >= 1 && function <= 24)
             {
                 return 0x70 + function - 1; // VK_F1..VK_F24
             }
@@ -379,10 +377,8 @@ namespace SpaceEngineers.RTHWAccel
             foreach (string token in text.Split(new[] {' ', '\t'}, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] parts = token.Split(',');
-                int x;
-                int y;
-                if (parts.Length == 2 && Int32.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out x)
-                    && Int32.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out y)
+                if (parts.Length == 2 && Int32.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int x)
+                    && Int32.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int y)
                     && x >= 0 && y >= 0 && x < 65536 && y < 65536)
                 {
                     points.Add(x);
@@ -514,10 +510,9 @@ namespace SpaceEngineers.RTHWAccel
 
         private static double ReadDouble(string path, string section, string key, double fallback)
         {
-            double value;
             // Parsing uses the invariant culture. "0.5" parses, "0,5" fails and yields the
             // fallback, and NumberStyles.Float accepts exponents such as "1e-2".
-            return Double.TryParse(ReadString(path, section, key, ""), NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : fallback;
+            return Double.TryParse(ReadString(path, section, key, ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : fallback;
         }
 
         private static float ReadIntensity(string path, string key, float fallback)
