@@ -52,8 +52,8 @@ namespace SpaceEngineers.RTHWAccel
             | BindingFlags.Public | BindingFlags.NonPublic;
 
         /// <summary>
-        /// Filled in by code outside this file; none of the code shown here calls through these
-        /// pointers.
+        /// The game's UpdateCube and RebuildGeneric as they were before the detours, kept by Rearm;
+        /// the detours call them.
         /// </summary>
         private static unsafe delegate*<int, object, object, int, void> s_updateCube;
         private static unsafe delegate*<int, void> s_rebuildGeneric;

@@ -220,15 +220,15 @@ namespace SpaceEngineers.RTHWAccel
             {
                 // Local includes look beside the including file first, system includes in the root;
                 // either falls back to the root.
-                var parentDirectory = (parentStream as FileStream)?.Name;
+                var parentFile = (parentStream as FileStream)?.Name;
                 // A local include with no parent file stream resolves against the main file's
                 // folder.
-                var base_ = type != IncludeType.Local
+                var directory = type != IncludeType.Local
                     ? m_root
-                    : parentDirectory != null
-                        ? Path.GetDirectoryName(parentDirectory)
+                    : parentFile != null
+                        ? Path.GetDirectoryName(parentFile)
                         : m_mainDirectory;
-                var file = Path.Combine(base_, fileName);
+                var file = Path.Combine(directory, fileName);
                 if (!File.Exists(file))
                     file = Path.Combine(m_root, fileName);
                 return new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
